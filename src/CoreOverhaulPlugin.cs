@@ -36,6 +36,10 @@ namespace CoreOverhaul
         public const string Guid = "com.drabevex.coreoverhaul";
         public const string Name = "Core Overhaul";
         public const string Version = "1.0.13";
+        /// <summary>
+        /// Prefix for the names of prefabs the plug-in creates.
+        /// </summary>
+        public const string PluginNamespace = "CoreOverhaul";
 
         internal const string ConfigSyncGuid = "_shudnal.ConditionalConfigSync";
         internal const string TreasureMapsGuid = "com.drabevex.treasuremaps";

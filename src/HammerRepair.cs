@@ -14,6 +14,12 @@ using UnityEngine;
 
 namespace CoreOverhaul
 {
+    // Where the repair circle is centered (HammerRepair.Center).
+    internal enum RepairCenter { HoveredPieceOrPlayer, HoveredPiece, Player }
+
+    // Whether stamina and durability are paid once per swing or for every piece (HammerRepair.Cost).
+    internal enum RepairCost { PerSwing, PerPiece }
+
     // The hammer repairs a radius of pieces instead of one, follows the tool upgrade
     // path with more radius per level at a rising crafting station level, and plays
     // its repair sounds and particles a few times per swing instead of once per piece.

@@ -9,7 +9,7 @@ namespace CoreOverhaul
   internal static class ParryConfig
   {
     internal static ConfigEntry<float> ParryWindow, ParryStaminaCost;
-    internal static ConfigEntry<bool> ParryNegatesDamage, AnyBlockerCanParry, FistsCanParry, LogStagger;
+    internal static ConfigEntry<bool> ParryNegatesDamage, AnyBlockerCanParry, FistsCanParry, LogStagger, StaggerNeedsBlockSkill;
 
     internal static ConfigEntry<string> StaggerSkill, CreatureBiomes;
     internal static ConfigEntry<int> StaggerChanceLevels;
@@ -37,9 +37,6 @@ namespace CoreOverhaul
       FistsCanParry = plugin.BindShared(CombatSection, "FistsCanParry", false,
           "Allows parrying while blocking with your bare fists, with no weapon or shield in your hands.");
 
-      // The only setting here bound through Config.Bind rather than BindShared.
-      LogStagger = plugin.Config.Bind(DebugSection, "LogStagger", false,
-          "Log every parry's Block skill check: your skill, the skill the attacker needs, and whether it was staggered.");
       // CreatureTier.Levels parses this. Pairs it cannot parse are skipped, a later pair for the
       // same biome wins, and a biome left out needs level 0.
       StaggerSkill = plugin.BindShared(CombatSection, "StaggerBlockSkill",
@@ -71,16 +68,13 @@ namespace CoreOverhaul
           new ConfigDescription("Extra chance to stagger a creature as its health runs down, on top of the chance from your Block skill. A creature at half health gives half of this. Wounds only raise the chance; they never make a stagger certain on their own. 0 ignores wounds.",
               new AcceptableValueRange<float>(MinStaggerWoundedChance, MaxStaggerWoundedChance)));
 
+      StaggerNeedsBlockSkill = plugin.BindShared(CombatSection, "StaggerNeedsBlockSkill", true,
+          "While you block, attackers are staggered only as your Block skill allows. Off lets every stagger through.");
       // Prefab names and biome names match without regard to case. An entry here takes precedence
       // over a creature's natural spawn biome.
       CreatureBiomes = plugin.BindShared(CombatSection, "CreatureBiomes", "Neck=Meadows",
           "Comma separated CreaturePrefab=Biome pairs that set which biome a creature counts as. Creatures not listed use the toughest biome they spawn in naturally, or else the biome they are standing in.");
 
-      ShieldArmorWhileBlocking = plugin.BindShared(ShieldSection, "ArmorWhileBlocking", true,
-          "While you hold a shield up, its block armor is added to your armor.");
-      ShieldArmorMultiplier = plugin.BindShared(ShieldSection, "ArmorMultiplier", DefaultArmorMultiplier,
-          new ConfigDescription("The shield's block armor is multiplied by this before it is added to your armor.",
-              new AcceptableValueRange<float>(MinArmorMultiplier, MaxArmorMultiplier)));
       WeaponArmorWhileBlocking = plugin.BindShared(CombatSection, "WeaponArmorWhileBlocking", true,
           "While you block with a weapon, its block armor is added to your armor, like a shield.");
       WeaponArmorMultiplier = plugin.BindShared(CombatSection, "WeaponArmorMultiplier", DefaultArmorMultiplier,
@@ -91,9 +85,22 @@ namespace CoreOverhaul
       // Reapplies as soon as the value changes, so item data follows the setting without a
       // restart.
       AdrenalineFromAnyParry.SettingChanged += (sender, args) => ParryAdrenaline.Apply();
+
+      // CreatureTier caches its parsed pairs and measured healths. Clearing them makes the next
+      // lookup use the new text; without it the old values would stay in use.
+      StaggerSkill.SettingChanged += (sender, args) => CreatureTier.Clear();
+      CreatureBiomes.SettingChanged += (sender, args) => CreatureTier.Clear();
+    }
+
+    internal static void BindShields(CoreOverhaulPlugin plugin)
+    {
+      ShieldArmorWhileBlocking = plugin.BindShared(ShieldSection, "ArmorWhileBlocking", true,
+          "While you hold a shield up, its block armor is added to your armor.");
+      ShieldArmorMultiplier = plugin.BindShared(ShieldSection, "ArmorMultiplier", DefaultArmorMultiplier,
+          new ConfigDescription("The shield's block armor is multiplied by this before it is added to your armor.",
+              new AcceptableValueRange<float>(MinArmorMultiplier, MaxArmorMultiplier)));
       RemoveShieldParryBonus = plugin.BindShared(ShieldSection, "RemoveParryBonus", true,
           "Shields lose their parry bonus. Parrying with a shield still stops the hit, the bonus just no longer adds to the block.");
-
       BucklerPenalty = plugin.BindShared(ShieldSection, "BucklerMovementPenalty", DefaultBucklerMovementPenalty,
           new ConfigDescription("Movement speed penalty, in percent, while a buckler is equipped.",
               new AcceptableValueRange<float>(MinMovementPenalty, MaxMovementPenalty)));
@@ -103,17 +110,19 @@ namespace CoreOverhaul
       TowerPenalty = plugin.BindShared(ShieldSection, "TowerShieldMovementPenalty", DefaultTowerShieldMovementPenalty,
           new ConfigDescription("Movement speed penalty, in percent, while a tower shield is equipped.",
               new AcceptableValueRange<float>(MinMovementPenalty, MaxMovementPenalty)));
-
-      // CreatureTier caches its parsed pairs and measured healths. Clearing them makes the next
-      // lookup use the new text; without it the old values would stay in use.
-      StaggerSkill.SettingChanged += (sender, args) => CreatureTier.Clear();
-      CreatureBiomes.SettingChanged += (sender, args) => CreatureTier.Clear();
       // Shield stats and penalties are written into item data, so each change has to apply them
       // again.
       RemoveShieldParryBonus.SettingChanged += (sender, args) => Shields.Apply();
       BucklerPenalty.SettingChanged += (sender, args) => Shields.Apply();
       RoundPenalty.SettingChanged += (sender, args) => Shields.Apply();
       TowerPenalty.SettingChanged += (sender, args) => Shields.Apply();
+    }
+
+    internal static void BindDebug(CoreOverhaulPlugin plugin)
+    {
+      // The only setting here bound through Config.Bind rather than BindShared.
+      LogStagger = plugin.Config.Bind(DebugSection, "LogStagger", false,
+          "Log every parry's Block skill check: your skill, the skill the attacker needs, and whether it was staggered.");
     }
 
     private const float DefaultArmorMultiplier = 1f;

@@ -26,6 +26,15 @@ namespace CoreOverhaul
                     new AcceptableValueRange<float>(MinShare, MaxShare)));
         }
 
+        /// <summary>
+        /// While the player sneaks, the stamina being paid is sneaking's own drain, which is paid as
+        /// the game asks rather than waived out of combat.
+        /// </summary>
+        internal static bool DrainCosts(Player player) => player.IsCrouching();
+
+        /// <summary>A sneaking player still stops sneaking when the stamina bar is empty.</summary>
+        internal static bool NeedsStamina(Player player) => player.IsCrouching();
+
         /// <summary>Shrinks the bonus in place. Local hits only, since this is a skill check on your own skill.</summary>
         internal static void Scale(HitData hit)
         {

@@ -129,7 +129,10 @@ namespace CoreOverhaul
                 new ConfigDescription(
                     "Your running and jogging speed right before you become over encumbered, as a share of normal. You slow down evenly from full speed at your carry weight to this.",
                     new AcceptableValueRange<float>(MinShare, FullSpeed)));
+        }
 
+        internal static void BindDebug(CoreOverhaulPlugin plugin)
+        {
             LogRows = plugin.Config.Bind(DebugSection, "LogInventoryRows", false,
                 "Log what the weight based inventory sees each time it changes: rows, free cells, weight and whether Elrivia UI is ready.");
         }

@@ -1,0 +1,86 @@
+// Stand-in for the game's characters, combat, skills and status effects: the small types (AI, visuals, attacks' helpers, texts, profiles, tombstones).
+using System.Collections.Generic;
+using UnityEngine;
+
+public class BaseAI : MonoBehaviour
+{
+    public static bool IsEnemy(Character a, Character b) => a != null && b != null && a.m_faction != b.m_faction;
+}
+
+public class MonsterAI : BaseAI
+{
+    public bool m_enableHuntPlayer;
+    public bool m_attackPlayerObjects;
+    public bool m_alerted;
+    public Character m_targetCreature;
+    public bool IsAlerted() => m_alerted;
+    public Character GetTargetCreature() => m_targetCreature;
+}
+
+public class Tameable : MonoBehaviour { }
+public class CharacterDrop : MonoBehaviour { }
+public class CharacterTimedDestruction : MonoBehaviour { }
+
+public class Demister : MonoBehaviour { }
+
+public class ZSyncAnimation : MonoBehaviour
+{
+    public List<string> m_triggers = new List<string>();
+    public void SetTrigger(string name) => m_triggers.Add(name);
+}
+
+public class CharacterAnimEvent : MonoBehaviour
+{
+    private Character m_character;
+    private Animator m_animator;
+    public void CustomFixedUpdate() { }
+}
+
+public class VisEquipment : MonoBehaviour
+{
+    public Transform m_leftHand;
+}
+
+public class Projectile : MonoBehaviour
+{
+    public float m_aoe;
+    public GameObject m_spawnOnHit;
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { }
+}
+
+public class Aoe : MonoBehaviour
+{
+    public float m_radius;
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { }
+}
+
+public class SpawnAbility : MonoBehaviour
+{
+    public GameObject[] m_spawnPrefab;
+    public int m_minToSpawn;
+    public int m_maxToSpawn;
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { }
+}
+
+public class DamageText : MonoBehaviour
+{
+    public enum TextType { Normal, Resistant, Weakness, Immune, Heal, TooHard, Blocked, Bonus }
+    public static DamageText instance;
+    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) { }
+    public void ShowText(TextType type, Vector3 pos, string text, bool player = false) { }
+}
+
+public class PlayerProfile
+{
+    public long m_playerID;
+    public bool m_haveCustomSpawnPoint;
+    public long GetPlayerID() => m_playerID;
+    public bool HaveCustomSpawnPoint() => m_haveCustomSpawnPoint;
+}
+
+public class TombStone : MonoBehaviour
+{
+    private ZNetView m_nview;
+    public void Setup(string ownerName, long ownerID) { }
+    public void GiveBoost() { }
+}

@@ -1,0 +1,37 @@
+// Stand-in for the game's Inventory: a grid of items, and the grid position type Vector2i.
+using System.Collections.Generic;
+using System.Linq;
+
+public class Inventory
+{
+    public string m_name;
+    public int m_width;
+    public int m_height;
+    public List<ItemDrop.ItemData> m_inventory = new();
+
+    public Inventory(string name = "", int w = 0, int h = 0)
+    {
+        m_name = name;
+        m_width = w;
+        m_height = h;
+    }
+
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.Where(item => item.m_equipped).ToList();
+    public float GetTotalWeight() => m_inventory.Sum(item => item.m_shared.m_weight * item.m_stack);
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
+    public void SetHeight(int height) => m_height = height;
+}
+
+public struct Vector2i
+{
+    public int x;
+    public int y;
+
+    public Vector2i(int x, int y)
+    {
+        this.x = x;
+        this.y = y;
+    }
+}

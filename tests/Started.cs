@@ -1,0 +1,29 @@
+using System;
+using System.Globalization;
+using System.IO;
+using BepInEx.Bootstrap;
+using CoreOverhaul;
+using Xunit;
+
+// Harmony patches and the plug-in's statics are process-wide: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CoreOverhaul.Tests
+{
+    // Starts the plug-in once per test run, as the example does: Chainloader.Start on a temporary game folder.
+    // Under the invariant culture, since the plug-in's format strings use the current one.
+    public static class Started
+    {
+        private static readonly Lazy<CoreOverhaulPlugin> plugin = new(() =>
+        {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            Folder = Path.Combine(Path.GetTempPath(), "coreoverhaul-tests-" + Guid.NewGuid().ToString("N"));
+            Chainloader.Start(Folder, typeof(CoreOverhaulPlugin).Assembly);
+            return (CoreOverhaulPlugin)Chainloader.PluginInfos[CoreOverhaulPlugin.Guid].Instance;
+        });
+
+        public static CoreOverhaulPlugin Plugin => plugin.Value;
+        public static string Folder { get; private set; }
+        public static string ConfigPath => Path.Combine(Folder, "BepInEx", "config", CoreOverhaulPlugin.Guid + ".cfg");
+    }
+}
