@@ -33,6 +33,13 @@ public class CharacterAnimEvent : MonoBehaviour
 {
     private Character m_character;
     private Animator m_animator;
+
+    public void Awake()
+    {
+        m_character = GetComponentInParent<Character>();
+        m_animator = GetComponent<Animator>();
+    }
+
     public void CustomFixedUpdate() { }
 }
 
@@ -66,8 +73,11 @@ public class DamageText : MonoBehaviour
 {
     public enum TextType { Normal, Resistant, Weakness, Immune, Heal, TooHard, Blocked, Bonus }
     public static DamageText instance;
-    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) { }
-    public void ShowText(TextType type, Vector3 pos, string text, bool player = false) { }
+    public List<(TextType type, Vector3 pos, string text)> m_shown = new List<(TextType type, Vector3 pos, string text)>();
+
+    public void Awake() => instance = this;
+    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) => ShowText(type, pos, dmg.ToString(), player);
+    public void ShowText(TextType type, Vector3 pos, string text, bool player = false) => m_shown.Add((type, pos, text));
 }
 
 public class PlayerProfile
@@ -81,6 +91,10 @@ public class PlayerProfile
 public class TombStone : MonoBehaviour
 {
     private ZNetView m_nview;
+
+    public void Awake() => m_nview = GetComponent<ZNetView>();
     public void Setup(string ownerName, long ownerID) { }
-    public void GiveBoost() { }
+
+    // Looting the tombstone gives the player the Corpse Run effect.
+    public void GiveBoost() => Player.m_localPlayer?.GetSEMan().AddStatusEffect("CorpseRun".GetStableHashCode());
 }
