@@ -18,9 +18,18 @@ namespace CoreOverhaul.Tests
         {
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Folder = Path.Combine(Path.GetTempPath(), "coreoverhaul-tests-" + Guid.NewGuid().ToString("N"));
+            var plugins = Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "plugins")).FullName;
+            foreach (var mod in Mods) File.Copy(Path.Combine(AppContext.BaseDirectory, mod + ".dll"), Path.Combine(plugins, mod + ".dll"));
             Chainloader.Start(Folder, typeof(CoreOverhaulPlugin).Assembly);
             return (CoreOverhaulPlugin)Chainloader.PluginInfos[CoreOverhaulPlugin.Guid].Instance;
         });
+
+        // The optional mods' stand-ins, installed in the game folder's BepInEx/plugins before the start.
+        public static readonly string[] Mods =
+        [
+            "ConditionalConfigSync",
+            "Jewelcrafting",
+        ];
 
         public static CoreOverhaulPlugin Plugin => plugin.Value;
         public static string Folder { get; private set; }

@@ -5,7 +5,6 @@ public class Humanoid : Character
 {
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 

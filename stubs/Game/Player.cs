@@ -6,7 +6,6 @@ public class Player : Humanoid
 {
     public class Food
     {
-        public string m_name = "";
         public ItemDrop.ItemData m_item;
         public float m_time;
         public float m_health;
@@ -19,7 +18,6 @@ public class Player : Humanoid
         public enum ActionType { Equip, Unequip, Reload }
         public ActionType m_type;
         public ItemDrop.ItemData m_item;
-        public string m_progressText = "";
         public float m_time;
         public float m_duration;
     }
