@@ -101,7 +101,7 @@ namespace CoreOverhaul
 
         internal static void ScaleEitrCost(Character character, ItemDrop.ItemData weapon, ref float cost)
         {
-            if (character == null || !IsStaff(weapon)) return;
+            if (!EarlyMagic.CheaperStaffs.Value || character == null || !IsStaff(weapon)) return;
             float cheap = EitrCost(weapon.m_quality);
             // This replaces the cost the game worked out rather than scaling it, at every level.
             cost = cheap - cheap * SkillDiscount * character.GetSkillFactor(weapon.m_shared.m_skillType);
@@ -111,7 +111,7 @@ namespace CoreOverhaul
         {
             // m_attackEitr lives on shared data, so this changes the cost for every staff of this
             // kind until ResetCost puts it back.
-            if (IsStaff(item) && item.m_shared.m_attack != null)
+            if (EarlyMagic.CheaperStaffs.Value && IsStaff(item) && item.m_shared.m_attack != null)
                 item.m_shared.m_attack.m_attackEitr = EitrCost(level);
         }
 

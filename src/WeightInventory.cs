@@ -504,7 +504,9 @@ namespace CoreOverhaul
         private static void Postfix(Player __instance)
         {
             // Updates of remote players are ignored.
-            if (__instance == Player.m_localPlayer) WeightInventory.Settle(__instance);
+            if (__instance != Player.m_localPlayer) return;
+            WeightInventory.Settle(__instance);
+            Burdened.Refresh(__instance);
         }
     }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
@@ -29,17 +31,15 @@ namespace CoreOverhaul
         private const int AdvancedGemTier = 2;
         private const int NoLevel = 0;
         private const int SingleCraft = 1;
-        private const int FirstStationLevel = 1;
         private const float CertainChance = 1f;
         private const float NoRange = 0f;
-        private const float UnknownRange = -1f;
         private const float FullRange = 1f;
         private static Recipe recipe;
         private static Recipe workbenchRecipe;
         private static readonly List<Recipe> levelRecipes = new List<Recipe>();
         private static readonly Dictionary<Recipe, int> recipeLevels = new Dictionary<Recipe, int>();
         private static ItemDrop demister;
-        private static float defaultRange = UnknownRange;
+        private static float defaultRange = NoRange;
 
         // The player's slot fields are not exposed any other way.
         private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> utilitySlot =
@@ -187,7 +187,7 @@ namespace CoreOverhaul
             // this way.
             target.m_noCraftOnlyUpgrade = upgradeTabOnly;
             target.m_craftingStation = station;
-            target.m_minStationLevel = FirstStationLevel;
+            target.m_minStationLevel = Wisplight.RequiredTableLevel.Value;
             // Every recipe shares this one requirements array.
             target.m_resources = requirements;
         }
@@ -393,6 +393,96 @@ namespace CoreOverhaul
             // Quality 1 gives the plain radius. The result is 0 while the default radius is
             // unknown.
             return DefaultRange() * LevelScale(quality - BaseQuality);
+        }
+    }
+
+    // Builds the upgrades once the item database exists and again after another is copied in. By then
+    // every plug-in is loaded, so ZenUI's patch is tried here too.
+    [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.Awake))]
+    internal static class WisplightAwakePatch
+    {
+        private static void Postfix()
+        {
+            WisplightZenUI.TryPatch();
+            WisplightUpgrade.Apply();
+        }
+    }
+
+    [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.CopyOtherDB))]
+    internal static class WisplightCopyPatch
+    {
+        private static void Postfix()
+        {
+            WisplightUpgrade.Apply();
+        }
+    }
+
+    // The orb the game spawns from m_ballPrefab (kept in m_ballInstance) clears mist as far as its force
+    // field's endRange, set here after each update to the radius of the level the player carries.
+    [HarmonyPatch(typeof(SE_Demister), nameof(SE_Demister.UpdateStatusEffect))]
+    internal static class WisplightRangePatch
+    {
+        private static void Postfix(SE_Demister __instance, GameObject ___m_ballInstance)
+        {
+            ParticleSystemForceField field = ___m_ballInstance != null
+                ? ___m_ballInstance.GetComponentInChildren<ParticleSystemForceField>(true)
+                : null;
+            if (field != null && __instance.m_character is Player player)
+                field.endRange = WisplightUpgrade.RangeFor(player, WisplightUpgrade.DefaultRange());
+        }
+    }
+
+    // A Wisplight's tooltip names the radius of the quality it describes, once that radius is known.
+    [HarmonyPatch]
+    internal static class WisplightTooltipPatch
+    {
+        private static MethodBase TargetMethod()
+        {
+            return AccessTools.GetDeclaredMethods(typeof(ItemDrop.ItemData))
+                .First(method => method.Name == nameof(ItemDrop.ItemData.GetTooltip) && method.IsStatic);
+        }
+
+        // __0 and __1 are the item and the quality shown.
+        private static void Postfix(ItemDrop.ItemData __0, int __1, ref string __result)
+        {
+            float range = WisplightUpgrade.IsWisplight(__0) ? WisplightUpgrade.RangeForQuality(__1) : 0f;
+            if (range > 0f)
+                __result += string.Format("\nMist radius: <color=orange>{0:0.#} m</color>", range);
+        }
+    }
+
+    // In gem mode the selected upgrade shows its cutting chance: the step is the item's current quality.
+    [HarmonyPatch(typeof(InventoryGui), "UpdateRecipe")]
+    internal static class WisplightChancePatch
+    {
+        private static void Postfix(InventoryGui __instance, Player player, InventoryGui.RecipeDataPair ___m_selectedRecipe)
+        {
+            ItemDrop.ItemData item = ___m_selectedRecipe.ItemData;
+            if (Wisplight.GemMode && item != null && WisplightUpgrade.IsOwnRecipe(___m_selectedRecipe.Recipe))
+                WisplightJewelcrafting.ShowCuttingChance(__instance, WisplightUpgrade.SuccessChance(player, item.m_quality));
+        }
+    }
+
+    // The game's DoCrafting takes the materials for the next quality and raises the item to it. In gem
+    // mode every upgrade of ours is a cut that raises the Jewelcrafting skill; a failed one takes the
+    // materials and the Wisplight, and gives back the rolled refund instead.
+    [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
+    internal static class WisplightCraftPatch
+    {
+        private static bool Prefix(Player player, Recipe ___m_craftRecipe, ItemDrop.ItemData ___m_craftUpgradeItem)
+        {
+            if (!Wisplight.GemMode || ___m_craftUpgradeItem == null || !WisplightUpgrade.IsOwnRecipe(___m_craftRecipe))
+                return true;
+            int quality = ___m_craftUpgradeItem.m_quality + 1;
+            WisplightJewelcrafting.RaiseSkill(player);
+            if (UnityEngine.Random.value < WisplightUpgrade.SuccessChance(player, quality - 1))
+                return true;
+            player.ConsumeResources(___m_craftRecipe.m_resources, quality);
+            player.UnequipItem(___m_craftUpgradeItem);
+            player.GetInventory().RemoveItem(___m_craftUpgradeItem);
+            foreach (KeyValuePair<string, int> refund in WisplightUpgrade.RollRefund(quality))
+                player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(refund.Key), refund.Value);
+            return false;
         }
     }
 }

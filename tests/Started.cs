@@ -21,6 +21,8 @@ namespace CoreOverhaul.Tests
             var plugins = Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "plugins")).FullName;
             foreach (var mod in Mods) File.Copy(Path.Combine(AppContext.BaseDirectory, mod + ".dll"), Path.Combine(plugins, mod + ".dll"));
             Chainloader.Start(Folder, typeof(CoreOverhaulPlugin).Assembly);
+            // Elrivia UI is installed (some patches apply only then) but off, as if disabled; its tests turn it on.
+            Chainloader.PluginInfos["elrivia.ui"].Instance.enabled = false;
             return (CoreOverhaulPlugin)Chainloader.PluginInfos[CoreOverhaulPlugin.Guid].Instance;
         });
 
@@ -29,6 +31,12 @@ namespace CoreOverhaul.Tests
         [
             "ConditionalConfigSync",
             "Jewelcrafting",
+            "ImpactfulSkills",
+            "ZenUI",
+            "TreasureMaps",
+            "RepairEnemyStructures",
+            "DvergerAutomation",
+            "ElriviaUI",
         ];
 
         public static CoreOverhaulPlugin Plugin => plugin.Value;

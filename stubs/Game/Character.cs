@@ -72,6 +72,8 @@ public class Character : MonoBehaviour
         if (this is Humanoid humanoid) humanoid.BlockAttack(hit, hit.GetAttacker());
         hit.ApplyArmor(GetBodyArmor());
         m_health -= hit.GetTotalDamage();
+        // The hit's status effect is set up on the character (Frostfire.cs).
+        if (hit.m_statusEffectHash != 0) GetSEMan().AddStatusEffect(hit.m_statusEffectHash, true);
         OnDamaged(hit);
     }
 

@@ -39,10 +39,19 @@ public class Humanoid : Character
     {
         if (item == null) return false;
         ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
-        if (type == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
+        // Equipping into a hand puts away what it held, inside this equip (AutoShield.cs).
+        if (type == ItemDrop.ItemData.ItemType.Shield)
+        {
+            if (m_leftItem != item) UnequipItem(m_leftItem);
+            m_leftItem = item;
+        }
         else if (type == ItemDrop.ItemData.ItemType.Utility) m_utilityItem = item;
         else if (type is ItemDrop.ItemData.ItemType.OneHandedWeapon or ItemDrop.ItemData.ItemType.TwoHandedWeapon
-            or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft or ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.Torch) m_rightItem = item;
+            or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft or ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.Torch)
+        {
+            if (m_rightItem != item) UnequipItem(m_rightItem);
+            m_rightItem = item;
+        }
         item.m_equipped = true;
         UpdateEquipmentStatusEffects();
         return true;
@@ -90,4 +99,5 @@ public class Humanoid : Character
     }
 
     public float GetAttackSpeedFactorMovement() => m_speedFactorMovement;
+    public override bool IsDrawingBow() => m_attackDrawTime > 0f;
 }

@@ -14,6 +14,8 @@ public class InventoryGui : MonoBehaviour
     public bool m_inUpgradeTab;
     public RecipeDataPair m_selectedRecipe;
     public List<RecipeDataPair> m_availableRecipes = new();
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
 
     public struct RecipeDataPair
     {
@@ -45,6 +47,14 @@ public class InventoryGui : MonoBehaviour
         int quality = item != null ? item.m_quality + 1 : 1;
         m_recipeDecription.text = Localization.instance.Localize(
             ItemDrop.ItemData.GetTooltip(recipe.m_item.m_itemData, quality, true, Game.m_worldLevel, recipe.m_amount, false));
+    }
+
+    // An upgrade takes the recipe's materials for the next quality and raises the item to it (WisplightUpgrade.cs).
+    public void DoCrafting(Player player)
+    {
+        if (m_craftUpgradeItem == null) return;
+        player.ConsumeResources(m_craftRecipe.m_resources, m_craftUpgradeItem.m_quality + 1);
+        m_craftUpgradeItem.m_quality++;
     }
 
     public void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)

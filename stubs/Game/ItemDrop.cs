@@ -21,7 +21,16 @@ public class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos;
         public Dictionary<string, string> m_customData = new();
 
-        public HitData.DamageTypes GetDamage(int quality, float worldLevel) => m_shared.m_damages;
+        // The base damage plus the per-level damage for each level above 1.
+        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
+        {
+            HitData.DamageTypes d = m_shared.m_damages, l = m_shared.m_damagesPerLevel;
+            float n = Mathf.Max(0, quality - 1);
+            d.m_damage += l.m_damage * n; d.m_blunt += l.m_blunt * n; d.m_slash += l.m_slash * n; d.m_pierce += l.m_pierce * n;
+            d.m_chop += l.m_chop * n; d.m_pickaxe += l.m_pickaxe * n; d.m_fire += l.m_fire * n; d.m_frost += l.m_frost * n;
+            d.m_lightning += l.m_lightning * n; d.m_poison += l.m_poison * n; d.m_spirit += l.m_spirit * n;
+            return d;
+        }
         public float GetWeaponLoadingTime() => m_shared.m_attack != null ? m_shared.m_attack.m_reloadTime : 0f;
         public float GetBlockPower(float skillFactor) => m_shared.m_blockPower;
         public float GetDeflectionForce() => m_shared.m_deflectionForce;

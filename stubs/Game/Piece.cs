@@ -49,8 +49,8 @@ public class CraftingStation : MonoBehaviour
 
     public List<GameObject> GetExtensions() => m_extensions;
 
-    // Base range plus the per-level range for each level above 1 (one level per extension).
-    public float GetStationBuildRange() => m_rangeBuild + m_extraRangePerLevel * GetExtensions().Count;
+    // Base range plus the per-level range for each level above 1 (one level per extension); the extensions are looked up first.
+    public float GetStationBuildRange() => m_rangeBuild + GetExtensions().Count * m_extraRangePerLevel;
 
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {

@@ -113,8 +113,18 @@ public class Player : Humanoid
 
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public void AddKnownRecipe(Recipe recipe) => m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel)
+    {
+        foreach (Piece.Requirement requirement in requirements)
+            GetInventory().RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(qualityLevel));
+    }
     public void AddKnownStation(CraftingStation station) { if (!m_knownStations.Contains(station)) m_knownStations.Add(station); }
-    public void UpdateKnownRecipesList() { }
+    // Learns the database's enabled recipes.
+    public void UpdateKnownRecipesList()
+    {
+        foreach (Recipe recipe in ObjectDB.instance != null ? ObjectDB.instance.m_recipes : new List<Recipe>())
+            if (recipe.m_enabled && recipe.m_item != null) AddKnownRecipe(recipe);
+    }
     public void GetAvailableRecipes(ref List<Recipe> available) { }
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniques.TryGetValue(key, out value);
     public void AddUniqueKeyValue(string key, string value) => m_uniques[key] = value;

@@ -117,4 +117,13 @@ public class SE_Harpooned : StatusEffect
 public class SE_Demister : StatusEffect
 {
     public GameObject m_ballPrefab;
+    public GameObject m_ballInstance;
+
+    // The orb is spawned from m_ballPrefab at the character and kept in m_ballInstance (WisplightUpgrade.cs).
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        if (m_ballInstance == null && m_ballPrefab != null && m_character != null)
+            m_ballInstance = Object.Instantiate(m_ballPrefab, m_character.transform.position, Quaternion.identity);
+    }
 }

@@ -80,7 +80,7 @@ namespace UnityEngine
                 map[o] = clone;
             }
 
-            foreach (Object clone in map.Values) clone.Remap(map);
+            foreach (Object clone in map.Values) Remap(clone, map);
             Object top = map[(Object)source ?? original];
             top.name = top.name + "(Clone)";
             root = top as GameObject;
@@ -97,35 +97,43 @@ namespace UnityEngine
             return (T)map[original];
         }
 
-        private void Remap(Dictionary<Object, Object> map)
+        private static object Remap(object target, Dictionary<Object, Object> map)
         {
-            for (Type type = GetType(); type != null; type = type.BaseType)
+            for (Type type = target.GetType(); type != null; type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    object value = field.GetValue(this);
+                    object value = field.GetValue(target);
                     if (value is Array array)
                     {
                         Array copy = (Array)array.Clone();
                         for (int i = 0; i < copy.Length; i++) copy.SetValue(Mapped(copy.GetValue(i), map), i);
-                        field.SetValue(this, copy);
+                        field.SetValue(target, copy);
                     }
                     else if (value is IList list && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>))
                     {
                         IList copy = (IList)Activator.CreateInstance(value.GetType());
                         foreach (object item in list) copy.Add(Mapped(item, map));
-                        field.SetValue(this, copy);
+                        field.SetValue(target, copy);
                     }
-                    else if (value is Object)
+                    else if (value is Object || Serialized(value))
                     {
-                        field.SetValue(this, Mapped(value, map));
+                        field.SetValue(target, Mapped(value, map));
                     }
                 }
             }
+            return target;
         }
 
+        // As Unity does, an instance of a [Serializable] class of the game's own is copied, not shared.
         private static object Mapped(object value, Dictionary<Object, Object> map) =>
-            value is Object o && map.TryGetValue(o, out Object copy) ? copy : value;
+            value is Object o ? (map.TryGetValue(o, out Object copy) ? copy : value)
+            : Serialized(value) ? Remap(memberwiseClone.Invoke(value, null), map) : value;
+
+        private static bool Serialized(object value) => value != null && value.GetType().IsClass
+            && value.GetType().IsDefined(typeof(SerializableAttribute), false) && value.GetType().Assembly != typeof(object).Assembly;
+
+        private static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
         // Runs a message method such as Awake, declared at any access level on the object's class or a base class.
         internal void Send(string message)

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using Elrivia.UI;
+using HarmonyLib;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace CoreOverhaul.Tests
+{
+    // Elrivia UI integrations (issue 13). The start installs Elrivia's stand-in with its plug-in disabled; each test
+    // turns it on (ElriviaState.Running) and everything it changes is put back.
+    public class ElriviaTests : IDisposable
+    {
+        private readonly List<Action> undo = [];
+        private readonly (Player, ObjectDB, ZNetScene, InventoryGui) before = (Player.m_localPlayer, ObjectDB.instance, ZNetScene.instance, InventoryGui.instance);
+        private readonly List<Character> characters = [.. Character.s_characters];
+
+        public ElriviaTests()
+        {
+            _ = Started.Plugin;
+            bool enabled = Plugin.Instance.enabled;
+            undo.Add(() => Plugin.Instance.enabled = enabled);
+            Plugin.Instance.enabled = true;
+        }
+
+        public void Dispose()
+        {
+            undo.Reverse();
+            undo.ForEach(action => action());
+            (Player.m_localPlayer, ObjectDB.instance, ZNetScene.instance, InventoryGui.instance) = before;
+            Character.s_characters.Clear();
+            Character.s_characters.AddRange(characters);
+        }
+
+        // Job 1. Elrivia shows its own upgrade preview: the game's text stays as it is; with Elrivia disabled the
+        // old value is put in front again (35 → 41.1).
+        [Fact]
+        public void UpgradePreviewStepsAsideWhileElriviaRuns()
+        {
+            Set(UpgradeChanges.Enabled, true);
+            var sword = new GameObject("SwordIron").AddComponent<ItemDrop>();
+            sword.m_itemData.m_shared = new() { m_maxQuality = 4, m_damages = new() { m_slash = 35 }, m_damagesPerLevel = new() { m_slash = 6.123f } };
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = sword;
+            var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            gui.m_recipeDecription = gui.gameObject.AddComponent<TextMeshProUGUI>();
+            gui.m_inUpgradeTab = true;
+            gui.m_selectedRecipe = new InventoryGui.RecipeDataPair(recipe, new ItemDrop.ItemData { m_shared = sword.m_itemData.m_shared, m_quality = 1 });
+
+            gui.UpdateRecipe(null, 0f);
+            Assert.Equal("\n$inventory_slash: 41.123", gui.m_recipeDecription.text);
+            Plugin.Instance.enabled = false;
+            gui.UpdateRecipe(null, 0f);
+            Assert.Equal("\n$inventory_slash: 35 → 41.1", gui.m_recipeDecription.text);
+        }
+
+        // Job 2. A new card moves its lower rows down 26, grows 26 taller, holds the bar at (0,-118), and its Tick
+        // refreshes the bar for the local player (a chest at -4%).
+        [Fact]
+        public void LoadBarOnTheStatCard()
+        {
+            Player player = Local();
+            var chest = new ItemDrop.ItemData { m_equipped = true };
+            (chest.m_shared.m_itemType, chest.m_shared.m_movementModifier) = (ItemDrop.ItemData.ItemType.Chest, -0.04f);
+            player.GetInventory().m_inventory.Add(chest);
+
+            var (card, root) = Card();
+            foreach (string row in new[] { "ResistLabel", "Resist", "EffectsLabel", "Effects" })
+                Assert.Equal(-126f, ((RectTransform)root.Find(row)).anchoredPosition.y);
+            Assert.Equal(226f, card.Height);
+            var bar = (RectTransform)root.Find("CoreOverhaul_EquipLoad");
+            Assert.Equal(new Vector2(0f, -118f), bar.anchoredPosition);
+            card.Tick();
+            Assert.Equal("Medium · -4% speed", bar.Find("Label").GetComponent<TMP_Text>().text);
+        }
+
+        // Job 3. The card's armor number ("Left") gets a hover whose tooltip, once the label has a line, holds the same
+        // example hits as the inventory's armor tooltip for the local player.
+        [Fact]
+        public void ArmorHoverOnTheStatCard()
+        {
+            Player player = Local();
+            player.m_bodyArmor = 40f;
+            TMP_Text armor = Card().Root.Find("Left").GetComponent<TMP_Text>();
+            var hover = armor.transform.Find("CoreOverhaul_ArmorHover").GetComponent<ElriviaArmorHover>();
+            Assert.Same(armor, hover.Stats);
+            armor.textInfo = new TMP_TextInfo { lineCount = 1, lineInfo = [new TMP_LineInfo { ascender = 10f, descender = -2f }] };
+            var inventory = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            inventory.m_armor = new GameObject("Armor").AddComponent<TextMeshProUGUI>();
+            inventory.UpdateCharacterStats(player);
+
+            AccessTools.Method(typeof(ElriviaArmorHover), "LateUpdate").Invoke(hover, null);
+            string text = hover.GetComponent<UITooltip>().m_text;
+            Assert.StartsWith("20 damage hit: you take", text);
+            Assert.Equal(inventory.m_armor.GetComponent<UITooltip>().m_text, text);
+        }
+
+        // Job 4. A level-1 Dead Raiser's tip names the station of level 2, the forge, not the galdr table of its recipe.
+        [Fact]
+        public void StaffTipShowsTheNextLevelsStation()
+        {
+            CraftingStation Station(string prefab, string name)
+            {
+                var station = Prefab(prefab).AddComponent<CraftingStation>();
+                station.m_name = name;
+                return station;
+            }
+            var staff = Prefab("StaffSkeleton").AddComponent<ItemDrop>();
+            (staff.m_itemData.m_shared.m_name, staff.m_itemData.m_shared.m_maxQuality) = ("$item_staffskeleton", 4);
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            (recipe.m_item, recipe.m_craftingStation) = (staff, Station("piece_magetable", "$piece_magetable"));
+            var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            db.m_items.Add(staff.gameObject);
+            db.m_recipes.Add(recipe);
+            var scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();
+            scene.m_prefabs.Add(Station("forge", "$piece_forge").gameObject);
+            scene.Awake();
+
+            Assert.Equal("$piece_forge", ItemTip.Station(new ItemDrop.ItemData { m_shared = staff.m_itemData.m_shared, m_quality = 1 }, 1));
+        }
+
+        // Job 5. A full 8 x 4 under the weight limit: the row comes through Elrivia's ExtraRows. The first tick has
+        // Elrivia apply its rows (bought 4 kept under "invrows"), the next raises Extra to 1, which Elrivia applies.
+        [Fact]
+        public void WeightInventoryRowsThroughElrivia()
+        {
+            var (extra, applied, bought) = (ExtraRows.Extra.Value, ExtraRows._applied, ExtraRows.Base);
+            undo.Add(() => { ExtraRows.Extra.Value = extra; (ExtraRows._applied, ExtraRows.Base) = (applied, bought); });
+            Player player = Local();
+            for (int i = 0; i < 32; i++)
+            {
+                var item = new ItemDrop.ItemData { m_gridPos = new Vector2i(i % 8, i / 8) };
+                item.m_shared.m_weight = 1f;
+                player.GetInventory().m_inventory.Add(item);
+            }
+
+            player.OnInventoryChanged();
+            Assert.Equal((0, -1, 4), (ExtraRows.Extra.Value, ExtraRows._applied, player.GetInventory().GetHeight()));
+            Time.time += 10f;
+            player.Update();
+            Assert.True(player.TryGetUniqueKeyValue("invrows", out string rows) && rows == "4");
+            player.Update();
+            Assert.Equal((1, 1, 4, 5), (ExtraRows.Extra.Value, ExtraRows._applied, ExtraRows.Base, player.GetInventory().GetHeight()));
+        }
+
+        // Job 6. A level 3 Wisplight (quality 4) worn only in Elrivia's mod slots widens the orb's 10 m radius to
+        // 10 × (1 + 0.25 × 3) = 17.5 (outside Jewelcrafting's gem mode).
+        [Fact]
+        public void WisplightInModSlotsCountsForTheLevel()
+        {
+            bool jewelcrafting = Wisplight.JewelcraftingAvailable;
+            undo.Add(() => Wisplight.JewelcraftingAvailable = jewelcrafting);
+            Wisplight.JewelcraftingAvailable = false;
+            // The Wisplight found in the database and its cached plain radius go back as they were.
+            foreach (var field in new[] { "demister", "defaultRange" }.Select(name => AccessTools.Field(typeof(WisplightUpgrade), name)))
+            {
+                object value = field.GetValue(null);
+                undo.Add(() => field.SetValue(null, value));
+            }
+            var orb = new GameObject("demister_ball");
+            var ball = new GameObject("Demister");
+            ball.transform.SetParent(orb.transform);
+            ball.AddComponent<Demister>();
+            ball.AddComponent<ParticleSystemForceField>().endRange = 10f;
+            var effect = ScriptableObject.CreateInstance<SE_Demister>();
+            (effect.name, effect.m_ballPrefab) = ("Demister", orb);
+            var demister = Prefab("Demister").AddComponent<ItemDrop>();
+            (demister.m_itemData.m_shared.m_name, demister.m_itemData.m_shared.m_equipStatusEffect) = ("$item_demister", effect);
+            var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            db.m_items.Add(demister.gameObject);
+            db.Awake();
+            Player player = Local();
+            var shown = (SE_Demister)player.GetSEMan().AddStatusEffect(effect);
+            float Radius()
+            {
+                shown.UpdateStatusEffect(0.1f);
+                return shown.m_ballInstance.GetComponentInChildren<ParticleSystemForceField>(true).endRange;
+            }
+
+            Assert.Equal(10f, Radius());
+            ModSlots.Items.Add(new ItemDrop.ItemData { m_shared = demister.m_itemData.m_shared, m_quality = 4 });
+            undo.Add(ModSlots.Items.Clear);
+            Assert.Equal(17.5f, Radius());
+        }
+
+        // Helpers.
+
+        private void Set<T>(ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            undo.Add(() => entry.Value = old);
+            entry.Value = value;
+        }
+
+        private static Player Local() => Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+
+        // Prefabs are inactive, so their components do not wake as live ones would.
+        private static GameObject Prefab(string name)
+        {
+            var prefab = new GameObject(name);
+            prefab.SetActive(false);
+            return prefab;
+        }
+
+        // A 200 tall card with the armor stat "Left" and the rows below the bar at y -100.
+        private static (StatsCard Card, RectTransform Root) Card()
+        {
+            var root = new GameObject("Card", typeof(RectTransform)).GetComponent<RectTransform>();
+            root.sizeDelta = new Vector2(240f, 200f);
+            foreach (string name in new[] { "Left", "ResistLabel", "Resist", "EffectsLabel", "Effects" })
+            {
+                var row = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+                row.SetParent(root, false);
+                row.anchoredPosition = new Vector2(0f, -100f);
+                if (name is "Left" or "ResistLabel") row.gameObject.AddComponent<TextMeshProUGUI>();
+            }
+            return (new StatsCard(root), root);
+        }
+    }
+}
