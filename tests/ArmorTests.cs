@@ -13,33 +13,15 @@ using ItemType = ItemDrop.ItemData.ItemType;
 namespace CoreOverhaul.Tests
 {
     // Armor, shields, auto shield, set bonuses, sneak and specialization (issue 5), each through the game call it patches.
-    public class ArmorTests : IDisposable
+    public class ArmorTests : Scene
     {
-        private readonly List<Action> undo = [];
-        private readonly Player local = Player.m_localPlayer;
-        private readonly List<Character> characters = [.. Character.s_characters];
-        private readonly DamageText damageText = DamageText.instance;
-        private readonly ObjectDB db = ObjectDB.instance;
-        private readonly InventoryGui gui = InventoryGui.instance;
-
-        public ArmorTests() => _ = Started.Plugin;
-
-        public void Dispose()
-        {
-            undo.Reverse();
-            undo.ForEach(action => action());
-            (Player.m_localPlayer, DamageText.instance, ObjectDB.instance, InventoryGui.instance) = (local, damageText, db, gui);
-            Character.s_characters.Clear();
-            Character.s_characters.AddRange(characters);
-        }
-
         // Job 1. A player's 40 armor blocks a share: 100 -> 66.67, 20 -> 5.71, 10 -> 2.5 (capped at 75%). A creature, a hit
         // outside RPC_Damage and the setting off keep the game's flat armor (100 -> 60). Not the local player, whose armor
         // equip load scales.
         [Fact]
         public void PercentArmor()
         {
-            Player player = NewPlayer(local: false);
+            Player player = Make<Player>();
             Character boar = new GameObject("Boar").AddComponent<Character>();
             player.m_bodyArmor = boar.m_bodyArmor = 40f;
             float Taken(Character target, float damage)
@@ -64,7 +46,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void ArmorTooltip()
         {
-            Player player = NewPlayer(local: false);
+            Player player = Make<Player>();
             player.m_bodyArmor = 40f;
             InventoryGui inventory = new GameObject("InventoryGui").AddComponent<InventoryGui>();
             inventory.m_armor = new GameObject("Armor").AddComponent<TextMeshProUGUI>();
@@ -96,7 +78,7 @@ namespace CoreOverhaul.Tests
         public void BlockStaminaByShieldType()
         {
             Set(FreeStamina.Enabled, false);
-            Player player = NewPlayer();
+            Player player = Local();
             float Stamina(ItemDrop.ItemData blocker)
             {
                 player.m_stamina = 100f;
@@ -119,7 +101,7 @@ namespace CoreOverhaul.Tests
         public void ShieldArmorInsteadOfBlock()
         {
             Set(FreeStamina.Enabled, false);
-            Player player = NewPlayer();
+            Player player = Local();
             DamageText text = new GameObject("DamageText").AddComponent<DamageText>();
             float Blocked(ItemDrop.ItemData blocker)
             {
@@ -147,7 +129,7 @@ namespace CoreOverhaul.Tests
         public void TowerShieldMovesDamageToStamina()
         {
             Set(FreeStamina.Enabled, false);
-            Player player = NewPlayer();
+            Player player = Local();
             player.m_blockStaminaDrain = 0f;
             float Taken(string shield, float stamina)
             {
@@ -192,7 +174,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void AutoShieldWithOneHandedWeapons()
         {
-            Player player = NewPlayer();
+            Player player = Local();
             ItemDrop.ItemData sword = Item("SwordIron", ItemType.OneHandedWeapon), axe = Item("AxeBronze", ItemType.OneHandedWeapon);
             ItemDrop.ItemData shield = Item("ShieldWood", ItemType.Shield, 1), tower = Item("ShieldWoodTower", ItemType.Shield, 0, 1);
             player.GetInventory().GetAllItems().AddRange([Item("ShieldBanded", ItemType.Shield, 3), shield, tower, sword, axe]);
@@ -214,7 +196,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void PartialSetBonuses()
         {
-            Player player = NewPlayer();
+            Player player = Local();
             SE_Stats set = ScriptableObject.CreateInstance<SE_Stats>();
             (set.name, set.m_name, set.m_speedModifier, set.m_healthRegenMultiplier) = ("SetEffect_Troll", "$se_troll", 10f, 1.2f);
             set.m_percentigeDamageModifiers.m_slash = 10f;
@@ -240,7 +222,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void SneakBonusGrowsWithSkill()
         {
-            Player player = NewPlayer();
+            Player player = Local();
             player.m_skills.GetSkill(Skills.SkillType.Sneak).m_level = 50f;
             Character deer = new GameObject("Deer").AddComponent<Character>();
             float Bonus()
@@ -272,7 +254,7 @@ namespace CoreOverhaul.Tests
         public void SneakingPaysStamina()
         {
             Set(FreeStamina.Enabled, true);
-            Player player = NewPlayer();
+            Player player = Local();
             player.UseStamina(10f);
             Assert.Equal(100f, player.m_stamina);
             player.m_crouching = true;
@@ -306,20 +288,6 @@ namespace CoreOverhaul.Tests
             Assert.Equal(0.25f, Gain(Skills.SkillType.Clubs), 0.001f);
             Set(Specialization.Enabled, false);
             Assert.Equal(1f, Gain(Skills.SkillType.Clubs));
-        }
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private static Player NewPlayer(bool local = true)
-        {
-            Player player = new GameObject("Player").AddComponent<Player>();
-            if (local) Player.m_localPlayer = player;
-            return player;
         }
 
         private static ItemDrop.ItemData Item(string prefab, ItemType type, int x = 0, int y = 0) =>

@@ -11,29 +11,22 @@ using Xunit;
 namespace CoreOverhaul.Tests
 {
     // Hammer area repair, linked stations and the cartography table (issue 11), through the game's own calls.
-    public class BaseTests : IDisposable
+    public class BaseTests : Scene
     {
         // Far from anything other tests build, so piece and station searches see only this test's objects.
         private static readonly Vector3 Spot = new Vector3(-9000f, 0f, 9000f);
-        private readonly List<Action> undo = [];
-        private readonly List<GameObject> made = [];
 
         // Statics go back last; unscaled time moves on so the linked groups are rebuilt.
         public BaseTests()
         {
-            _ = Started.Plugin;
-            var before = (Player.m_localPlayer, ZoneSystem.instance, Minimap.instance, ZNet.instance, ObjectDB.instance, Game.m_noMap,
-                Character.s_characters.ToList(), Time.unscaledDeltaTime);
-            undo.Add(() => (Player.m_localPlayer, ZoneSystem.instance, Minimap.instance, ZNet.instance, ObjectDB.instance, Game.m_noMap,
-                Character.s_characters, Time.unscaledDeltaTime) = before);
+            var before = (Minimap.instance, ZNet.instance, Game.m_noMap, Time.unscaledDeltaTime);
+            undo.Add(() => (Minimap.instance, ZNet.instance, Game.m_noMap, Time.unscaledDeltaTime) = before);
             Time.unscaledTime += 2f;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            undo.Reverse();
-            undo.ForEach(action => action());
-            made.ForEach(UnityEngine.Object.Destroy);
+            base.Dispose();
             Time.unscaledTime += 2f;
         }
 
@@ -260,21 +253,8 @@ namespace CoreOverhaul.Tests
             Assert.Equal("R", table.GetReadHoverText());
         }
 
-        // Helpers: settings put back by Dispose, game objects built through the stand-ins near Spot.
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private T Make<T>(float x) where T : Component
-        {
-            var gameObject = new GameObject(typeof(T).Name);
-            gameObject.transform.position = Spot + new Vector3(x, 0f, 0f);
-            made.Add(gameObject);
-            return gameObject.AddComponent<T>();
-        }
+        // Helpers: game objects built through the stand-ins near Spot.
+        private T Make<T>(float x) where T : Component => Make<T>(at: Spot + new Vector3(x, 0f, 0f));
 
         // The local player, in build mode, with stamina 100 and a build stamina of 10.
         private Player Builder(float x = 0f)

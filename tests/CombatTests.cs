@@ -13,7 +13,7 @@ using ItemType = ItemDrop.ItemData.ItemType;
 namespace CoreOverhaul.Tests
 {
     // Issue 3 (plug-in start, server sync, upgrade preview) and issue 4 (parry, blocking, kick, combat state).
-    public class CombatTests : IDisposable
+    public class CombatTests : Scene
     {
         // ---- Issue 3 ----
 
@@ -79,13 +79,6 @@ namespace CoreOverhaul.Tests
         public void UpgradePreviewShowsOldAndNewStats()
         {
             Set(UpgradeChanges.Enabled, true);
-            if (AccessTools.TypeByName("Elrivia.UI.Plugin")?.GetField("Instance")?.GetValue(null) is Behaviour elrivia && elrivia.enabled)
-            {
-                elrivia.enabled = false;
-                restore.Add(() => elrivia.enabled = true);
-            }
-            var previous = InventoryGui.instance;
-            restore.Add(() => InventoryGui.instance = previous);
             var sword = Make<ItemDrop>("SwordIron");
             sword.m_itemData.m_shared = new() { m_maxQuality = 4, m_damages = new() { m_slash = 35 }, m_damagesPerLevel = new() { m_slash = 6.123f } };
             var recipe = ScriptableObject.CreateInstance<Recipe>();
@@ -190,8 +183,6 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void ParryAdrenalineForEveryBlocker()
         {
-            var previous = ObjectDB.instance;
-            restore.Add(() => ObjectDB.instance = previous);
             var db = Make<ObjectDB>("ObjectDB");
             ItemDrop.ItemData.SharedData Add(string name, ItemType type, float adrenaline)
             {
@@ -245,7 +236,7 @@ namespace CoreOverhaul.Tests
         public void FasterKickRecovery()
         {
             Set(Kick.Enabled, true);
-            var player = LocalPlayer();
+            var player = Local();
             player.m_unarmedWeapon = Make<ItemDrop>("PlayerUnarmed");
             player.m_skills.GetSkill(Skills.SkillType.Unarmed).m_level = 50f;
             var kick = new Attack { m_character = player, m_weapon = new ItemDrop.ItemData { m_shared = player.m_unarmedWeapon.m_itemData.m_shared } };
@@ -263,7 +254,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void CombatState()
         {
-            var player = LocalPlayer();
+            var player = Local();
             var creature = Make<Character>("Greydwarf");
             creature.m_faction = Character.Faction.ForestMonsters;
             var ai = creature.gameObject.AddComponent<MonsterAI>();
@@ -290,43 +281,12 @@ namespace CoreOverhaul.Tests
             Assert.False(InCombatAt(12f));
         }
 
-        // ---- Helpers: objects made here are destroyed, and settings and statics changed are put back, after each test (time only moves on) ----
-
-        private readonly List<Action> restore = [];
-        private readonly List<GameObject> made = [];
-        private readonly List<Character> characters = [.. Character.s_characters];
-        private readonly Player localPlayer = Player.m_localPlayer;
-
-        public CombatTests() => _ = Started.Plugin;
-
-        public void Dispose()
-        {
-            foreach (var action in Enumerable.Reverse(restore)) action();
-            foreach (var gameObject in made) UnityEngine.Object.Destroy(gameObject);
-            Character.s_characters.RemoveAll(character => !characters.Contains(character));
-            Player.m_localPlayer = localPlayer;
-        }
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            var old = entry.Value;
-            restore.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private T Make<T>(string name) where T : Component
-        {
-            var gameObject = new GameObject(name);
-            made.Add(gameObject);
-            return gameObject.AddComponent<T>();
-        }
-
-        private Player LocalPlayer() => Player.m_localPlayer = Make<Player>("Player");
+        // ---- Helpers ----
 
         // The local player, facing +z, with a round-named shield raised 0.1 s ago (block power 40, timed bonus 2).
         private (Player, ItemDrop.ItemData) Blocking(string shieldPrefab)
         {
-            var player = LocalPlayer();
+            var player = Local();
             player.m_leftItem = new ItemDrop.ItemData
             {
                 m_dropPrefab = new GameObject(shieldPrefab), m_durability = 100f,

@@ -12,27 +12,13 @@ namespace CoreOverhaul.Tests
 {
     // Elrivia UI integrations (issue 13). The start installs Elrivia's stand-in with its plug-in disabled; each test
     // turns it on (ElriviaState.Running) and everything it changes is put back.
-    public class ElriviaTests : IDisposable
+    public class ElriviaTests : Scene
     {
-        private readonly List<Action> undo = [];
-        private readonly (Player, ObjectDB, ZNetScene, InventoryGui) before = (Player.m_localPlayer, ObjectDB.instance, ZNetScene.instance, InventoryGui.instance);
-        private readonly List<Character> characters = [.. Character.s_characters];
-
         public ElriviaTests()
         {
-            _ = Started.Plugin;
             bool enabled = Plugin.Instance.enabled;
             undo.Add(() => Plugin.Instance.enabled = enabled);
             Plugin.Instance.enabled = true;
-        }
-
-        public void Dispose()
-        {
-            undo.Reverse();
-            undo.ForEach(action => action());
-            (Player.m_localPlayer, ObjectDB.instance, ZNetScene.instance, InventoryGui.instance) = before;
-            Character.s_characters.Clear();
-            Character.s_characters.AddRange(characters);
         }
 
         // Job 1. Elrivia shows its own upgrade preview: the game's text stays as it is; with Elrivia disabled the
@@ -187,23 +173,6 @@ namespace CoreOverhaul.Tests
         }
 
         // Helpers.
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private static Player Local() => Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
-
-        // Prefabs are inactive, so their components do not wake as live ones would.
-        private static GameObject Prefab(string name)
-        {
-            var prefab = new GameObject(name);
-            prefab.SetActive(false);
-            return prefab;
-        }
 
         // A 200 tall card with the armor stat "Left" and the rows below the bar at y -100.
         private static (StatsCard Card, RectTransform Root) Card()

@@ -9,28 +9,17 @@ using ItemType = ItemDrop.ItemData.ItemType;
 namespace CoreOverhaul.Tests
 {
     // Early magic: eitr meads, Haldor's stock, forge upgrades, Dead Raiser, Staff of Embers and the reset command (issue 8).
-    public class MagicTests : IDisposable
+    public class MagicTests : Scene
     {
         // The meads and summons are built once per process, so every test shares one world.
         private static readonly Lazy<World> world = new(Build);
         private static World W => world.Value;
-        private readonly List<Action> undo = [];
-        private readonly (ObjectDB, ZNetScene, Player, InventoryGui) before = (ObjectDB.instance, ZNetScene.instance, Player.m_localPlayer, InventoryGui.instance);
 
         // This world's database and scene are the game's again, and its Awake refills the staff recipes.
         public MagicTests()
         {
-            _ = Started.Plugin;
             ZNetScene.instance = W.Scene;
             W.Db.Awake();
-        }
-
-        // Settings go back first, while this world is still the one their rebuilds use.
-        public void Dispose()
-        {
-            undo.Reverse();
-            undo.ForEach(action => action());
-            (ObjectDB.instance, ZNetScene.instance, Player.m_localPlayer, InventoryGui.instance) = before;
         }
 
         [Fact]
@@ -63,7 +52,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void HaldorSellsStaffsAndMeads()
         {
-            Trader live = Live<Trader>("Haldor(Clone)");
+            Trader live = Make<Trader>("Haldor(Clone)");
             W.Db.Awake();
             foreach (Trader haldor in new[] { W.Haldor, live })
             {
@@ -100,7 +89,7 @@ namespace CoreOverhaul.Tests
             Assert.Equal([recipe], available);
             Assert.True(player.IsRecipeKnown("$item_staffskeleton"));
 
-            InventoryGui gui = Live<InventoryGui>("InventoryGui");
+            InventoryGui gui = Make<InventoryGui>("InventoryGui");
             gui.AddRecipeToList(player, recipe, staff, true);
             staff.m_quality = 2;
             gui.AddRecipeToList(player, recipe, staff, true);
@@ -125,13 +114,13 @@ namespace CoreOverhaul.Tests
             Assert.Contains("<color=orange>30%</color>", tip);
             Assert.Equal((10f, 10f), (shared.m_attackEitr, shared.m_attackHealthPercentage));
 
-            SpawnAbility ability = Live<SpawnAbility>("ability");
+            SpawnAbility ability = Make<SpawnAbility>("ability");
             ability.Setup(player, Vector3.zero, 0f, null, Staff(W.Raiser, 2), null);
             GameObject warrior = Assert.Single(ability.m_spawnPrefab);
             Assert.Equal(("CoreOverhaul_SkeletonWarrior", 1, 1, 40f), (warrior.name, ability.m_minToSpawn, ability.m_maxToSpawn, warrior.GetComponent<Character>().m_health));
             Assert.Equal([W.Armour, W.Sword], warrior.GetComponent<Humanoid>().m_defaultItems);
             SpawnAbility archer = Assert.Single(UnityEngine.Object.FindObjectsByType<SpawnAbility>(FindObjectsSortMode.None), a => a != ability);
-            undo.Add(() => UnityEngine.Object.Destroy(archer.gameObject));
+            made.Add(archer.gameObject);
             Assert.Equal("CoreOverhaul_SkeletonArcher", Assert.Single(archer.m_spawnPrefab).name);
             ability.Setup(player, Vector3.zero, 0f, null, Staff(W.Raiser, 4), null);
             Assert.Equal(600f, Assert.Single(ability.m_spawnPrefab).GetComponent<Character>().m_health);
@@ -147,10 +136,10 @@ namespace CoreOverhaul.Tests
             Assert.Equal(35f, shared.m_attackEitr);
             Assert.Equal([50f, 66.667f, 83.333f, 100f], Enumerable.Range(1, 4).Select(q => MathF.Round(Staff(W.Embers, q).GetDamage(q, 0f).m_fire, 3)));
 
-            Projectile projectile = Live<Projectile>("projectile");
+            Projectile projectile = Make<Projectile>("projectile");
             projectile.m_aoe = 3f;
             projectile.Setup(player, Vector3.zero, 0f, null, Staff(W.Embers, 1), null);
-            Aoe blast = Live<Aoe>("blast");
+            Aoe blast = Make<Aoe>("blast");
             blast.m_radius = 4f;
             blast.Setup(player, Vector3.zero, 0f, null, Staff(W.Embers, 2), null);
             Assert.Equal((1.44f, 2.3467f), (MathF.Round(projectile.m_aoe, 4), MathF.Round(blast.m_radius, 4)));
@@ -176,7 +165,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void ResetStaffsCommand()
         {
-            Terminal terminal = Live<Terminal>("Terminal");
+            Terminal terminal = Make<Terminal>("Terminal");
             terminal.InitTerminal();
             undo.Add(() => Terminal.commands.Remove("coreoverhaul_resetstaffs"));
             Player player = Local();
@@ -202,28 +191,6 @@ namespace CoreOverhaul.Tests
         private sealed record World(ObjectDB Db, ZNetScene Scene, Trader Haldor, CraftingStation Forge, CraftingStation Galdr,
             ItemDrop Minor, ItemDrop Raiser, ItemDrop Embers, Recipe RaiserRecipe, GameObject Armour, GameObject Sword);
 
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        // A live object, gone again after the test.
-        private T Live<T>(string name) where T : Component
-        {
-            T component = new GameObject(name).AddComponent<T>();
-            undo.Add(() => UnityEngine.Object.Destroy(component.gameObject));
-            return component;
-        }
-
-        private Player Local()
-        {
-            Player player = Live<Player>("Player");
-            undo.Add(() => Character.s_characters.Remove(player));
-            return Player.m_localPlayer = player;
-        }
-
         private static float Eitr(Player player)
         {
             player.GetTotalFoodValue(out _, out _, out float eitr);
@@ -237,14 +204,6 @@ namespace CoreOverhaul.Tests
 
         private static (int, int, string, string) Sold(Trader trader, ItemDrop item) =>
             trader.m_items.Where(entry => entry.m_prefab == item).Select(e => (e.m_price, e.m_stack, e.m_requiredGlobalKey, e.m_buyKey)).Single();
-
-        // Prefabs are inactive, so their components do not wake as live ones would.
-        private static GameObject Prefab(string name)
-        {
-            var prefab = new GameObject(name);
-            prefab.SetActive(false);
-            return prefab;
-        }
 
         private static ItemDrop Item(string prefab, string name, ItemType type = ItemType.None)
         {

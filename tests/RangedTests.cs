@@ -8,39 +8,20 @@ using Xunit;
 namespace CoreOverhaul.Tests
 {
     // Bows, crossbows, keep loaded, the grappling hook and the ballista, each through the game call its patch wraps.
-    public class RangedTests : IDisposable
+    public class RangedTests : Scene
     {
-        private readonly Dictionary<ConfigEntryBase, object> settings = Started.Plugin.Config.ToDictionary(pair => pair.Value, pair => pair.Value.BoxedValue);
-        private readonly Player localPlayer = Player.m_localPlayer;
-        private readonly ObjectDB database = ObjectDB.instance;
-        private readonly ZNetScene scene = ZNetScene.instance;
-
-        public void Dispose()
-        {
-            foreach (var (entry, value) in settings) if (!Equals(entry.BoxedValue, value)) entry.BoxedValue = value;
-            (Player.m_localPlayer, ObjectDB.instance, ZNetScene.instance) = (localPlayer, database, scene);
-        }
-
-        // A component on a new object; characters are kept out of the game's list of live characters.
-        private static T Make<T>(string name = "") where T : Component
-        {
-            var made = new GameObject(name).AddComponent<T>();
-            if (made is Character character) Character.s_characters.Remove(character);
-            return made;
-        }
-
-        private static ItemDrop Item(string name, Skills.SkillType skill, Attack attack)
+        private ItemDrop Item(string name, Skills.SkillType skill, Attack attack)
         {
             var drop = Make<ItemDrop>(name);
             drop.m_itemData.m_shared = new() { m_name = "$" + name, m_skillType = skill, m_attack = attack };
             return drop;
         }
 
-        private static ItemDrop Crossbow(string name = "Crossbow", float reload = 4.55f)
+        private ItemDrop Crossbow(string name = "Crossbow", float reload = 4.55f)
             => Item(name, Skills.SkillType.Crossbows, new Attack { m_requiresReload = true, m_reloadTime = reload });
 
         // The database as the game loads it: its items in place, then Awake.
-        private static ObjectDB Database(params ItemDrop[] items)
+        private ObjectDB Database(params ItemDrop[] items)
         {
             var db = Make<ObjectDB>();
             db.m_items = items.Select(item => item.gameObject).ToList();
@@ -58,10 +39,10 @@ namespace CoreOverhaul.Tests
             Assert.Equal((1.5f, 0.5f), (bow.m_backstabBonus, bow.m_attack.m_staggerMultiplier));
             db.CopyOtherDB(db);
             Assert.Equal((1.5f, 0.5f), (bow.m_backstabBonus, bow.m_attack.m_staggerMultiplier));
-            Bows.SneakBonus.Value = 2f;
+            Set(Bows.SneakBonus, 2f);
             Assert.Equal(2f, bow.m_backstabBonus);
-            Bows.LowerSneakBonus.Value = false;
-            Bows.LessStagger.Value = false;
+            Set(Bows.LowerSneakBonus, false);
+            Set(Bows.LessStagger, false);
             Assert.Equal((3f, 1f), (bow.m_backstabBonus, bow.m_attack.m_staggerMultiplier));
         }
 
@@ -73,7 +54,7 @@ namespace CoreOverhaul.Tests
             player.m_skills.GetSkill(Skills.SkillType.Bows).m_level = 50f;
             player.m_attackDrawTime = 1f;
             Assert.Equal(0.5f, player.GetAttackDrawPercentage(), 4);
-            Bows.LinearDraw.Value = false;
+            Set(Bows.LinearDraw, false);
             Assert.Equal(1f / 1.8f, player.GetAttackDrawPercentage(), 4);
         }
 
@@ -99,9 +80,9 @@ namespace CoreOverhaul.Tests
             Database(drop, hook);
             Assert.Equal(4.55f, crossbow.m_attack.m_reloadTime, 4);
             Assert.Equal((150f, 15f, 2f), (crossbow.m_damages.m_pierce, crossbow.m_damagesPerLevel.m_pierce, hook.m_itemData.m_shared.m_attack.m_reloadTime));
-            Crossbows.ReloadMultiplier.Value = 1.5f;
+            Set(Crossbows.ReloadMultiplier, 1.5f);
             Assert.Equal(5.25f, crossbow.m_attack.m_reloadTime, 4);
-            Crossbows.Rebalance.Value = false;
+            Set(Crossbows.Rebalance, false);
             Assert.Equal((3.5f, 100f, 10f), (crossbow.m_attack.m_reloadTime, crossbow.m_damages.m_pierce, crossbow.m_damagesPerLevel.m_pierce));
         }
 
@@ -147,7 +128,7 @@ namespace CoreOverhaul.Tests
             Assert.Empty(crossbow.m_customData);
 
             // A grappling hook follows its own setting.
-            CoreOverhaul.KeepLoaded.Crossbow.Value = false;
+            Set(CoreOverhaul.KeepLoaded.Crossbow, false);
             var hook = Crossbow("GrapplingHook").m_itemData;
             player.SetWeaponLoaded(hook);
             player.SetWeaponLoaded(crossbow);
@@ -196,7 +177,7 @@ namespace CoreOverhaul.Tests
             scene.m_prefabs = [turret.gameObject, Make<Container>("piece_chest_wood").gameObject, myBoar.gameObject];
             scene.Awake();
             Database(myTrophy);
-            Ballista.ExtraTrophies.Value = "TrophyMyBoar=MyBoar";
+            Set(Ballista.ExtraTrophies, "TrophyMyBoar=MyBoar");
 
             var container = Assert.Single(turret.gameObject.GetComponents<Container>());
             Assert.Equal((3, 2, "$piece_turret"), (container.m_width, container.m_height, container.m_name));

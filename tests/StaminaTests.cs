@@ -10,38 +10,21 @@ using Xunit;
 namespace CoreOverhaul.Tests
 {
     // Stamina, equip load, weight-based inventory, Burdened and food (issue 9), through the game's own calls.
-    public class StaminaTests : IDisposable
+    public class StaminaTests : Scene
     {
         // Far from anything other tests build, so the combat scan sees only this test's creatures.
         private static readonly Vector3 Spot = new Vector3(7000f, 0f, -7000f);
-        private readonly Player localBefore = Player.m_localPlayer;
-        private readonly ObjectDB dbBefore = ObjectDB.instance;
-        private readonly InventoryGui guiBefore = InventoryGui.instance;
-        private readonly List<Character> made = new List<Character>();
 
         // Time moves past the combat linger and the scan's cache on the way in and out.
-        public StaminaTests()
+        public StaminaTests() => Time.time += 10f;
+
+        public override void Dispose()
         {
-            _ = Started.Plugin;
+            base.Dispose();
             Time.time += 10f;
         }
 
-        public void Dispose()
-        {
-            foreach (Character character in made) Character.s_characters.Remove(character);
-            Player.m_localPlayer = localBefore;
-            ObjectDB.instance = dbBefore;
-            InventoryGui.instance = guiBefore;
-            Time.time += 10f;
-        }
-
-        private T Make<T>(float metersAway = 0f) where T : Character
-        {
-            T character = new GameObject(typeof(T).Name).AddComponent<T>();
-            character.transform.position = Spot + new Vector3(metersAway, 0f, 0f);
-            made.Add(character);
-            return character;
-        }
+        private T Make<T>(float metersAway = 0f) where T : Character => Make<T>(at: Spot + new Vector3(metersAway, 0f, 0f));
 
         private Player Local(float stamina = 50f)
         {

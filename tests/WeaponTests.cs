@@ -11,28 +11,12 @@ using AnimationState = ItemDrop.ItemData.AnimationState;
 namespace CoreOverhaul.Tests
 {
     // Weapon damage, Maulclaws, two-handed weapons, Frostfire, Deep North gems and tool upgrades (issue 6).
-    public class WeaponTests : IDisposable
+    public class WeaponTests : Scene
     {
-        private readonly List<Action> undo = [];
-        private readonly ObjectDB db0;
-        private readonly Player local0;
-        private readonly DamageText text0;
-        private readonly List<Character> characters0;
-        private readonly float damageRate0 = Game.m_playerDamageRate;
-
         public WeaponTests()
         {
-            _ = Started.Plugin;
-            (db0, local0, text0, characters0) = (ObjectDB.instance, Player.m_localPlayer, DamageText.instance, [.. Character.s_characters]);
-        }
-
-        // Settings go back first, while this test's database is still the instance their rebuilds use.
-        public void Dispose()
-        {
-            undo.Reverse();
-            undo.ForEach(action => action());
-            (ObjectDB.instance, Player.m_localPlayer, DamageText.instance, Character.s_characters) = (db0, local0, text0, characters0);
-            Game.m_playerDamageRate = damageRate0;
+            float damageRate = Game.m_playerDamageRate;
+            undo.Add(() => Game.m_playerDamageRate = damageRate);
         }
 
         [Fact]
@@ -237,14 +221,7 @@ namespace CoreOverhaul.Tests
             Assert.Equal(1, vanilla[0].GetAmount(2));
         }
 
-        // Helpers: settings put back by Dispose, game objects built through the stand-ins.
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            var old = entry.Value;
-            undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
+        // Helpers: game objects built through the stand-ins.
         private static ItemDrop Item(string name, ItemDrop.ItemData.SharedData shared = null)
         {
             var item = new GameObject(name).AddComponent<ItemDrop>();
@@ -287,11 +264,11 @@ namespace CoreOverhaul.Tests
 
         private static int[] Levels(Piece.Requirement requirement) => [.. Enumerable.Range(1, 4).Select(requirement.GetAmount)];
 
-        private static Player LocalPlayer(ItemDrop.ItemData weapon)
+        private Player LocalPlayer(ItemDrop.ItemData weapon)
         {
-            var player = new GameObject("Player").AddComponent<Player>();
+            var player = Local();
             player.m_rightItem = weapon;
-            return Player.m_localPlayer = player;
+            return player;
         }
 
         // Tamed, so Combat's hit hook does not start its fight timer for other tests.

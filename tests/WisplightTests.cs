@@ -15,31 +15,19 @@ using GemUtils = Jewelcrafting.Utils;
 namespace CoreOverhaul.Tests
 {
     // Wisplight upgrades, with Jewelcrafting's gem mode and sockets and ZenUI's crafting panel (issue 12).
-    public class WisplightTests : IDisposable
+    public class WisplightTests : Scene
     {
         // One world for the process: the Wisplight ("Demister") with its orb, its materials, its plain recipe and both stations.
         private static readonly Lazy<World> world = new(Build);
         private static World W => world.Value;
-        private readonly List<Action> undo = [];
-        private readonly List<Character> characters = [.. Character.s_characters];
-        private readonly (ObjectDB, ZNetScene, InventoryGui, GameObject, bool) before;
 
         // Jewelcrafting is installed by the start and its Wisplight gem setting is on: gem mode, unless a test turns it off.
         public WisplightTests()
         {
-            _ = Started.Plugin;
-            before = (ObjectDB.instance, ZNetScene.instance, InventoryGui.instance, API.gemcuttersTable, Wisplight.JewelcraftingAvailable);
+            var before = (API.gemcuttersTable, Wisplight.JewelcraftingAvailable);
+            undo.Add(() => (API.gemcuttersTable, Wisplight.JewelcraftingAvailable) = before);
             (ZNetScene.instance, API.gemcuttersTable) = (W.Scene, W.Gemcutter);
             W.Db.Awake();
-        }
-
-        public void Dispose()
-        {
-            undo.Reverse();
-            undo.ForEach(action => action());
-            (ObjectDB.instance, ZNetScene.instance, InventoryGui.instance, API.gemcuttersTable, Wisplight.JewelcraftingAvailable) = before;
-            Character.s_characters.Clear();
-            Character.s_characters.AddRange(characters);
         }
 
         // Job 1. Without Jewelcrafting: max quality 1 + MaxLevel, one upgrade-only recipe at the workbench at RequiredTableLevel,
@@ -71,7 +59,7 @@ namespace CoreOverhaul.Tests
         public void RadiusPerLevel()
         {
             Wisplight.JewelcraftingAvailable = false;
-            Player player = NewPlayer();
+            Player player = Make<Player>();
             ItemDrop.ItemData light = player.GetInventory().AddItem(W.Demister.gameObject, 1);
             light.m_quality = 4;
             player.EquipItem(light);
@@ -109,7 +97,7 @@ namespace CoreOverhaul.Tests
             Assert.All(levels, recipe => Assert.Equal((W.Table, 1, "Wisp 5/15, Silver 5/15, BlackCore 1/3"),
                 (recipe.m_craftingStation, recipe.m_minStationLevel, Costs(recipe))));
 
-            Player player = NewPlayer();
+            Player player = Make<Player>();
             ItemDrop.ItemData light = player.GetInventory().AddItem(W.Demister.gameObject, 1);
             foreach (string name in new[] { "Wisp", "Silver", "BlackCore" })
                 player.GetInventory().AddItem(W.Db.GetItemPrefab(name), name == "BlackCore" ? 3 : 15);
@@ -176,16 +164,9 @@ namespace CoreOverhaul.Tests
             Assert.Equal((3, 1), (panel.GetRecipeItemClone(third).m_quality, panel.GetRecipeItemClone(W.Plain).m_quality));
         }
 
-        // The plain radius cache as the plug-in starts it, before any orb is read; tests put it back to read the orb anew.
+        // The plain radius cache, unread (0) as the plug-in starts it; tests put it back to read the orb anew.
         private static readonly FieldInfo cache = AccessTools.Field(typeof(WisplightUpgrade), "defaultRange");
-        private static readonly object unread = cache.GetValue(null);
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T was = entry.Value;
-            undo.Add(() => entry.Value = was);
-            entry.Value = value;
-        }
+        private static readonly object unread = 0f;
 
         // A gem's cutting chance, in Jewelcrafting's own config.
         private void Chance(string gem, float percent)
@@ -196,7 +177,6 @@ namespace CoreOverhaul.Tests
             undo.Add(() => Jewelcrafting.Jewelcrafting.gemUpgradeChances.Remove(gem));
         }
 
-        private static Player NewPlayer() => new GameObject("Player").AddComponent<Player>();
         private static float Skill(Player player) => SkillManager.SkillExtensions.GetSkillFactor(player, "Jewelcrafting") * 100f;
 
         private static string Held(Player player) =>

@@ -14,42 +14,25 @@ using Biome = Heightmap.Biome;
 namespace CoreOverhaul.Tests
 {
     // Fall damage, respawn, world progression, Ashlands, resting, paths, building and terrain tools (issue 10).
-    public class WorldTests : IDisposable
+    public class WorldTests : Scene
     {
         // Far from anything other tests build, so player counts and biomes see only this test's objects.
         private static readonly Vector3 Spot = new Vector3(-7300f, 0f, 7300f);
         private static readonly int CorpseRun = "CorpseRun".GetStableHashCode();
         // The plug-in keeps each station name's first-seen range per level, so this test's stations have a name of their own.
         private const string Bench = "$piece_workbench_worldtests";
-        private readonly List<Action> undo = [];
-        private readonly List<GameObject> made = [];
-        private readonly (Player, ObjectDB, Game, ZoneSystem, ZNetScene, WorldGenerator, int) before =
-            (Player.m_localPlayer, ObjectDB.instance, Game.instance, ZoneSystem.instance, ZNetScene.instance, WorldGenerator.instance, SE_Rested.s_comfortLevel);
+        private readonly (Game, WorldGenerator, int) before = (Game.instance, WorldGenerator.instance, SE_Rested.s_comfortLevel);
 
         // Time moves past the plug-in's short caches (ground, boss count) on the way in and out.
-        public WorldTests()
-        {
-            _ = Started.Plugin;
-            Time.time += 10f;
-        }
+        public WorldTests() => Time.time += 10f;
 
         // Settings go back first, while this test's objects are still the instances their re-applies use.
-        public void Dispose()
+        public override void Dispose()
         {
-            undo.Reverse();
-            undo.ForEach(action => action());
-            made.ForEach(UnityEngine.Object.Destroy);
-            Character.s_characters.RemoveAll(character => character == null);
+            base.Dispose();
             Heightmap.s_heightmaps.RemoveAll(heightmap => heightmap == null);
-            (Player.m_localPlayer, ObjectDB.instance, Game.instance, ZoneSystem.instance, ZNetScene.instance, WorldGenerator.instance, SE_Rested.s_comfortLevel) = before;
+            (Game.instance, WorldGenerator.instance, SE_Rested.s_comfortLevel) = before;
             Time.time += 10f;
-        }
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            undo.Add(() => entry.Value = old);
-            entry.Value = value;
         }
 
         // A component set up before its Awake runs, as on a prefab; `also` goes on the object first.

@@ -29,13 +29,12 @@ namespace BepInEx.Configuration
             => MaxValue.CompareTo(value) < 0 ? MaxValue : MinValue.CompareTo(value) > 0 ? MinValue : value;
     }
 
-    public abstract class ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+    public abstract class ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, ConfigDescription description)
     {
         public ConfigFile ConfigFile { get; } = configFile;
         public ConfigDefinition Definition { get; } = definition;
         public ConfigDescription Description { get; } = description;
         public Type SettingType { get; } = settingType;
-        public object DefaultValue { get; } = defaultValue;
         public abstract object BoxedValue { get; set; }
 
         // Values are written invariantly: true/false, 0.5, enum names, strings as they are.
@@ -55,7 +54,7 @@ namespace BepInEx.Configuration
         private T value;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description ?? new ConfigDescription(""))
+            : base(file, definition, typeof(T), description ?? new ConfigDescription(""))
             => value = Clamped(defaultValue);
 
         public event EventHandler SettingChanged;

@@ -1,4 +1,4 @@
-// Stand-in for the game's characters, combat, skills and status effects: the small types (AI, visuals, attacks' helpers, texts, profiles, tombstones).
+// Stand-in for the game's smaller character and combat types: AI, animation, visuals, projectiles and other attack spawns, damage texts, the player profile and tombstones.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -71,7 +71,7 @@ public class SpawnAbility : MonoBehaviour
 
 public class DamageText : MonoBehaviour
 {
-    public enum TextType { Normal, Resistant, Weakness, Immune, Heal, TooHard, Blocked, Bonus }
+    public enum TextType { Blocked, Bonus }
     public static DamageText instance;
     public List<(TextType type, Vector3 pos, string text)> m_shown = new List<(TextType type, Vector3 pos, string text)>();
 

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall }
+    public enum HitType { EnemyHit, PlayerHit, Fall }
     public enum DamageType { Blunt, Slash, Pierce, Chop, Pickaxe, Fire, Frost, Lightning, Poison, Spirit }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
 

@@ -15,7 +15,7 @@ public class Player : Humanoid
 
     public class MinorActionData
     {
-        public enum ActionType { Equip, Unequip, Reload }
+        public enum ActionType { Reload = 2 }
         public ActionType m_type;
         public ItemDrop.ItemData m_item;
         public float m_time;

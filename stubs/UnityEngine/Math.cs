@@ -48,24 +48,12 @@ namespace UnityEngine
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
-    public struct Vector4 { }
-
     public struct Quaternion
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new(0f, 0f, 0f, 1f);
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
-
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            Vector3 n = axis.normalized * (float)Math.Sin(angle * Mathf.Deg2Rad / 2f);
-            return new(n.x, n.y, n.z, (float)Math.Cos(angle * Mathf.Deg2Rad / 2f));
-        }
-
-        // Unity turns around z first, then x, then y.
-        public static Quaternion Euler(float x, float y, float z) =>
-            AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
         // The rotation whose forward is `forward` and whose up lies as close to `upwards` as it can.
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)

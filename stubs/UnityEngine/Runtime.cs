@@ -1,11 +1,10 @@
 // Stand-in for Unity's Time and Random. No frames run here: Time's values are plain static properties that
-// tests set through their setters. Random draws from a System.Random that Random.InitState seeds.
+// tests set through their setters. Random draws from a System.Random.
 namespace UnityEngine
 {
     public static class Time
     {
         public static float time { get; set; }
-        public static float deltaTime { get; set; }
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; }
     }
@@ -14,7 +13,6 @@ namespace UnityEngine
     {
         private static System.Random source = new();
 
-        public static void InitState(int seed) => source = new System.Random(seed);
         public static float value => (float)source.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
     }

@@ -1,14 +1,6 @@
-// Stand-in for Unity: type names only; each moves to its own file once the files use a member of it.
+// Stand-in for Unity's Rigidbody and Sprite: type names only, as the files use no member of them.
 namespace UnityEngine
 {
     public class Rigidbody : Component { }
     public class Sprite : Object { }
-}
-
-namespace UnityEngine.EventSystems
-{
-}
-
-namespace UnityEngine.Rendering
-{
 }
