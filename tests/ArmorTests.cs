@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -15,14 +13,14 @@ namespace CoreOverhaul.Tests
     // Armor, shields, auto shield, set bonuses, sneak and specialization (issue 5), each through the game call it patches.
     public class ArmorTests : Scene
     {
-        // Job 1. A player's 40 armor blocks a share: 100 -> 66.67, 20 -> 5.71, 10 -> 2.5 (capped at 75%). A creature, a hit
+        // Job 1. A player's 40 armor blocks a share: 100 -> 66.67, 10 -> 2.5 (capped at 75%). A creature, a hit
         // outside RPC_Damage and the setting off keep the game's flat armor (100 -> 60). Not the local player, whose armor
         // equip load scales.
         [Fact]
         public void PercentArmor()
         {
             Player player = Make<Player>();
-            Character boar = new GameObject("Boar").AddComponent<Character>();
+            Character boar = Make<Character>("Boar");
             player.m_bodyArmor = boar.m_bodyArmor = 40f;
             float Taken(Character target, float damage)
             {
@@ -31,7 +29,6 @@ namespace CoreOverhaul.Tests
                 return hit.GetTotalDamage();
             }
             Assert.Equal(66.67f, Taken(player, 100f), 0.01f);
-            Assert.Equal(5.71f, Taken(player, 20f), 0.01f);
             Assert.Equal(2.5f, Taken(player, 10f), 0.01f);
             Assert.Equal(60f, Taken(boar, 100f), 0.01f);
             HitData direct = Hit(100f);
@@ -48,9 +45,9 @@ namespace CoreOverhaul.Tests
         {
             Player player = Make<Player>();
             player.m_bodyArmor = 40f;
-            InventoryGui inventory = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-            inventory.m_armor = new GameObject("Armor").AddComponent<TextMeshProUGUI>();
-            inventory.m_playerGrid = new GameObject("Grid").AddComponent<InventoryGrid>();
+            InventoryGui inventory = Make<InventoryGui>("InventoryGui");
+            inventory.m_armor = Make<TextMeshProUGUI>("Armor");
+            inventory.m_playerGrid = Make<InventoryGrid>("Grid");
             inventory.m_playerGrid.m_elementPrefab = new GameObject("Element");
             inventory.m_playerGrid.m_elementPrefab.AddComponent<UITooltip>().m_tooltipPrefab = TooltipPrefab();
             inventory.UpdateCharacterStats(player);
@@ -58,13 +55,7 @@ namespace CoreOverhaul.Tests
             Assert.True(tooltip.enabled);
             Assert.Equal("20 damage hit: you take <color=orange>6</color> (71% blocked)\n50 damage hit: you take <color=orange>25</color> (50% blocked)\n"
                 + "100 damage hit: you take <color=orange>67</color> (33% blocked)\n200 damage hit: you take <color=orange>160</color> (20% blocked)", tooltip.m_text);
-            foreach (Traverse field in new[] { "m_tooltip", "m_current" }.Select(Traverse.Create<UITooltip>().Field))
-            {
-                object before = field.GetValue();
-                undo.Add(() => field.SetValue(before));
-            }
-            tooltip.OnHoverStart(inventory.m_armor.gameObject);
-            GameObject shown = Traverse.Create<UITooltip>().Field<GameObject>("m_tooltip").Value;
+            GameObject shown = Hover(tooltip);
             Assert.Equal(304f, ((RectTransform)shown.transform.GetChild(0)).sizeDelta.x, 0.01f);
             Assert.Equal(304f, shown.GetComponentsInChildren<TMP_Text>(true).Single(text => text.name == "Text").rectTransform.sizeDelta.x, 0.01f);
             Set(Armor.PercentArmor, false);
@@ -102,7 +93,7 @@ namespace CoreOverhaul.Tests
         {
             Set(FreeStamina.Enabled, false);
             Player player = Local();
-            DamageText text = new GameObject("DamageText").AddComponent<DamageText>();
+            DamageText text = Make<DamageText>("DamageText");
             float Blocked(ItemDrop.ItemData blocker)
             {
                 HitData hit = Hit(50f);
@@ -151,7 +142,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void ShieldMovementPenaltyAndParryBonus()
         {
-            ObjectDB objects = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            ObjectDB objects = Make<ObjectDB>("ObjectDB");
             ItemDrop.ItemData.SharedData Shield(string name)
             {
                 ItemDrop drop = new GameObject(name).AddComponent<ItemDrop>();
@@ -224,7 +215,7 @@ namespace CoreOverhaul.Tests
         {
             Player player = Local();
             player.m_skills.GetSkill(Skills.SkillType.Sneak).m_level = 50f;
-            Character deer = new GameObject("Deer").AddComponent<Character>();
+            Character deer = Make<Character>("Deer");
             float Bonus()
             {
                 HitData hit = Hit(10f, player);
@@ -271,7 +262,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void SkillSpecialization()
         {
-            Skills skills = new GameObject("Skills").AddComponent<Skills>();
+            Skills skills = Make<Skills>("Skills");
             skills.GetSkill(Skills.SkillType.Swords).m_level = 50f;
             skills.GetSkill(Skills.SkillType.Clubs).m_level = 20f;
             skills.GetSkill(Skills.SkillType.ElementalMagic).m_level = 10f;

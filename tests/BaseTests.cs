@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using DvergerAutomation;
 using HarmonyLib;
 using RepairEnemyStructures;
@@ -81,9 +78,8 @@ namespace CoreOverhaul.Tests
             Player player = Builder();
             Make<ZoneSystem>(0f);
             WearNTear bench = Damaged(1f), forge = Damaged(2f), warded = Damaged(3f), wild = Damaged(4f);
-            var prefab = new GameObject("piece_workbench");
+            var prefab = Prefab("piece_workbench");
             made.Add(prefab);
-            prefab.SetActive(false);
             (bench.GetComponent<Piece>().m_craftingStation = prefab.AddComponent<CraftingStation>()).m_name = "$piece_workbench";
             forge.gameObject.AddComponent<RepairRequiresStation>().StationName = "$piece_forge";
             Make<PrivateArea>(3f).m_radius = 0.5f;

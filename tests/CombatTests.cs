@@ -1,11 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using Xunit;
 using ItemType = ItemDrop.ItemData.ItemType;
@@ -79,21 +77,12 @@ namespace CoreOverhaul.Tests
         public void UpgradePreviewShowsOldAndNewStats()
         {
             Set(UpgradeChanges.Enabled, true);
-            var sword = Make<ItemDrop>("SwordIron");
-            sword.m_itemData.m_shared = new() { m_maxQuality = 4, m_damages = new() { m_slash = 35 }, m_damagesPerLevel = new() { m_slash = 6.123f } };
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = sword;
-            var item = new ItemDrop.ItemData { m_shared = sword.m_itemData.m_shared, m_quality = 1 };
-            var gui = Make<InventoryGui>("InventoryGui");
-            gui.m_recipeDecription = gui.gameObject.AddComponent<TextMeshProUGUI>();
-            gui.m_inUpgradeTab = true;
-            gui.m_selectedRecipe = new InventoryGui.RecipeDataPair(recipe, item);
-
+            var gui = UpgradeTab();
             gui.UpdateRecipe(null, 0f);
             Assert.Equal("\n$inventory_slash: 35 → 41.1", gui.m_recipeDecription.text);
 
             // At max quality nothing is compared; only the decimals are cut (59.492 shown by the game).
-            item.m_quality = 4;
+            gui.m_selectedRecipe.ItemData.m_quality = 4;
             gui.UpdateRecipe(null, 0f);
             Assert.Equal("\n$inventory_slash: 59.5", gui.m_recipeDecription.text);
         }

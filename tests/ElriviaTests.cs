@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using Elrivia.UI;
 using HarmonyLib;
 using TMPro;
@@ -21,26 +18,15 @@ namespace CoreOverhaul.Tests
             Plugin.Instance.enabled = true;
         }
 
-        // Job 1. Elrivia shows its own upgrade preview: the game's text stays as it is; with Elrivia disabled the
-        // old value is put in front again (35 → 41.1).
+        // Job 1. Elrivia shows its own upgrade preview: the game's text stays as it is (with Elrivia disabled the old
+        // value is put in front, as CombatTests.UpgradePreviewShowsOldAndNewStats checks).
         [Fact]
         public void UpgradePreviewStepsAsideWhileElriviaRuns()
         {
             Set(UpgradeChanges.Enabled, true);
-            var sword = new GameObject("SwordIron").AddComponent<ItemDrop>();
-            sword.m_itemData.m_shared = new() { m_maxQuality = 4, m_damages = new() { m_slash = 35 }, m_damagesPerLevel = new() { m_slash = 6.123f } };
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = sword;
-            var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-            gui.m_recipeDecription = gui.gameObject.AddComponent<TextMeshProUGUI>();
-            gui.m_inUpgradeTab = true;
-            gui.m_selectedRecipe = new InventoryGui.RecipeDataPair(recipe, new ItemDrop.ItemData { m_shared = sword.m_itemData.m_shared, m_quality = 1 });
-
+            var gui = UpgradeTab();
             gui.UpdateRecipe(null, 0f);
             Assert.Equal("\n$inventory_slash: 41.123", gui.m_recipeDecription.text);
-            Plugin.Instance.enabled = false;
-            gui.UpdateRecipe(null, 0f);
-            Assert.Equal("\n$inventory_slash: 35 → 41.1", gui.m_recipeDecription.text);
         }
 
         // Job 2. A new card moves its lower rows down 26, grows 26 taller, holds the bar at (0,-118), and its Tick
@@ -74,8 +60,8 @@ namespace CoreOverhaul.Tests
             var hover = armor.transform.Find("CoreOverhaul_ArmorHover").GetComponent<ElriviaArmorHover>();
             Assert.Same(armor, hover.Stats);
             armor.textInfo = new TMP_TextInfo { lineCount = 1, lineInfo = [new TMP_LineInfo { ascender = 10f, descender = -2f }] };
-            var inventory = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-            inventory.m_armor = new GameObject("Armor").AddComponent<TextMeshProUGUI>();
+            var inventory = Make<InventoryGui>("InventoryGui");
+            inventory.m_armor = Make<TextMeshProUGUI>("Armor");
             inventory.UpdateCharacterStats(player);
 
             AccessTools.Method(typeof(ElriviaArmorHover), "LateUpdate").Invoke(hover, null);
@@ -98,10 +84,10 @@ namespace CoreOverhaul.Tests
             (staff.m_itemData.m_shared.m_name, staff.m_itemData.m_shared.m_maxQuality) = ("$item_staffskeleton", 4);
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             (recipe.m_item, recipe.m_craftingStation) = (staff, Station("piece_magetable", "$piece_magetable"));
-            var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            var db = Make<ObjectDB>("ObjectDB");
             db.m_items.Add(staff.gameObject);
             db.m_recipes.Add(recipe);
-            var scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();
+            var scene = Make<ZNetScene>("ZNetScene");
             scene.m_prefabs.Add(Station("forge", "$piece_forge").gameObject);
             scene.Awake();
 
@@ -155,7 +141,7 @@ namespace CoreOverhaul.Tests
             (effect.name, effect.m_ballPrefab) = ("Demister", orb);
             var demister = Prefab("Demister").AddComponent<ItemDrop>();
             (demister.m_itemData.m_shared.m_name, demister.m_itemData.m_shared.m_equipStatusEffect) = ("$item_demister", effect);
-            var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            var db = Make<ObjectDB>("ObjectDB");
             db.m_items.Add(demister.gameObject);
             db.Awake();
             Player player = Local();

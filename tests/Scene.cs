@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using BepInEx.Configuration;
+using HarmonyLib;
+using TMPro;
 using UnityEngine;
 
 namespace CoreOverhaul.Tests
@@ -46,6 +50,32 @@ namespace CoreOverhaul.Tests
             gameObject.transform.position = at;
             made.Add(gameObject);
             return gameObject.AddComponent<T>();
+        }
+
+        // The upgrade tab with a sword (35 slash, 6.123 more per level) of quality 1 selected.
+        protected InventoryGui UpgradeTab()
+        {
+            var sword = Make<ItemDrop>("SwordIron");
+            sword.m_itemData.m_shared = new() { m_maxQuality = 4, m_damages = new() { m_slash = 35 }, m_damagesPerLevel = new() { m_slash = 6.123f } };
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = sword;
+            var gui = Make<InventoryGui>();
+            gui.m_recipeDecription = gui.gameObject.AddComponent<TextMeshProUGUI>();
+            gui.m_inUpgradeTab = true;
+            gui.m_selectedRecipe = new InventoryGui.RecipeDataPair(recipe, new ItemDrop.ItemData { m_shared = sword.m_itemData.m_shared, m_quality = 1 });
+            return gui;
+        }
+
+        // Hovers the tooltip's object and gives the tooltip shown; the game's shown tooltip goes back after the test.
+        protected GameObject Hover(UITooltip tooltip)
+        {
+            foreach (FieldInfo field in new[] { "m_tooltip", "m_current" }.Select(name => AccessTools.Field(typeof(UITooltip), name)))
+            {
+                object before = field.GetValue(null);
+                undo.Add(() => field.SetValue(null, before));
+            }
+            tooltip.OnHoverStart(tooltip.gameObject);
+            return (GameObject)AccessTools.Field(typeof(UITooltip), "m_tooltip").GetValue(null);
         }
 
         protected Player Local() => Player.m_localPlayer = Make<Player>();

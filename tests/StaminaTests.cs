@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
-using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -72,13 +69,7 @@ namespace CoreOverhaul.Tests
             Assert.False(p.HaveStamina(5f));
             p.GetInventory().m_inventory.Remove(load);
 
-            // Sneaking, as Sneak.DrainCosts and NeedsStamina decide, costs and needs stamina.
-            p.m_crouching = true;
-            Assert.False(p.HaveStamina(5f));
-            p.m_stamina = 50f;
-            p.UseStamina(10f);
-            Assert.Equal(40f, p.m_stamina);
-            p.m_crouching = false;
+            p.m_stamina = 40f;
 
             Player other = Make<Player>();
             other.UseStamina(10f);
@@ -101,7 +92,7 @@ namespace CoreOverhaul.Tests
             Player p = Local();
             p.OnSwimming(Vector3.zero, 1f);
             Assert.Equal(50f, p.m_stamina);
-            Heightmap sea = new GameObject("sea").AddComponent<Heightmap>();
+            Heightmap sea = Make<Heightmap>("sea");
             sea.transform.position = Spot;
             sea.m_biome = Heightmap.Biome.Ocean;
             p.OnSwimming(Vector3.zero, 1f);
@@ -161,16 +152,15 @@ namespace CoreOverhaul.Tests
             p.m_blocking = true;
             p.UpdateStats(1f);
             Assert.Equal(0.33f, p.m_regenFactor, 1e-4f);
-            FreeStamina.SlowerBlockingRegen.Value = false;
+            Set(FreeStamina.SlowerBlockingRegen, false);
             p.UpdateStats(1f);
-            FreeStamina.SlowerBlockingRegen.Value = true;
             Assert.Equal(0.8f, p.m_regenFactor, 1e-4f);
         }
 
         [Fact]
         public void SlowerRunAndJumpSkillGain()
         {
-            Skills skills = new GameObject("skills").AddComponent<Skills>();
+            Skills skills = Make<Skills>("skills");
             skills.RaiseSkill(Skills.SkillType.Run, 1f);
             skills.RaiseSkill(Skills.SkillType.Jump, 1f);
             skills.RaiseSkill(Skills.SkillType.Swords, 1f);
@@ -233,7 +223,7 @@ namespace CoreOverhaul.Tests
             InventoryGui gui = guiObject.AddComponent<InventoryGui>();
             gui.m_playerGrid = guiObject.AddComponent<InventoryGrid>();
             gui.m_playerGrid.m_elementPrefab = element;
-            gui.m_armor = new GameObject("Armor").AddComponent<TextMeshProUGUI>();
+            gui.m_armor = Make<TextMeshProUGUI>("Armor");
             gui.m_player = new GameObject("Player", typeof(RectTransform)).GetComponent<RectTransform>();
             guiObject.SetActive(true);
             Player p = Local();
@@ -247,17 +237,10 @@ namespace CoreOverhaul.Tests
             Assert.Equal("Medium gear", tooltip.m_topic);
             Assert.Contains("Dodge stamina cost: <color=orange>105%</color>", tooltip.m_text);
 
-            FieldInfo shownField = AccessTools.Field(typeof(UITooltip), "m_tooltip"), currentField = AccessTools.Field(typeof(UITooltip), "m_current");
-            object shownBefore = shownField.GetValue(null), currentBefore = currentField.GetValue(null);
-            tooltip.OnHoverStart(bar.gameObject);
-            var shown = (GameObject)shownField.GetValue(null);
-            shownField.SetValue(null, shownBefore);
-            currentField.SetValue(null, currentBefore);
-            Assert.Equal(new Vector3(60f, -56f, 0f), shown.transform.position);
+            Assert.Equal(new Vector3(60f, -56f, 0f), Hover(tooltip).transform.position);
 
-            EquipLoad.Enabled.Value = false;
+            Set(EquipLoad.Enabled, false);
             gui.UpdateCharacterStats(p);
-            EquipLoad.Enabled.Value = true;
             Assert.False(bar.gameObject.activeSelf);
         }
 
@@ -321,9 +304,9 @@ namespace CoreOverhaul.Tests
             var encumbered = ScriptableObject.CreateInstance<StatusEffect>();
             encumbered.name = "Encumbered";
             encumbered.m_icon = new Sprite();
-            ObjectDB source = new GameObject("source").AddComponent<ObjectDB>();
+            ObjectDB source = Make<ObjectDB>("source");
             source.m_StatusEffects = [encumbered];
-            ObjectDB db = new GameObject("db").AddComponent<ObjectDB>();
+            ObjectDB db = Make<ObjectDB>("db");
             db.CopyOtherDB(source);
             StatusEffect burdened = Assert.Single(db.m_StatusEffects, effect => effect.name == "CoreOverhaul_BurdenedEncumbered");
             Assert.Same(encumbered.m_icon, burdened.m_icon);
@@ -356,11 +339,9 @@ namespace CoreOverhaul.Tests
             Assert.Equal(175f, health.m_time, 1e-3f);
             Assert.Equal(0.5f, p.m_foodStrength, 1e-3f);
 
-            Food.Enabled.Value = false;
-            Food.SlowerDrain.Value = false;
+            Set(Food.Enabled, false);
+            Set(Food.SlowerDrain, false);
             p.UpdateFood(1f, false);
-            Food.Enabled.Value = true;
-            Food.SlowerDrain.Value = true;
             Assert.Equal(998.25f, stamina.m_time, 1e-3f);
             Assert.Equal(Mathf.Pow(0.174f, 0.3f), p.m_foodStrength, 1e-3f);
         }

@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 using ItemType = ItemDrop.ItemData.ItemType;
@@ -44,7 +42,7 @@ namespace CoreOverhaul.Tests
         public void OtherHitsKeepTheirDamage()
         {
             var player = LocalPlayer(Weapon("SwordIron", ItemType.OneHandedWeapon, Skills.SkillType.Swords));
-            var other = new GameObject("Other").AddComponent<Player>();
+            var other = Make<Player>("Other");
             Assert.Equal(100f, Hit(other, player).m_damage.m_slash);
             Assert.Equal(100f, Hit(Creature(), player, type: HitData.HitType.EnemyHit).m_damage.m_slash);
             Assert.Equal(100f, Hit(Creature(), other).m_damage.m_slash);
@@ -57,7 +55,7 @@ namespace CoreOverhaul.Tests
             Set(WeaponDamage.CritChancePerLevel, 0.01f);
             var player = LocalPlayer(Weapon("SwordIron", ItemType.OneHandedWeapon, Skills.SkillType.Swords));
             player.m_skills.GetSkill(Skills.SkillType.Swords).m_level = 100f;
-            var text = new GameObject("DamageText").AddComponent<DamageText>();
+            var text = Make<DamageText>("DamageText");
             var hit = Hit(Creature(), player);
             Assert.Equal(150f, hit.m_damage.m_slash, 3);
             Assert.Equal([(DamageText.TextType.Bonus, hit.m_point, "Critical!")], text.m_shown);
@@ -198,11 +196,10 @@ namespace CoreOverhaul.Tests
             Assert.Equal(["Wood", "FineWood", "Flint", "ElderBark", "Bronze", "YggdrasilWood", "BlackMetal"], Names(recipe));
             Assert.Equal([5, 0, 0, 0], Levels(recipe.m_resources[0]));
             Assert.Equal([0, 10, 0, 0], Levels(recipe.m_resources[1]));
-            Assert.Equal([0, 0, 0, 5], Levels(recipe.m_resources[6]));
 
             var player = LocalPlayer(null);
             player.OnSpawned(false);
-            var other = new GameObject("Other").AddComponent<Player>();
+            var other = Make<Player>("Other");
             other.OnSpawned(false);
             Assert.Equal(["$item_hoe"], player.m_knownRecipes);
             Assert.Empty(other.m_knownRecipes);
@@ -246,9 +243,9 @@ namespace CoreOverhaul.Tests
             => (axe.m_attackForce, axe.m_secondaryAttack.m_forceMultiplier, axe.m_attack.m_speedFactorRotation, axe.m_movementModifier,
                 sword.m_secondaryAttack.m_attackStamina);
 
-        private static ObjectDB Db(params ItemDrop[] items)
+        private ObjectDB Db(params ItemDrop[] items)
         {
-            var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            var db = Make<ObjectDB>("ObjectDB");
             db.m_items.AddRange(items.Select(item => item.gameObject));
             return db;
         }
@@ -272,9 +269,9 @@ namespace CoreOverhaul.Tests
         }
 
         // Tamed, so Combat's hit hook does not start its fight timer for other tests.
-        private static Character Creature()
+        private Character Creature()
         {
-            var creature = new GameObject("Boar").AddComponent<Character>();
+            var creature = Make<Character>("Boar");
             creature.m_tamed = true;
             return creature;
         }

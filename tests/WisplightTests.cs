@@ -102,9 +102,9 @@ namespace CoreOverhaul.Tests
             foreach (string name in new[] { "Wisp", "Silver", "BlackCore" })
                 player.GetInventory().AddItem(W.Db.GetItemPrefab(name), name == "BlackCore" ? 3 : 15);
             undo.Add(() => SkillManager.SkillExtensions.levels.Remove((player, "Jewelcrafting")));
-            InventoryGui gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-            gui.m_recipeDecription = new GameObject("Description").AddComponent<TMP_Text>();
-            gui.m_itemCraftType = new GameObject("CraftType").AddComponent<TMP_Text>();
+            InventoryGui gui = Make<InventoryGui>("InventoryGui");
+            gui.m_recipeDecription = Make<TMP_Text>("Description");
+            gui.m_itemCraftType = Make<TMP_Text>("CraftType");
             bool shrunk = GemStones.ChangeDisplay.displayGemChance;
             undo.Add(() => GemStones.ChangeDisplay.displayGemChance = shrunk);
             Localization.instance.AddWord("jc_gem_cutting_warning", "Chance $1%");

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UsefulPaths;
@@ -314,15 +313,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void TerrainTools()
         {
-            GameObject hoe = Item("Hoe"), wood = Item("Wood");
-            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-            (recipe.m_item, recipe.m_resources) = (hoe.GetComponent<ItemDrop>(), [new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 5 }]);
-            GameObject[] costs = new[] { "FineWood", "Flint", "ElderBark", "Bronze", "YggdrasilWood", "BlackMetal" }.Select(Item).ToArray();
-            Make<ObjectDB>(db => { db.m_items.AddRange([hoe, wood, .. costs]); db.m_recipes.Add(recipe); });
-            Assert.Equal(4, hoe.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxQuality);
-            Piece.Requirement fineWood = recipe.m_resources.Single(r => r.m_resItem.name == "FineWood");
-            Assert.Equal(new[] { 0, 10, 0 }, new[] { 1, 2, 3 }.Select(fineWood.GetAmount));
-
+            GameObject hoe = Item("Hoe");
             Player player = Player.m_localPlayer = Make<Player>(p => p.m_rightItem = new ItemDrop.ItemData { m_dropPrefab = hoe, m_quality = 4 });
             Piece piece = Make<Piece>(also: typeof(TerrainOp));
             TerrainOp.Settings radii = piece.GetComponent<TerrainOp>().m_settings;
