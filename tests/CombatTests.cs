@@ -16,25 +16,20 @@ namespace CoreOverhaul.Tests
         // ---- Issue 3 ----
 
         // After an update the cfg still holds `[01 - Combat] FasterKickRecovery = false`: the start reads it in as an
-        // orphan, and Awake's carry-over step (MoveRenamedSettings, run here as Awake runs it) moves it to [02 - Kicking].
+        // orphan and Awake's carry-over step (MoveRenamedSettings) moves it to [02 - Kicking]. The step run again on a
+        // file with nothing to move leaves it as written.
         [Fact]
         public void SettingsCarriedOverFromRenamedSections()
         {
             var config = Started.Plugin.Config;
             var saved = File.ReadAllText(config.ConfigFilePath);
+            Assert.False(Kick.Enabled.Value);
+            Assert.Contains("FasterKickRecovery = false", Section(saved, "02 - Kicking"));
+            Assert.DoesNotContain("FasterKickRecovery", Section(saved, "01 - Combat"));
             var move = typeof(CoreOverhaulPlugin).GetMethod("MoveRenamedSettings", BindingFlags.Instance | BindingFlags.NonPublic);
             try
             {
-                File.WriteAllText(config.ConfigFilePath, saved + "[01 - Combat]\nFasterKickRecovery = false\n");
-                config.Reload();
-                move.Invoke(Started.Plugin, null);
-                Assert.False(Kick.Enabled.Value);
-                var text = File.ReadAllText(config.ConfigFilePath);
-                Assert.Contains("FasterKickRecovery = false", Section(text, "02 - Kicking"));
-                Assert.DoesNotContain("FasterKickRecovery", Section(text, "01 - Combat"));
-
                 // Nothing to move: the file is left as written (Save would write the leftover as "Old = 1").
-                Kick.Enabled.Value = true;
                 var untouched = saved + "[99 - Gone]\nOld=1\n";
                 File.WriteAllText(config.ConfigFilePath, untouched);
                 config.Reload();
