@@ -10,7 +10,7 @@ namespace BepInEx.Configuration
 {
     public sealed record ConfigDefinition(string Section, string Key);
 
-    public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+    public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
     {
         public string Description { get; } = description;
         public AcceptableValueBase AcceptableValues { get; } = acceptableValues;

@@ -20,7 +20,6 @@ namespace BepInEx
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
         public string DependencyGUID { get; } = DependencyGUID;
-        public DependencyFlags Flags { get; } = Flags;
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -4,14 +4,12 @@ using System.Linq;
 
 public class Inventory
 {
-    public string m_name;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new();
 
     public Inventory(string name = "", int w = 0, int h = 0)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }

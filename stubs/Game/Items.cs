@@ -80,17 +80,11 @@ public class Terminal : MonoBehaviour
     // A command registers itself under its name when it is made.
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         public ConsoleEvent action;
-        public ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, ConsoleOptionsFetcher optionsFetcher = null)
         {
-            Command = command;
-            Description = description;
             this.action = action;
-            m_tabOptionsFetcher = optionsFetcher;
             commands[command] = this;
         }
     }

@@ -61,11 +61,10 @@ public class Minimap : MonoBehaviour
         if (nearest != null) RemovePin(nearest);
     }
 
-    // Puts pins shared by other players on the map, each once.
+    // Puts pins shared by other players on the map.
     public void AddSharedMapData(List<PinData> sharedPins)
     {
-        foreach (PinData pin in sharedPins)
-            if (!m_pins.Contains(pin)) m_pins.Add(pin);
+        m_pins.AddRange(sharedPins);
         m_pinUpdateRequired = true;
     }
 }
@@ -79,7 +78,6 @@ public class MapTable : MonoBehaviour
 
     public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item)
     {
-        if (item != null) return false;
         if (Minimap.instance != null) Minimap.instance.AddSharedMapData(m_sharedPins);
         return true;
     }
