@@ -96,7 +96,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void KeepReloadProgress()
         {
-            var player = Player.m_localPlayer = Make<Player>();
+            var player = Local();
             player.m_rightItem = Crossbow().m_itemData;
             player.QueueReloadAction();
             player.m_actionQueue[0].m_time = 2f;
@@ -113,7 +113,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void KeepLoaded()
         {
-            var player = Player.m_localPlayer = Make<Player>();
+            var player = Local();
             var crossbow = player.m_rightItem = Crossbow().m_itemData;
             player.SetWeaponLoaded(crossbow);
             player.UnequipItem(crossbow);
@@ -135,7 +135,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void GrapplingHookSkill()
         {
-            var player = Player.m_localPlayer = Make<Player>();
+            var player = Local();
             var skills = player.m_skills;
             var icon = new Sprite();
             skills.m_skills = [new Skills.SkillDef { m_skill = Skills.SkillType.Crossbows, m_icon = icon }];
