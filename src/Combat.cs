@@ -8,7 +8,7 @@ namespace CoreOverhaul
     // targeting you, or a hit given or taken within the last few seconds.
     internal static class Combat
     {
-        private const string Section = "01 - Combat";
+        private const string Section = "12 - Stamina";
         private const float CheckInterval = 0.25f;
         private const float DefaultEnemyRange = 30f;
         private const float MinEnemyRange = 5f;

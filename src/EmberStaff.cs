@@ -48,31 +48,31 @@ namespace CoreOverhaul
         internal static void Bind(CoreOverhaulPlugin plugin)
         {
             Damage = plugin.BindShared(
-                "08 - Early Magic", "StaffOfEmbersDamage", DefaultDamage,
+                "10 - Early Magic", "StaffOfEmbersDamage", DefaultDamage,
                 new ConfigDescription(
                     "Damage of a level 1 Staff of Embers, as a share of vanilla. " +
                     "It closes the gap evenly with each level and matches vanilla at the highest level.",
                     new AcceptableValueRange<float>(MinShare, MaxShare)));
             Area = plugin.BindShared(
-                "08 - Early Magic", "StaffOfEmbersArea", DefaultArea,
+                "10 - Early Magic", "StaffOfEmbersArea", DefaultArea,
                 new ConfigDescription(
                     "Blast radius of a level 1 Staff of Embers, as a share of vanilla. " +
                     "It closes the gap evenly with each level and matches vanilla at the highest level.",
                     new AcceptableValueRange<float>(MinShare, MaxShare)));
             EarlyAreaCut = plugin.BindShared(
-                "08 - Early Magic", "StaffOfEmbersEarlyAreaCut", DefaultEarlyAreaCut,
+                "10 - Early Magic", "StaffOfEmbersEarlyAreaCut", DefaultEarlyAreaCut,
                 new ConfigDescription(
                     "Level 1 and 2 Staffs of Embers have their blast radius cut by this much more, on top of " +
                     "StaffOfEmbersArea. 0.2 is 20% smaller.",
                     new AcceptableValueRange<float>(MinCut, MaxCut)));
             FirstLevelEitr = plugin.BindShared(
-                "08 - Early Magic", "StaffOfEmbersLevel1EitrCost", DefaultFirstLevelEitr,
+                "10 - Early Magic", "StaffOfEmbersLevel1EitrCost", DefaultFirstLevelEitr,
                 new ConfigDescription(
                     "Eitr each fireball costs from a level 1 Staff of Embers, so it works with the 20 eitr from a " +
                     "lesser eitr mead. Higher levels cost the vanilla amount.",
                     new AcceptableValueRange<float>(MinEitr, MaxEitr)));
             SecondLevelEitr = plugin.BindShared(
-                "08 - Early Magic", "StaffOfEmbersLevel2EitrCost", DefaultSecondLevelEitr,
+                "10 - Early Magic", "StaffOfEmbersLevel2EitrCost", DefaultSecondLevelEitr,
                 new ConfigDescription(
                     "Eitr each fireball costs from a level 2 Staff of Embers, so it works with the 20 eitr from a " +
                     "lesser eitr mead. Higher levels cost the vanilla amount.",

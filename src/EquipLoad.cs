@@ -12,7 +12,7 @@ namespace CoreOverhaul
     /// </summary>
     internal static class EquipLoad
     {
-        private const string Section = "05 - Equip Load";
+        private const string Section = "07 - Equip Load";
 
         private const float DefaultLightPenalty = 0f;
         private const float DefaultHeavyPenalty = 10f;

@@ -12,7 +12,7 @@ namespace CoreOverhaul;
 /// </summary>
 internal static class FallDamage
 {
-    private const string Section = "15 - Fall Damage";
+    private const string Section = "16 - Fall Damage";
 
     private const float DefaultMobMultiplier = 0.5f;
     private const float MinMobMultiplier = 0f;

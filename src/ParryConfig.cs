@@ -137,7 +137,7 @@ namespace CoreOverhaul
     /// </summary>
     private const float MaxMovementPenalty = 50;
 
-    private const string CombatSection = "01 - Combat";
+    private const string CombatSection = "01 - Parrying";
     private const float DefaultParryWindow = 0.15f;
     private const float DefaultParryStaminaCost = 1;
     private const float MinParryStaminaCost = 0;
@@ -145,7 +145,7 @@ namespace CoreOverhaul
     private const float MinParryWindow = 0.05f;
     private const float MaxParryWindow = 0.5f;
     private const string DebugSection = "Debug";
-    private const string ShieldSection = "03 - Shields";
+    private const string ShieldSection = "04 - Shields";
     private const int DefaultStaggerChanceLevels = 20;
     private const int MinStaggerChanceLevels = 0;
     private const int MaxStaggerChanceLevels = 100;

@@ -10,7 +10,7 @@ namespace CoreOverhaul
     /// <summary>Cheaper blocking with a tower shield, and block armor that goes to your armor instead of off the hit.</summary>
     internal static class Shields
     {
-        private const string Section = "03 - Shields";
+        private const string Section = "04 - Shields";
 
         private const float DefaultBlockCost = 0.6f;
         private const float DefaultBucklerBlockCost = 1.3f;

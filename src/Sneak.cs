@@ -7,7 +7,7 @@ namespace CoreOverhaul
     /// <summary>Sneak attack bonuses that grow with the Sneak skill instead of always being full strength.</summary>
     internal static class Sneak
     {
-        private const string Section = "6 - Sneak";
+        private const string Section = "15 - Sneak";
         private const float DefaultMinimumShare = 0.5f;
         private const float MinShare = 0f;
         private const float MaxShare = 1f;

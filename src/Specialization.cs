@@ -9,7 +9,7 @@ namespace CoreOverhaul
     /// <summary>Weapon skills that fall far behind your best weapon skill level more slowly, so you can't master every weapon.</summary>
     internal static class Specialization
     {
-        private const string Section = "13 - Skill Specialization";
+        private const string Section = "11 - Skill Specialization";
 
         /// <summary>
         /// Two groups: melee weapons and magic.

@@ -12,7 +12,7 @@ namespace CoreOverhaul
         /// The section name sets where these settings are grouped and ordered in the configuration
         /// file.
         /// </summary>
-        private const string Section = "15 - Terrain Tools";
+        private const string Section = "25 - Terrain Tools";
         private const string HoePrefab = "Hoe";
         private const string CultivatorPrefab = "Cultivator";
         /// <summary>

@@ -10,7 +10,7 @@ namespace CoreOverhaul;
 
 internal static class CartographyTable
 {
-    private const string Section = "25 - Cartography Table";
+    private const string Section = "29 - Cartography Table";
 
     // Remembers which pins were removed by hand, so a world's shared pins don't come back every
     // time someone reads a table. Kept per world, so removing one pin doesn't affect any other

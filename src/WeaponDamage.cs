@@ -13,7 +13,7 @@ namespace CoreOverhaul
     /// </summary>
     internal static class WeaponDamage
     {
-        private const string Section = "04 - Weapon Damage";
+        private const string Section = "05 - Weapon Damage";
 
         private const float DefaultDamageMultiplier          = 0.75f;
         private const float DefaultHardDamageMultiplier      = 0.9f;

@@ -16,7 +16,7 @@ namespace CoreOverhaul
     // one of those installed it stays out of the way.
     internal static class WeightInventory
     {
-        private const string Section         = "13 - Inventory";
+        private const string Section         = "14 - Inventory";
         private const string DebugSection    = "Debug";
 
         // The player key holding how many rows count as bought. Missing, it's the

@@ -10,7 +10,7 @@ namespace CoreOverhaul
     /// </summary>
     internal static class Wisplight
     {
-        private const string Section = "20 - Wisplight";
+        private const string Section = "27 - Wisplight";
 
         private const int DefaultMaxLevel   = 3;
         private const int MinMaxLevel       = 1;

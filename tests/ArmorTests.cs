@@ -213,6 +213,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void SneakBonusGrowsWithSkill()
         {
+            Set(Sneak.MinimumShare, 0.5f);
             Player player = Local();
             player.m_skills.GetSkill(Skills.SkillType.Sneak).m_level = 50f;
             Character deer = Make<Character>("Deer");

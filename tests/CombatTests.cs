@@ -15,17 +15,21 @@ namespace CoreOverhaul.Tests
     {
         // ---- Issue 3 ----
 
-        // After an update the cfg still holds `[01 - Combat] FasterKickRecovery = false`: the start reads it in as an
-        // orphan and Awake's carry-over step (MoveRenamedSettings) moves it to [02 - Kicking]. The step run again on a
-        // file with nothing to move leaves it as written.
+        // After an update the cfg still holds values under old sections (Started): the start reads them in as orphans and
+        // Awake's carry-over step (MoveRenamedSettings) moves each to the section its feature binds, the old ones gone.
+        // The step run again on a file with nothing to move leaves it as written.
         [Fact]
         public void SettingsCarriedOverFromRenamedSections()
         {
             var config = Started.Plugin.Config;
             var saved = File.ReadAllText(config.ConfigFilePath);
-            Assert.False(Kick.Enabled.Value);
+            Assert.Equal((false, 0.3f, 50f, 0.2f, 0.5f, 5f), (Kick.Enabled.Value, ParryConfig.ParryWindow.Value, Combat.EnemyRange.Value,
+                Sneak.MinimumShare.Value, TerrainTools.GrowthPerLevel.Value, EmberStaff.FirstLevelEitr.Value));
             Assert.Contains("FasterKickRecovery = false", Section(saved, "02 - Kicking"));
-            Assert.DoesNotContain("FasterKickRecovery", Section(saved, "01 - Combat"));
+            Assert.Contains("ParryWindow = 0.3", Section(saved, "01 - Parrying"));
+            Assert.Contains("EnemyRange = 50", Section(saved, "12 - Stamina"));
+            Assert.Contains("StaffOfEmbersLevel1EitrCost = 5", Section(saved, "10 - Early Magic"));
+            Assert.All(new[] { "01 - Combat", "14 - Sneak", "22 - Terrain Tools", "08 - Early Magic" }, old => Assert.DoesNotContain($"[{old}]", saved));
             var move = typeof(CoreOverhaulPlugin).GetMethod("MoveRenamedSettings", BindingFlags.Instance | BindingFlags.NonPublic);
             try
             {
@@ -111,6 +115,7 @@ namespace CoreOverhaul.Tests
         {
             Set(FreeStamina.Enabled, false);
             Set(Shields.ArmorInsteadOfBlock, false);
+            Set(ParryConfig.ParryWindow, 0.15f);
             var (player, shield) = Blocking("ShieldWood");
             player.m_blockTimer = 0.2f;
             var late = Hit(60);
@@ -234,10 +239,11 @@ namespace CoreOverhaul.Tests
             Assert.Equal(1f, AnimationSpeed(player));
         }
 
-        // A hostile Greydwarf (MonsterAI) 20 m away; EnemyRange 30 and CombatLinger 5 by default.
+        // A hostile Greydwarf (MonsterAI) 20 m away; EnemyRange 30 and CombatLinger 5.
         [Fact]
         public void CombatState()
         {
+            Set(Combat.EnemyRange, 30f);
             var player = Local();
             var creature = Make<Character>("Greydwarf");
             creature.m_faction = Character.Faction.ForestMonsters;

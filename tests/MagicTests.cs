@@ -128,6 +128,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void StaffOfEmbersWeakerAndCheaperEarly()
         {
+            Set(EmberStaff.FirstLevelEitr, 10f);
             Player player = Local();
             Attack shared = W.Embers.m_itemData.m_shared.m_attack;
             Assert.Equal([10f, 15f, 35f], Enumerable.Range(1, 3).Select(q => shared.GetAttackEitr(player, Staff(W.Embers, q))));

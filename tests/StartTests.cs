@@ -21,17 +21,18 @@ namespace CoreOverhaul.Tests
             var plugin = Started.Plugin;
             Assert.Equal(Started.ConfigPath, plugin.Config.ConfigFilePath);
             var text = File.ReadAllText(Started.ConfigPath);
+            // Every feature's section, one number each from 00 to 32, and the debug section; no other.
             string[] sections =
             [
-                "00 - General", "01 - Combat", "02 - Kicking", "03 - Armor", "03 - Shields", "04 - Shields",
-                "04 - Weapon Damage", "05 - Weapon Damage", "05 - Equip Load", "06 - Two-Handed Weapons", "08 - Bows",
-                "09 - Crossbows", "08 - Early Magic", "10 - Early Magic", "12 - Stamina", "13 - Food", "13 - Inventory",
-                "14 - Inventory", "13 - Skill Specialization", "6 - Sneak", "15 - Fall Damage", "15 - Terrain Tools",
-                "17 - Respawn", "18 - World Progression", "19 - Ashlands", "20 - Resting", "20 - Wisplight", "21 - Paths",
-                "22 - Grappling Hook", "23 - Building", "24 - Ballista", "25 - Cartography Table", "26 - Hammer Repair",
-                "28 - Linked Stations", "30 - Deep North Gems", "31 - Frostfire Weapons", "32 - Partial Set Bonuses", "Debug",
+                "00 - General", "01 - Parrying", "02 - Kicking", "03 - Armor", "04 - Shields", "05 - Weapon Damage",
+                "06 - Two-Handed Weapons", "07 - Equip Load", "08 - Bows", "09 - Crossbows", "10 - Early Magic",
+                "11 - Skill Specialization", "12 - Stamina", "13 - Food", "14 - Inventory", "15 - Sneak", "16 - Fall Damage",
+                "17 - Respawn", "18 - World Progression", "19 - Ashlands", "20 - Resting", "21 - Paths", "22 - Grappling Hook",
+                "23 - Building", "24 - Ballista", "25 - Terrain Tools", "26 - Hammer Repair", "27 - Wisplight",
+                "28 - Linked Stations", "29 - Cartography Table", "30 - Deep North Gems", "31 - Frostfire Weapons",
+                "32 - Partial Set Bonuses", "Debug",
             ];
-            Assert.All(sections, section => Assert.Contains($"[{section}]", text));
+            Assert.Equal(sections, text.Split('\n').Where(line => line.StartsWith('[')).Select(line => line.Trim().Trim('[', ']')).Order());
             Assert.Contains("Lock Configuration = true", text);
         }
 

@@ -20,9 +20,10 @@ namespace CoreOverhaul.Tests
             Folder = Path.Combine(Path.GetTempPath(), "coreoverhaul-tests-" + Guid.NewGuid().ToString("N"));
             var plugins = Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "plugins")).FullName;
             foreach (var mod in Mods) File.Copy(Path.Combine(AppContext.BaseDirectory, mod + ".dll"), Path.Combine(plugins, mod + ".dll"));
-            // A config file saved by an older version: a value under a section since renamed (CombatTests).
+            // A config file saved by an older version: values under sections since renamed (CombatTests).
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllText(ConfigPath, "[01 - Combat]\nFasterKickRecovery = false\n");
+            File.WriteAllText(ConfigPath, "[01 - Combat]\nFasterKickRecovery = false\nParryWindow = 0.3\nEnemyRange = 50\n[14 - Sneak]\nBonusAtSkillZero = 0.2\n"
+                + "[22 - Terrain Tools]\nRadiusGrowthPerLevel = 0.5\n[08 - Early Magic]\nStaffOfEmbersLevel1EitrCost = 5\n");
             Chainloader.Start(Folder, typeof(CoreOverhaulPlugin).Assembly);
             // Elrivia UI is installed (some patches apply only then) but off, as if disabled; its tests turn it on.
             Chainloader.PluginInfos["elrivia.ui"].Instance.enabled = false;

@@ -313,6 +313,7 @@ namespace CoreOverhaul.Tests
         [Fact]
         public void TerrainTools()
         {
+            Set(global::CoreOverhaul.TerrainTools.GrowthPerLevel, 0.25f);
             GameObject hoe = Item("Hoe");
             Player player = Player.m_localPlayer = Make<Player>(p => p.m_rightItem = new ItemDrop.ItemData { m_dropPrefab = hoe, m_quality = 4 });
             Piece piece = Make<Piece>(also: typeof(TerrainOp));
