@@ -83,7 +83,7 @@ namespace CoreOverhaul
         /// True while Player.UpdateStats runs; every stamina use inside that window is treated as
         /// the over encumbered drain.
         /// </summary>
-        private static bool overweightDrain;
+        internal static bool overweightDrain;
         /// <summary>
         /// True while Player.UpdateAttackBowDraw runs, which sends waived costs to drawOwed.
         /// </summary>

@@ -27,10 +27,10 @@ namespace CoreOverhaul
         }
 
         /// <summary>
-        /// While the player sneaks, the stamina being paid is sneaking's own drain, which is paid as
-        /// the game asks rather than waived out of combat.
+        /// While the player sneaks, the stamina paid in the stats update is sneaking's own drain,
+        /// which is paid as the game asks rather than waived out of combat.
         /// </summary>
-        internal static bool DrainCosts(Player player) => player.IsCrouching();
+        internal static bool DrainCosts(Player player) => player.IsCrouching() && FreeStamina.overweightDrain;
 
         /// <summary>A sneaking player still stops sneaking when the stamina bar is empty.</summary>
         internal static bool NeedsStamina(Player player) => player.IsCrouching();

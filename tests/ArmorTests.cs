@@ -240,22 +240,28 @@ namespace CoreOverhaul.Tests
             Assert.Equal(2.5f, Bonus(), 0.001f);
         }
 
-        // Job 9, Sneak.DrainCosts and NeedsStamina: out of combat a cost is waived and an empty bar still allows one, but
-        // not while sneaking.
+        // Job 9, Sneak.DrainCosts and NeedsStamina: out of combat sneaking's own drain (5, in the stats update) is paid
+        // and an empty bar stops it, while a crouching bow draw stays free and, with FreeOutOfCombat off, a crouching
+        // tower-shield block costs 6 of 10.
         [Fact]
         public void SneakingPaysStamina()
         {
             Set(FreeStamina.Enabled, true);
             Player player = Local();
-            player.UseStamina(10f);
-            Assert.Equal(100f, player.m_stamina);
             player.m_crouching = true;
-            player.UseStamina(10f);
-            Assert.Equal(90f, player.m_stamina);
+            player.UpdateStats(0.1f);
+            Assert.Equal(95f, player.m_stamina);
+            player.UpdateAttackBowDraw(null, 0.1f);
+            Assert.Equal(95f, player.m_stamina);
             player.m_stamina = 0f;
             Assert.False(player.HaveStamina(5f));
             player.m_crouching = false;
             Assert.True(player.HaveStamina(5f));
+
+            Set(FreeStamina.Enabled, false);
+            (player.m_crouching, player.m_stamina, player.m_leftItem) = (true, 100f, Item("ShieldWoodTower", ItemType.Shield));
+            player.BlockAttack(Hit(10f), null);
+            Assert.Equal(94f, player.m_stamina, 0.001f);
         }
 
         // Job 10. Clubs 20 behind Swords 50 is 15 levels past the free gap: 0.7 of the gain; at 0 behind 70 the floor 0.25.

@@ -146,10 +146,11 @@ public class Player : Humanoid
         }
     }
 
-    // The over-encumbered drain is paid here, and stamina regenerates slower while blocking.
+    // The over-encumbered and the sneaking drain are paid here, and stamina regenerates slower while blocking.
     public void UpdateStats(float dt)
     {
         if (IsEncumbered()) UseStamina(10f);
+        if (IsCrouching()) UseStamina(5f);
         m_regenFactor = IsBlocking() ? 0.8f : 1f;
     }
 
