@@ -85,7 +85,7 @@ namespace CoreOverhaul.Tests
             Assert.Equal(20f, p.m_stamina);
         }
 
-        // Ocean swimming, attacks near an enemy, harpoon drag and a waived swing that lands all pay.
+        // Ocean swimming, attacks, bow draws and blocks near an enemy, harpoon drag and a waived swing that lands all pay.
         [Fact]
         public void FreeStaminaExceptionsStillCost()
         {
@@ -109,15 +109,19 @@ namespace CoreOverhaul.Tests
             Swing(p, 8f);
             p.UseStamina(8f);
             Assert.Equal(33f, p.m_stamina);
+            p.UpdateAttackBowDraw(null, 0.1f);
+            p.m_leftItem = new ItemDrop.ItemData { m_dropPrefab = new GameObject("ShieldWood"), m_shared = { m_itemType = ItemDrop.ItemData.ItemType.Shield } };
+            p.BlockAttack(new HitData(), null);
+            Assert.Equal(20f, p.m_stamina);
 
             Character.s_characters.Remove(enemy);
             Time.time += 1f;
             Swing(p, 8f);
-            Assert.Equal(33f, p.m_stamina);
+            Assert.Equal(20f, p.m_stamina);
             Character target = Make<Character>(2f);
             target.Damage(new HitData { m_attacker = p });
             target.Damage(new HitData { m_attacker = p });
-            Assert.Equal(25f, p.m_stamina);
+            Assert.Equal(12f, p.m_stamina);
         }
 
         // A bow draw waived out of combat is paid by the arrow that hits.
