@@ -168,7 +168,7 @@ namespace CoreOverhaul.Tests
         }
 
         // Job 6: two stations (range 20.5) show one outline instead of their own circles: 62 segments each at the
-        // template's spacing (radius 10, 30 segments), hidden once the game stops asking for half a second.
+        // template's spacing (radius 10, 30 segments), hidden after frames of over half a second without the game asking.
         [Fact]
         public void MergedOutlineOfLinkedGroup()
         {
@@ -185,8 +185,7 @@ namespace CoreOverhaul.Tests
             Transform segments = outline.transform.Find("Segments");
             Assert.Equal(124, Enumerable.Range(0, segments.childCount).Count(index => segments.GetChild(index).gameObject.activeSelf));
 
-            Time.time += 1f;
-            AccessTools.Method(typeof(CoreOverhaul.MergedOutline), "Update").Invoke(outline, null);
+            for (int frame = 0; frame < 6; frame++) UnityEngine.Object.StepFrame(0.1f);
             Assert.False(segments.gameObject.activeSelf);
         }
 

@@ -29,8 +29,8 @@ namespace CoreOverhaul.Tests
             Assert.Equal("\n$inventory_slash: 41.123", gui.m_recipeDecription.text);
         }
 
-        // Job 2. A new card moves its lower rows down 26, grows 26 taller, holds the bar at (0,-118), and its Tick
-        // refreshes the bar for the local player (a chest at -4%).
+        // Job 2. A new card moves its lower rows down 26 (from 118 to 144 below its top), grows 26 taller, holds the bar at
+        // (0,-118), and its Tick refreshes the bar for the local player (a chest at -4%).
         [Fact]
         public void LoadBarOnTheStatCard()
         {
@@ -40,31 +40,34 @@ namespace CoreOverhaul.Tests
             player.GetInventory().m_inventory.Add(chest);
 
             var (card, root) = Card();
-            foreach (string row in new[] { "ResistLabel", "Resist", "EffectsLabel", "Effects" })
-                Assert.Equal(-126f, ((RectTransform)root.Find(row)).anchoredPosition.y);
-            Assert.Equal(226f, card.Height);
+            Assert.Equal([-144f, -168f, -192f, -216f], new[] { "ResistLabel", "Resist", "EffectsLabel", "Effects" }
+                .Select(row => ((RectTransform)root.Find(row)).anchoredPosition.y));
+            Assert.Equal(root.sizeDelta.y + 26f, card.Height);
             var bar = (RectTransform)root.Find("CoreOverhaul_EquipLoad");
             Assert.Equal(new Vector2(0f, -118f), bar.anchoredPosition);
             card.Tick();
             Assert.Equal("Medium · -4% speed", bar.Find("Label").GetComponent<TMP_Text>().text);
         }
 
-        // Job 3. The card's armor number ("Left") gets a hover whose tooltip, once the label has a line, holds the same
-        // example hits as the inventory's armor tooltip for the local player.
+        // Job 3. The card's armor number ("Left") gets a hover; once the card shows the armor, a frame places it over the
+        // number's line and fills its tooltip with the same example hits as the inventory's armor tooltip for the local player.
         [Fact]
         public void ArmorHoverOnTheStatCard()
         {
             Player player = Local();
             player.m_bodyArmor = 40f;
-            TMP_Text armor = Card().Root.Find("Left").GetComponent<TMP_Text>();
+            var (card, root) = Card();
+            TMP_Text armor = root.Find("Left").GetComponent<TMP_Text>();
             var hover = armor.transform.Find("CoreOverhaul_ArmorHover").GetComponent<ElriviaArmorHover>();
             Assert.Same(armor, hover.Stats);
-            armor.textInfo = new TMP_TextInfo { lineCount = 1, lineInfo = [new TMP_LineInfo { ascender = 10f, descender = -2f }] };
             var inventory = Make<InventoryGui>("InventoryGui");
             inventory.m_armor = Make<TextMeshProUGUI>("Armor");
             inventory.UpdateCharacterStats(player);
 
-            AccessTools.Method(typeof(ElriviaArmorHover), "LateUpdate").Invoke(hover, null);
+            card.Tick();
+            UnityEngine.Object.StepFrame(0.02f);
+            var area = (RectTransform)hover.transform;
+            Assert.Equal((new Vector2(0f, -18f), new Vector2(240f, 18f)), (area.anchoredPosition, area.sizeDelta));
             string text = hover.GetComponent<UITooltip>().m_text;
             Assert.StartsWith("20 damage hit: you take", text);
             Assert.Equal(inventory.m_armor.GetComponent<UITooltip>().m_text, text);
@@ -160,19 +163,12 @@ namespace CoreOverhaul.Tests
 
         // Helpers.
 
-        // A 200 tall card with the armor stat "Left" and the rows below the bar at y -100.
-        private static (StatsCard Card, RectTransform Root) Card()
+        // A new stat card on a root destroyed after the test.
+        private (StatsCard Card, RectTransform Root) Card()
         {
-            var root = new GameObject("Card", typeof(RectTransform)).GetComponent<RectTransform>();
-            root.sizeDelta = new Vector2(240f, 200f);
-            foreach (string name in new[] { "Left", "ResistLabel", "Resist", "EffectsLabel", "Effects" })
-            {
-                var row = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-                row.SetParent(root, false);
-                row.anchoredPosition = new Vector2(0f, -100f);
-                if (name is "Left" or "ResistLabel") row.gameObject.AddComponent<TextMeshProUGUI>();
-            }
-            return (new StatsCard(root), root);
+            var root = new GameObject("Card", typeof(RectTransform));
+            made.Add(root);
+            return (new StatsCard((RectTransform)root.transform), (RectTransform)root.transform);
         }
     }
 }

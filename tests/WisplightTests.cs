@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Jewelcrafting;
 using TMPro;
@@ -24,9 +22,9 @@ namespace CoreOverhaul.Tests
         // Jewelcrafting is installed by the start and its Wisplight gem setting is on: gem mode, unless a test turns it off.
         public WisplightTests()
         {
-            var before = (API.gemcuttersTable, Wisplight.JewelcraftingAvailable);
-            undo.Add(() => (API.gemcuttersTable, Wisplight.JewelcraftingAvailable) = before);
-            (ZNetScene.instance, API.gemcuttersTable) = (W.Scene, W.Gemcutter);
+            bool jewelcrafting = Wisplight.JewelcraftingAvailable;
+            undo.Add(() => Wisplight.JewelcraftingAvailable = jewelcrafting);
+            ZNetScene.instance = W.Scene;
             W.Db.Awake();
         }
 
@@ -110,19 +108,19 @@ namespace CoreOverhaul.Tests
             Localization.instance.AddWord("jc_gem_cutting_warning", "Chance $1%");
             undo.Add(() => Localization.instance.AddWord("jc_gem_cutting_warning", "$jc_gem_cutting_warning"));
 
-            Chance("$jc_purple_socket", 40f);
+            Set(Jewelcrafting.Jewelcrafting.gemUpgradeChances["$jc_purple_socket"], 40f);
             gui.m_selectedRecipe = new InventoryGui.RecipeDataPair(levels[0], light);
             gui.UpdateRecipe(player, 0f);
             Assert.Equal("Chance 40%", gui.m_itemCraftType.text);
 
             (gui.m_craftRecipe, gui.m_craftUpgradeItem) = (levels[0], light);
-            Chance("$jc_purple_socket", 100f);
+            Set(Jewelcrafting.Jewelcrafting.gemUpgradeChances["$jc_purple_socket"], 100f);
             gui.DoCrafting(player);
             Assert.Equal((2, "Demister 1, Wisp 10, Silver 10, BlackCore 2", 1f), (light.m_quality, Held(player), Skill(player)));
 
             Set(Wisplight.FailRefundMin, 20f);
             Set(Wisplight.FailRefundMax, 20f);
-            Chance("$jc_adv_purple_socket", 0f);
+            Set(Jewelcrafting.Jewelcrafting.gemUpgradeChances["$jc_adv_purple_socket"], 0f);
             gui.DoCrafting(player);
             Assert.Equal(("Wisp 4, Silver 3, BlackCore 1", 2f), (Held(player), Skill(player)));
         }
@@ -168,15 +166,6 @@ namespace CoreOverhaul.Tests
         private static readonly FieldInfo cache = AccessTools.Field(typeof(WisplightUpgrade), "defaultRange");
         private static readonly object unread = 0f;
 
-        // A gem's cutting chance, in Jewelcrafting's own config.
-        private void Chance(string gem, float percent)
-        {
-            ConfigEntry<float> entry = Chainloader.PluginInfos[Wisplight.JewelcraftingGuid].Instance.Config.Bind("Test", gem, percent);
-            entry.Value = percent;
-            Jewelcrafting.Jewelcrafting.gemUpgradeChances[gem] = entry;
-            undo.Add(() => Jewelcrafting.Jewelcrafting.gemUpgradeChances.Remove(gem));
-        }
-
         private static float Skill(Player player) => SkillManager.SkillExtensions.GetSkillFactor(player, "Jewelcrafting") * 100f;
 
         private static string Held(Player player) =>
@@ -194,7 +183,6 @@ namespace CoreOverhaul.Tests
             public SE_Demister Effect;
             public Recipe Plain;
             public CraftingStation Workbench, Table;
-            public GameObject Gemcutter;
         }
 
         private static World Build()
@@ -203,7 +191,7 @@ namespace CoreOverhaul.Tests
             w.Workbench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
             w.Scene.m_prefabs.Add(w.Workbench.gameObject);
             w.Scene.Awake();
-            w.Table = (w.Gemcutter = new GameObject("op_transmution_table")).AddComponent<CraftingStation>();
+            w.Table = API.GetGemcuttersTable().GetComponent<CraftingStation>();
             w.Db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
             ItemDrop Item(string name)
             {

@@ -40,6 +40,16 @@ namespace UnityEngine
 
         internal static T[] Live<T>() => live.OfType<T>().ToArray();
 
+        // No frames run here on their own: this is the stand-in's way for a caller to move one frame. Time moves on by
+        // deltaTime, then Update and then LateUpdate are sent to every live, enabled behaviour active in the hierarchy.
+        public static void StepFrame(float deltaTime)
+        {
+            (Time.time, Time.unscaledTime, Time.unscaledDeltaTime) = (Time.time + deltaTime, Time.unscaledTime + deltaTime, deltaTime);
+            foreach (string message in new[] { "Update", "LateUpdate" })
+                foreach (Behaviour behaviour in Live<Behaviour>())
+                    if (behaviour && behaviour.enabled && behaviour.gameObject.activeInHierarchy) behaviour.Send(message);
+        }
+
         // Scene objects only: components and game objects that are active in the hierarchy.
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Live<T>()
             .Where(o => (o as GameObject ?? (o as Component)?.gameObject) is GameObject g && g.activeInHierarchy).ToArray();

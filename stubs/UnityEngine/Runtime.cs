@@ -1,5 +1,5 @@
-// Stand-in for Unity's Time and Random. No frames run here: Time's values are plain static properties that
-// tests set through their setters. Random draws from a System.Random.
+// Stand-in for Unity's Time and Random. No frames run here on their own: Time's values are plain static properties,
+// set through their setters or moved by Object.StepFrame. Random draws from an unseeded System.Random.
 namespace UnityEngine
 {
     public static class Time

@@ -1,5 +1,7 @@
-// Stand-in for TextMeshPro (TMPro): the text component, its line info and its option enums. No text is laid
-// out here: textInfo, preferredWidth and preferredHeight are plain values that tests set.
+// Stand-in for TextMeshPro (TMPro): the text component, its line info and its option enums. Text is laid out
+// plainly: textInfo holds a line for each line of the text, fontSize high, from the top of the text's rect down;
+// preferredWidth and preferredHeight are plain values that tests set.
+using System.Linq;
 using UnityEngine;
 
 namespace TMPro
@@ -11,7 +13,16 @@ namespace TMPro
         public float characterSpacing { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public TMP_TextInfo textInfo { get; set; } = new();
+        public TMP_TextInfo textInfo
+        {
+            get
+            {
+                int lines = string.IsNullOrEmpty(text) ? 0 : text.Split('\n').Length;
+                float top = rectTransform.rect.yMax;
+                return new TMP_TextInfo { lineCount = lines, lineInfo = Enumerable.Range(0, lines).Select(line =>
+                    new TMP_LineInfo { ascender = top - line * fontSize, descender = top - (line + 1) * fontSize }).ToArray() };
+            }
+        }
         public float preferredWidth { get; set; }
         public float preferredHeight { get; set; }
         public Vector2 GetPreferredValues(string text, float width, float height) => new(preferredWidth, preferredHeight);

@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
+using TMPro;
 using UnityEngine;
 
 namespace Elrivia.UI
@@ -25,12 +26,27 @@ namespace Elrivia.UI
     {
         public RectTransform _root;
 
-        public StatsCard(RectTransform root) => _root = root;
+        // Builds the card's text rows under the root, 240 wide and 24 high in an 18 font, placed from its top-left down:
+        // the armor number (Left) at 94, then the resistances and the effects, each a label over its values.
+        public StatsCard(RectTransform root)
+        {
+            _root = root;
+            string[] rows = ["Left", "ResistLabel", "Resist", "EffectsLabel", "Effects"];
+            for (int i = 0; i < rows.Length; i++)
+            {
+                var text = new GameObject(rows[i], typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+                text.fontSize = 18f;
+                RectTransform row = text.rectTransform;
+                row.SetParent(root, false);
+                row.anchorMin = row.anchorMax = row.pivot = new Vector2(0f, 1f);
+                (row.anchoredPosition, row.sizeDelta) = (new Vector2(0f, -94f - 24f * i), new Vector2(240f, 24f));
+            }
+        }
 
         public float Height => _root.sizeDelta.y;
 
-        // Redraws the card's stats each frame.
-        public void Tick() { }
+        // Redraws the card's stats each frame: the local player's armor in Left.
+        public void Tick() => _root.Find("Left").GetComponent<TMP_Text>().text = $"{Player.m_localPlayer.GetBodyArmor():0}";
     }
 
     // Rows added below the bought ones (Base); _applied is the count applied, -1 until Apply first runs.

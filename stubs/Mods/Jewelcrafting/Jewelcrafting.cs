@@ -12,7 +12,7 @@ namespace Jewelcrafting
         public enum Toggle { Off = 0, On = 1 }
 
         public static ConfigEntry<Toggle> wisplightGem;
-        // Cutting chance in percent, by gem name ("$jc_red_socket", "$jc_adv_red_socket" ...); tests bind the ones they need.
+        // Cutting chance in percent, by gem name ("$jc_red_socket", "$jc_adv_red_socket" ...).
         public static readonly Dictionary<string, ConfigEntry<float>> gemUpgradeChances = new Dictionary<string, ConfigEntry<float>>();
         public static ConfigEntry<float> upgradeChanceIncrease;
         public static ConfigEntry<Toggle> additiveSkillBonus;
@@ -22,6 +22,15 @@ namespace Jewelcrafting
             wisplightGem = Config.Bind("2 - Socket System", "Wisplight Gem", Toggle.On, "Makes the Wisplight a gem.");
             upgradeChanceIncrease = Config.Bind("2 - Socket System", "Upgrade Chance Increase", 20f, "Percent added to every cutting chance at skill level 100.");
             additiveSkillBonus = Config.Bind("2 - Socket System", "Additive Skill Bonus", Toggle.Off, "Adds the skill bonus to the chance instead of multiplying it.");
+            // The Simple, Advanced and Perfect gem of each color the plug-in's ReferenceGemColor names: Purple (its default), Red.
+            foreach (string color in new[] { "Purple", "Red" })
+                foreach ((string tier, string prefix) in new[] { ("Simple", "$jc_"), ("Advanced", "$jc_adv_"), ("Perfect", "$jc_perfect_") })
+                    gemUpgradeChances[prefix + color.ToLowerInvariant() + "_socket"] =
+                        Config.Bind("Socket Upgrade Chances", $"{tier} {color}", 50f, $"Chance in percent that cutting the {tier} {color} gem succeeds.");
+            // The Gemcutter's Table, a prefab: inactive, so its station does not wake as a built one would.
+            API.gemcuttersTable = new GameObject("op_transmution_table");
+            API.gemcuttersTable.SetActive(false);
+            API.gemcuttersTable.AddComponent<CraftingStation>();
         }
     }
 
