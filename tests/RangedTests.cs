@@ -159,6 +159,12 @@ namespace CoreOverhaul.Tests
             Assert.True(point.CanAttach(wall.gameObject));
             wall.m_damages.m_pierce = HitData.DamageModifier.Immune;
             Assert.False(point.CanAttach(wall.gameObject));
+
+            // With the skill off an attach raises nothing and the reload keeps the game's time.
+            Set(GrapplingHook.SkillEnabled, false);
+            Make<GrapplingPoint>().Activate(player);
+            Assert.Equal(2f, skills.GetSkill(GrapplingHook.Skill).m_accumulator);
+            Assert.Equal(2f, Crossbow("GrapplingHook", 2f).m_itemData.GetWeaponLoadingTime());
         }
 
         [Fact]
