@@ -121,7 +121,7 @@ namespace CoreOverhaul.Tests
         {
             Set(FreeStamina.Enabled, false);
             Player player = Local();
-            player.m_blockStaminaDrain = 0f;
+            (player.m_blockStaminaDrain, player.m_blocking) = (0f, true);
             float Taken(string shield, float stamina)
             {
                 (player.m_stamina, player.m_leftItem) = (stamina, Item(shield, ItemType.Shield));
@@ -208,21 +208,20 @@ namespace CoreOverhaul.Tests
             Assert.Empty(player.GetSEMan().m_statusEffects);
         }
 
-        // Job 9. A sneak attack's bonus of 3 keeps half its part above 1 at Sneak 0, so 2.5 at Sneak 50; with Impactful
-        // Skills installed (the start installs it) the bonus stays 3.
+        // Job 9. A sneak attack's bonus of 3 keeps half its part above 1 at Sneak 0, so a 10 hit deals 20; with Impactful
+        // Skills installed (the start installs it) the bonus stays 3 and the hit deals 30.
         [Fact]
         public void SneakBonusGrowsWithSkill()
         {
             Set(Sneak.MinimumShare, 0.5f);
             Player player = Local();
-            player.m_skills.GetSkill(Skills.SkillType.Sneak).m_level = 50f;
-            Character deer = Make<Character>("Deer");
-            float Bonus()
+            float Dealt()
             {
                 HitData hit = Hit(10f, player);
                 hit.m_backstabBonus = 3f;
+                Character deer = Make<Character>("Deer");
                 deer.Damage(hit);
-                return hit.m_backstabBonus;
+                return deer.GetMaxHealth() - deer.GetHealth();
             }
             object lastFight = Traverse.Create(typeof(Combat)).Field("lastFight").GetValue();
             Traverse impactful = Traverse.Create(typeof(CoreOverhaulPlugin)).Field("impactfulSkills");
@@ -234,10 +233,10 @@ namespace CoreOverhaul.Tests
                 Traverse.Create(typeof(Combat)).Field("lastFight").SetValue(lastFight);
             });
             impactful.SetValue(null);
-            Assert.Equal(3f, Bonus());
+            Assert.Equal(30f, Dealt(), 0.001f);
             Chainloader.PluginInfos.Remove(CoreOverhaulPlugin.ImpactfulSkillsGuid);
             impactful.SetValue(null);
-            Assert.Equal(2.5f, Bonus(), 0.001f);
+            Assert.Equal(20f, Dealt(), 0.001f);
         }
 
         // Job 9, Sneak.DrainCosts and NeedsStamina: out of combat a cost is waived and an empty bar still allows one, but

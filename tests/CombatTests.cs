@@ -88,13 +88,15 @@ namespace CoreOverhaul.Tests
 
         // ---- Issue 4 ----
 
-        // A round shield raised 0.1 s before a 20-damage frontal hit: 10 × 20/40 × 1 × 1 = 5 stamina, and the game's
-        // block (another 10) does not run. A tower shield costs 0.6 of that.
+        // A round shield held down takes a 20-damage frontal hit in full. Raised 0.1 s before it: 10 × 20/40 × 1 × 1 = 5
+        // stamina, and the game's block (another 10) does not run. A tower shield costs 0.6 of that.
         [Fact]
         public void ParryAbsorbsAFrontalHit()
         {
             Set(FreeStamina.Enabled, false);
             var (player, shield) = Blocking("ShieldWood");
+            player.Damage(Hit(20));
+            Assert.Equal((20f, 100f), (player.GetMaxHealth() - player.GetHealth(), player.m_stamina));
             var hit = Hit(20);
             Assert.True(player.BlockAttack(hit, Make<Character>("Neck")));
             Assert.Equal(95f, player.m_stamina, 3);
@@ -134,6 +136,7 @@ namespace CoreOverhaul.Tests
         }
 
         // A Neck (Meadows, Block 10 needed) with size, chance and wounds set to nothing: the stand-in's Stagger body counts.
+        // Renamed a Draugr of the Swamp's typical health (Block 30, size counted), it needs as much at 40% health as healthy.
         [Fact]
         public void BlockSkillDecidesStaggers()
         {
@@ -159,6 +162,17 @@ namespace CoreOverhaul.Tests
             Assert.Equal(0, Staggers(100, ranged: true, timer: -1f)); // the game's block of a ranged hit
             attacker.Stagger(Vector3.forward); // outside a block
             Assert.Equal(["stagger", "stagger"], animation.m_triggers);
+
+            (attacker.name, attacker.m_health) = ("Draugr", 100f);
+            Set(ParryConfig.StaggerSizeLevels, 5f);
+            Set(ParryConfig.CreatureBiomes, "Draugr=Swamp");
+            Make<SpawnSystemList>().m_spawners.Add(new() { m_prefab = attacker.gameObject, m_biome = Heightmap.Biome.Swamp });
+            var scene = Make<ZNetScene>();
+            scene.m_prefabs.Add(attacker.gameObject);
+            scene.Awake();
+            Assert.Equal((0, 1), (Staggers(29), Staggers(30)));
+            attacker.Damage(Hit(60));
+            Assert.Equal((0, 1), (Staggers(29), Staggers(30)));
 
             player.m_rightItem = new ItemDrop.ItemData { m_shared = new() { m_itemType = ItemType.OneHandedWeapon } };
             player.m_rightItem.m_customData["TreasureMaps_ChampionTrait"] = "ParryStagger";

@@ -59,7 +59,7 @@ namespace CoreOverhaul.Tests
         // The health a creature loses falling from one height to another over the given seconds.
         private static float Fall(Character character, float from, float to, float seconds = 2f)
         {
-            float health = character.m_health;
+            float health = character.GetHealth();
             character.m_groundContact = false;
             character.transform.position = new Vector3(Spot.x, from, Spot.z);
             character.UpdateGroundContact(0.02f);
@@ -67,10 +67,10 @@ namespace CoreOverhaul.Tests
             character.m_groundContact = true;
             character.transform.position = new Vector3(Spot.x, to, Spot.z);
             character.UpdateGroundContact(0.02f);
-            return health - character.m_health;
+            return health - character.GetHealth();
         }
 
-        private Character Creature(float health = 100f) => Make<Character>(c => c.m_health = c.m_maxHealth = health);
+        private Character Creature(float health = 100f) => Make<Character>(c => c.m_health = health);
 
         private TombStone Tomb(long owner, long timeOfDeath)
         {
@@ -168,13 +168,15 @@ namespace CoreOverhaul.Tests
         {
             Make<ZoneSystem>(z => z.m_globalKeys.AddRange(["defeated_eikthyr", "Defeated_GDKing", "defeated_bonemass", "nomap"]));
             Assert.Equal(112f, Creature().GetMaxHealthBase(), 3);
-            Assert.Equal(100f, Make<Player>(p => p.m_maxHealth = 100f).GetMaxHealthBase(), 3);
+            Assert.Equal(100f, Make<Player>(p => p.m_health = 100f).GetMaxHealthBase(), 3);
 
             Game game = Make<Game>();
             Assert.Equal(1f, game.GetDifficultyDamageScaleEnemy(Spot), 3);
             Make<Player>();
             Make<Player>();
-            Assert.Equal(1f / 1.08f, game.GetDifficultyDamageScaleEnemy(Spot), 3);
+            var hit = new HitData { m_damage = { m_slash = 100f } };
+            Creature().Damage(hit);
+            Assert.Equal(100f / 1.08f, hit.GetTotalDamage(), 3);
             Set(Progression.TougherPerPlayer, false);
             Assert.Equal(1f, game.GetDifficultyDamageScaleEnemy(Spot), 3);
         }
@@ -198,7 +200,7 @@ namespace CoreOverhaul.Tests
                 var hit = new HitData { m_attacker = Make<Character>(c => (c.name, c.m_tamed) = (attacker, tamed)) };
                 hit.m_damage.m_slash = 100f;
                 target.Damage(hit);
-                return 1000f - target.m_health;
+                return 1000f - target.GetHealth();
             }
             Assert.Equal(110f, Lost("Charred_Melee(Clone)"), 3);
             Assert.Equal(100f, Lost("Morgen(Clone)"), 3);

@@ -20,8 +20,9 @@ public class Character : MonoBehaviour
     public bool m_crouching;
     public bool m_staggerWhenBlocked = true;
     public int m_level = 1;
+    // Base health (CreatureTier.cs, DeadRaiser.cs); a character starts at full health and damage lowers the current one.
     public float m_health = 10f;
-    public float m_maxHealth = 10f;
+    private float? m_currentHealth;
     public float m_bodyArmor;
     public HitData.DamageModifiers m_damageModifiers;
     public ZSyncAnimation m_zanim;
@@ -37,10 +38,10 @@ public class Character : MonoBehaviour
     public virtual void Awake() => s_characters.Add(this);
 
     public int GetLevel() => m_level;
-    public float GetHealth() => m_health;
-    public float GetMaxHealth() => m_maxHealth;
-    public float GetMaxHealthBase() => m_maxHealth;
-    public float GetHealthPercentage() => m_health / GetMaxHealth();
+    public float GetHealth() => m_currentHealth ?? GetMaxHealth();
+    public float GetMaxHealth() => GetMaxHealthBase();
+    public float GetMaxHealthBase() => m_health;
+    public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
     public bool IsBoss() => m_boss;
     public bool IsPlayer() => this is Player;
     public bool IsTamed() => m_tamed;
@@ -65,13 +66,16 @@ public class Character : MonoBehaviour
     // The game sends the hit to the owner's RPC_Damage; here the one local machine handles it at once.
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
-    // Blocks, applies armor, then lowers health (Armor.cs, Shields.2.cs).
+    // Applies the sneak attack bonus (Sneak.cs) and, on a creature, the difficulty scale (18_progression.cs); blocks
+    // while blocking, applies armor, then lowers health (Armor.cs, Shields.2.cs).
     public void RPC_Damage(long sender, HitData hit)
     {
         if (IsDead()) return;
-        if (this is Humanoid humanoid) humanoid.BlockAttack(hit, hit.GetAttacker());
+        hit.ApplyModifier(hit.m_backstabBonus);
+        if (!IsPlayer() && Game.instance != null) hit.ApplyModifier(Game.instance.GetDifficultyDamageScaleEnemy(transform.position));
+        if (IsBlocking() && this is Humanoid humanoid) humanoid.BlockAttack(hit, hit.GetAttacker());
         hit.ApplyArmor(GetBodyArmor());
-        m_health -= hit.GetTotalDamage();
+        m_currentHealth = GetHealth() - hit.GetTotalDamage();
         // The hit's status effect is set up on the character (Frostfire.cs).
         if (hit.m_statusEffectHash != 0) GetSEMan().AddStatusEffect(hit.m_statusEffectHash, true);
         OnDamaged(hit);
