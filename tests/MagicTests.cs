@@ -42,10 +42,10 @@ namespace CoreOverhaul.Tests
             Player player = Local();
             player.m_foods.Add(new Player.Food { m_eitr = 5f });
             Assert.Equal(5f, Eitr(player));
-            player.GetSEMan().AddStatusEffect(medium.m_itemData.m_shared.m_consumeStatusEffect);
-            Assert.Equal(45.5f, Eitr(player));
             player.GetSEMan().AddStatusEffect(effect);
             Assert.Equal(25.5f, Eitr(player));
+            player.GetSEMan().AddStatusEffect(medium.m_itemData.m_shared.m_consumeStatusEffect);
+            Assert.Equal(45.5f, Eitr(player));
         }
 
         [Fact]
@@ -259,7 +259,7 @@ namespace CoreOverhaul.Tests
             Recipe Recipe(ItemDrop item)
             {
                 var recipe = ScriptableObject.CreateInstance<Recipe>();
-                (recipe.m_item, recipe.m_craftingStation, recipe.m_minStationLevel) = (item, galdr, 3);
+                (recipe.m_item, recipe.m_craftingStation) = (item, galdr);
                 return recipe;
             }
 

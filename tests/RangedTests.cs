@@ -142,10 +142,10 @@ namespace CoreOverhaul.Tests
             skills.Awake();
             skills.Awake();
             Assert.Same(icon, Assert.Single(skills.m_skills, def => def.m_skill == GrapplingHook.Skill).m_icon);
-            Assert.True(skills.IsSkillValid(GrapplingHook.Skill));
             Assert.Equal("Grappling Hook", Localization.instance.Localize($"$skill_{(int)GrapplingHook.Skill}"));
 
-            skills.GetSkill(GrapplingHook.Skill).m_level = 50f;
+            skills.Load(new() { [GrapplingHook.Skill] = 50f, [(Skills.SkillType)999] = 10f });
+            Assert.False(skills.m_skillData.ContainsKey((Skills.SkillType)999));
             Assert.Equal(1.5f, Crossbow("GrapplingHook", 2f).m_itemData.GetWeaponLoadingTime());
 
             var (point, other) = (Make<GrapplingPoint>(), Make<GrapplingPoint>());

@@ -197,8 +197,10 @@ namespace CoreOverhaul.Tests
             Assert.Equal([5, 0, 0, 0], Levels(recipe.m_resources[0]));
             Assert.Equal([0, 10, 0, 0], Levels(recipe.m_resources[1]));
 
-            var player = LocalPlayer(null);
-            player.OnSpawned(false);
+            var game = Make<Game>();
+            game.m_playerPrefab = Make<Player>().gameObject;
+            var player = game.SpawnPlayer(Vector3.zero);
+            made.Add(player.gameObject);
             var other = Make<Player>("Other");
             other.OnSpawned(false);
             Assert.Equal(["$item_hoe"], player.m_knownRecipes);

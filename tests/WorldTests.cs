@@ -72,12 +72,12 @@ namespace CoreOverhaul.Tests
 
         private Character Creature(float health = 100f) => Make<Character>(c => c.m_health = c.m_maxHealth = health);
 
-        private TombStone Tomb(long owner, long timeOfDeath)
+        // A tombstone of the profile's player, set up at the given network time.
+        private TombStone Tomb(double time)
         {
+            ZNet.instance.m_netTime = time;
             TombStone tomb = Make<TombStone>(also: typeof(ZNetView));
-            ZDO zdo = tomb.GetComponent<ZNetView>().GetZDO();
-            zdo.Set("owner", owner);
-            zdo.Set("timeOfDeath", timeOfDeath);
+            tomb.Setup("Me", 4242L);
             return tomb;
         }
 
@@ -122,17 +122,21 @@ namespace CoreOverhaul.Tests
             (profile.m_playerID, profile.m_haveCustomSpawnPoint) = (4242L, true);
             AccessTools.FieldRefAccess<Game, bool>("m_respawnAfterDeath")(game) = true;
             SE_Rested.s_comfortLevel = 5;
-            Tomb(4242L, 1200L).Setup("Me", 4242L);
+            Make<ZNet>();
+            (TombStone older, TombStone newest) = (Tomb(900), Tomb(1200));
 
             Player player = game.SpawnPlayer(Spot);
             made.Add(player.gameObject);
-            player.m_playerID = 4242L;
+            Assert.Equal(4242L, player.m_playerID);
             Assert.Equal(5, player.m_comfortLevel);
             Assert.Equal(300f, player.GetSEMan().GetStatusEffect(SEMan.s_statusEffectRested).m_ttl, 3);
-            Tomb(4242L, 900L).GiveBoost();
+            older.GiveBoost();
             Assert.False(player.GetSEMan().HaveStatusEffect(CorpseRun));
-            Tomb(4242L, 1200L).GiveBoost();
+            newest.GiveBoost();
             Assert.True(player.GetSEMan().HaveStatusEffect(CorpseRun));
+            Player second = game.SpawnPlayer(Spot);
+            made.Add(second.gameObject);
+            Assert.Empty(second.m_customData);
 
             player.m_skills.GetSkill(Skills.SkillType.Swords).m_level = 50f;
             player.m_skills.OnDeath();
@@ -327,19 +331,19 @@ namespace CoreOverhaul.Tests
             Assert.Equal(2f, Make<TerrainOp>(op => op.m_settings.m_levelRadius = 2f).m_settings.m_levelRadius);
 
             player.m_rightItem.m_quality = 3;
-            player.m_placementGhost = new GameObject("ghost");
-            new GameObject("_GhostOnly").transform.SetParent(player.m_placementGhost.transform);
-            made.Add(player.m_placementGhost);
+            player.m_selectedPiece = Make<Piece>();
+            new GameObject("_GhostOnly").transform.SetParent(player.m_selectedPiece.transform);
             player.SetupPlacementGhost();
+            made.Add(player.m_placementGhost);
             Assert.Equal(1.5f, player.m_placementGhost.transform.Find("_GhostOnly").localScale.x, 3);
             // A ghost without the preview child has its projectors grown, inactive ones too.
             CircleProjector circle = Make<CircleProjector>(c => c.m_radius = 2f);
             circle.gameObject.SetActive(false);
-            player.m_placementGhost = new GameObject("ghost");
-            circle.transform.SetParent(player.m_placementGhost.transform);
-            made.Add(player.m_placementGhost);
+            player.m_selectedPiece = Make<Piece>();
+            circle.transform.SetParent(player.m_selectedPiece.transform);
             player.SetupPlacementGhost();
-            Assert.Equal(3f, circle.m_radius, 3);
+            made.Add(player.m_placementGhost);
+            Assert.Equal(3f, player.m_placementGhost.GetComponentInChildren<CircleProjector>(true).m_radius, 3);
         }
     }
 }

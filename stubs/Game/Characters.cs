@@ -93,7 +93,12 @@ public class TombStone : MonoBehaviour
     private ZNetView m_nview;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
-    public void Setup(string ownerName, long ownerID) { }
+    // Stores the owner and the time of death (the network time, in ticks) on the tombstone's ZDO.
+    public void Setup(string ownerName, long ownerID)
+    {
+        m_nview.GetZDO().Set("owner", ownerID);
+        m_nview.GetZDO().Set("timeOfDeath", ZNet.instance.GetTime().Ticks);
+    }
 
     // Looting the tombstone gives the player the Corpse Run effect.
     public void GiveBoost() => Player.m_localPlayer?.GetSEMan().AddStatusEffect("CorpseRun".GetStableHashCode());

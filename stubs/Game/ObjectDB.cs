@@ -41,5 +41,6 @@ public class Recipe : ScriptableObject
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
     public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
-    public int GetRequiredStationLevel(int quality) => m_minStationLevel;
+    // Each quality above the first asks one station level more.
+    public int GetRequiredStationLevel(int quality) => m_minStationLevel + quality - 1;
 }

@@ -67,6 +67,8 @@ public class Player : Humanoid
     public bool m_dodgeInvincible;
     public int m_comfortLevel;
     public GameObject m_placementGhost;
+    // The piece selected for building (the game keeps it in the tool's piece table).
+    public Piece m_selectedPiece;
     public bool m_noPlacementCost;
     public float m_maxInteractDistance = 5f;
 
@@ -201,7 +203,8 @@ public class Player : Humanoid
 
     // Places the piece: the copy's components wake inside this call.
     public void PlacePiece(Piece piece) => Object.Instantiate(piece.gameObject, transform.position, Quaternion.identity);
-    public void SetupPlacementGhost() { }
+    // Builds the ghost of the selected piece: a copy of it.
+    public void SetupPlacementGhost() => m_placementGhost = m_selectedPiece != null ? Object.Instantiate(m_selectedPiece.gameObject) : null;
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
     {
         WearNTear wearNTear = repairPiece != null ? repairPiece.GetComponent<WearNTear>() : null;

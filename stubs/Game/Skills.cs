@@ -33,6 +33,13 @@ public class Skills : MonoBehaviour
 
     public bool IsSkillValid(SkillType type) => System.Enum.IsDefined(typeof(SkillType), type);
 
+    // Loads saved skill levels, dropping the ids IsSkillValid refuses.
+    public void Load(Dictionary<SkillType, float> levels)
+    {
+        foreach (KeyValuePair<SkillType, float> saved in levels)
+            if (IsSkillValid(saved.Key)) GetSkill(saved.Key).m_level = saved.Value;
+    }
+
     public Skill GetSkill(SkillType skillType)
     {
         if (!m_skillData.TryGetValue(skillType, out Skill skill))

@@ -22,7 +22,8 @@ public class SEMan
         return effect != null ? AddStatusEffect(effect, resetTime, itemLevel, skillLevel) : null;
     }
 
-    // Adds a copy set up on the character; an effect already present only has its time reset when asked.
+    // Adds a copy set up on the character in place of any active effect of its category; an effect already present
+    // only has its time reset when asked.
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {
         StatusEffect held = GetStatusEffect(statusEffect.NameHash());
@@ -31,6 +32,7 @@ public class SEMan
             if (resetTime) held.ResetTime();
             return held;
         }
+        if (statusEffect.m_category.Length > 0) m_statusEffects.RemoveAll(effect => effect.m_category == statusEffect.m_category);
         StatusEffect copy = statusEffect.Clone();
         copy.Setup(m_character);
         m_statusEffects.Add(copy);

@@ -17,11 +17,13 @@ public class Game : MonoBehaviour
     private void Awake() => instance = this;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
-    // Spawns the local player from m_playerPrefab at the point.
+    // Spawns the local player from m_playerPrefab at the point, with the profile's player ID, and tells it it has spawned.
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         Player player = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
         Player.m_localPlayer = player;
+        player.m_playerID = m_playerProfile.GetPlayerID();
+        player.OnSpawned(false);
         return player;
     }
 

@@ -1,4 +1,5 @@
 // Stand-in for the game's network and prefab scene, run as one local machine that owns everything: ZDO values stay in memory.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -6,9 +7,12 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public long m_worldUID;
+    // The network time in seconds; tests set it.
+    public double m_netTime;
 
     private void Awake() => instance = this;
     public long GetWorldUID() => m_worldUID;
+    public DateTime GetTime() => new DateTime(TimeSpan.FromSeconds(m_netTime).Ticks);
 }
 
 // Every view owns its own ZDO once awake, so it is valid from then on.

@@ -67,7 +67,7 @@ namespace UnityEngine
         }
 
         // Copies a game object with its children and components (or a lone object) member-wise. References to objects
-        // of the copied hierarchy are pointed at their copies, and lists and arrays are copied, not shared.
+        // of the copied hierarchy are pointed at their copies, and lists, arrays and dictionaries are copied, not shared.
         private static T Copy<T>(T original, Transform parent, bool worldPositionStays, out GameObject root) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -114,6 +114,12 @@ namespace UnityEngine
                     {
                         IList copy = (IList)Activator.CreateInstance(value.GetType());
                         foreach (object item in list) copy.Add(Mapped(item, map));
+                        field.SetValue(target, copy);
+                    }
+                    else if (value is IDictionary dictionary && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>))
+                    {
+                        IDictionary copy = (IDictionary)Activator.CreateInstance(value.GetType());
+                        foreach (DictionaryEntry entry in dictionary) copy.Add(Mapped(entry.Key, map), Mapped(entry.Value, map));
                         field.SetValue(target, copy);
                     }
                     else if (value is Object || Serialized(value))
