@@ -27,20 +27,27 @@ namespace CoreOverhaul.Tests
             Time.unscaledTime += 2f;
         }
 
-        // Job 1: one swing repairs the damaged pieces in the radius (6 m at level 1), pays once and reports once;
-        // with nothing left it says so, and outside build mode the vanilla single repair runs. Stamina is only paid
-        // with free stamina out of combat off.
+        // Job 1: one swing repairs the damaged pieces in the radius (6 m at level 1), pays once and reports once,
+        // playing effects for at most MaxEffectsPerSwing of them; with nothing left it says so, and outside build
+        // mode the vanilla single repair runs. Stamina is only paid with free stamina out of combat off.
         [Fact]
         public void AreaRepair()
         {
             Set(FreeStamina.Enabled, false);
+            Set(HammerRepair.MostEffects, 1);
             Player player = Builder();
             ItemDrop.ItemData hammer = Hammer();
             WearNTear hovered = Damaged(0f), near = Damaged(3f), outside = Damaged(6.5f);
+            var sparks = new EffectList { m_effectPrefabs = [new() { m_prefab = Prefab("spark") }] };
+            made.Add(sparks.m_effectPrefabs[0].m_prefab);
+            hovered.GetComponent<Piece>().m_placeEffect = near.GetComponent<Piece>().m_placeEffect = sparks;
             player.m_hoveringPiece = hovered.GetComponent<Piece>();
             player.Repair(hammer, player.m_hoveringPiece);
             Assert.Equal((1f, 1f, 0.5f), (hovered.m_healthPercentage, near.m_healthPercentage, outside.m_healthPercentage));
             Assert.Equal((90f, 99f), (player.m_stamina, hammer.m_durability));
+            GameObject[] played = Resources.FindObjectsOfTypeAll<GameObject>().Where(o => o.name == "spark(Clone)").ToArray();
+            made.AddRange(played);
+            Assert.Single(played);
             Assert.Equal(["swing"], player.m_zanim.m_triggers);
             Assert.Equal(["Repaired 2 pieces"], player.m_messages);
 
@@ -51,6 +58,27 @@ namespace CoreOverhaul.Tests
             player.m_placeMode = false;
             player.Repair(hammer, first.GetComponent<Piece>());
             Assert.Equal((1f, 0.5f), (first.m_healthPercentage, second.m_healthPercentage));
+        }
+
+        // The circle is centred on the hovered piece, or on the player when RepairCenter is Player; HoveredPiece
+        // repairs nothing while no piece is hovered.
+        [Fact]
+        public void AreaRepairCentres()
+        {
+            Player player = Builder();
+            WearNTear mine = Damaged(-5f), aimed = Damaged(10f);
+            player.m_hoveringPiece = aimed.GetComponent<Piece>();
+            Set(HammerRepair.Center, RepairCenter.Player);
+            player.Repair(Hammer(), null);
+            Assert.Equal((1f, 0.5f), (mine.m_healthPercentage, aimed.m_healthPercentage));
+            Set(HammerRepair.Center, RepairCenter.HoveredPieceOrPlayer);
+            player.Repair(Hammer(), null);
+            Assert.Equal(1f, aimed.m_healthPercentage);
+
+            Set(HammerRepair.Center, RepairCenter.HoveredPiece);
+            (player.m_hoveringPiece, mine.m_healthPercentage) = (null, 0.5f);
+            player.Repair(Hammer(), null);
+            Assert.Equal(0.5f, mine.m_healthPercentage);
         }
 
         // PerPiece pays for each piece, nearest first, and stops when the stamina runs out.
@@ -95,7 +123,7 @@ namespace CoreOverhaul.Tests
         }
 
         // Job 2: ObjectDB.Awake makes the hammer upgradeable to level 4, and a level 4 hammer reaches 9 m where
-        // level 3 reaches 8 m.
+        // level 3 reaches 8 m; HammerUpgrades off puts the vanilla level and recipe back.
         [Fact]
         public void HammerUpgradeLevels()
         {
@@ -118,6 +146,9 @@ namespace CoreOverhaul.Tests
             hammer.m_itemData.m_quality = 4;
             player.Repair(hammer.m_itemData, null);
             Assert.Equal(1f, piece.m_healthPercentage);
+
+            Set(HammerRepair.Upgrades, false);
+            Assert.Equal((1, "Wood"), (hammer.m_itemData.m_shared.m_maxQuality, recipe.m_resources.Single().m_resItem.name));
         }
 
         // Job 3.

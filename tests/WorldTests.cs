@@ -142,6 +142,13 @@ namespace CoreOverhaul.Tests
             player.m_skills.OnDeath();
             Assert.Equal(50f, player.m_skills.GetSkillLevel(Skills.SkillType.Swords));
             Assert.True(player.HardDeath());
+
+            // A database copied in brings its own vanilla Corpse Run, shortened too.
+            ObjectDB copied = Prefab("ObjectDB").AddComponent<ObjectDB>();
+            made.Add(copied.gameObject);
+            copied.m_StatusEffects.Add(Effect<StatusEffect>("CorpseRun", 50f));
+            db.CopyOtherDB(copied);
+            Assert.Equal(25f, db.GetStatusEffect(CorpseRun).m_ttl);
         }
 
         // Settings off give the game's own Corpse Run and skill loss back; a spawn that follows no death brings no Rested.
@@ -172,6 +179,9 @@ namespace CoreOverhaul.Tests
         {
             Make<ZoneSystem>(z => z.m_globalKeys.AddRange(["defeated_eikthyr", "Defeated_GDKing", "defeated_bonemass", "nomap"]));
             Assert.Equal(112f, Creature().GetMaxHealthBase(), 3);
+            // A BossKeys change recounts at once, within the second the count is kept.
+            Set(Progression.BossKeys, "defeated_eikthyr");
+            Assert.Equal(104f, Creature().GetMaxHealthBase(), 3);
             Assert.Equal(100f, Make<Player>(p => p.m_health = 100f).GetMaxHealthBase(), 3);
 
             Game game = Make<Game>();
