@@ -96,6 +96,14 @@ namespace CoreOverhaul.Tests
             Assert.True(gui.CanRepair(staff));
             staff.m_quality = 3;
             Assert.False(gui.CanRepair(staff));
+
+            // Each staff's costs reach its recipe per level, a pair without an amount dropped; off, the vanilla recipe is back.
+            Set(EarlyMagic.DeadRaiserUpgradeCosts, "2=Silver,Eitr:4; 3=Eitr:8");
+            Set(EarlyMagic.EmberStaffUpgradeCosts, "2=Eitr:6");
+            Assert.Equal([0, 4, 8, 0], Levels(recipe));
+            Assert.Equal([0, 6, 0, 0], Levels(W.Db.m_recipes[1]));
+            Set(EarlyMagic.ForgeUpgrades, false);
+            Assert.Equal((W.Galdr, 2, 0), (recipe.GetRequiredStation(2), recipe.GetRequiredStationLevel(2), recipe.m_resources.Length));
         }
 
         [Fact]
@@ -200,6 +208,8 @@ namespace CoreOverhaul.Tests
         private static ItemDrop.ItemData Staff(ItemDrop prefab, int quality) =>
             new() { m_shared = prefab.m_itemData.m_shared, m_quality = quality, m_dropPrefab = prefab.gameObject };
 
+        private static int[] Levels(Recipe recipe) => [.. Enumerable.Range(1, 4).Select(recipe.m_resources.Single().GetAmount)];
+
         private static ItemDrop Mead(string name) => W.Db.GetItemPrefab(name).GetComponent<ItemDrop>();
 
         private static (int, int, string, string) Sold(Trader trader, ItemDrop item) =>
@@ -264,7 +274,7 @@ namespace CoreOverhaul.Tests
             }
 
             ObjectDB db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
-            db.m_items.AddRange(new[] { minor, Item("MeadEitrLingering", "$item_meadeitrlingering"), raiser, embers }.Select(d => d.gameObject));
+            db.m_items.AddRange(new[] { minor, Item("MeadEitrLingering", "$item_meadeitrlingering"), raiser, embers, Item("Eitr", "$item_eitr") }.Select(d => d.gameObject));
             db.m_recipes.AddRange([Recipe(raiser), Recipe(embers)]);
             scene.Awake();
             return new World(db, scene, haldor, forge, galdr, minor, raiser, embers, db.m_recipes[0], armour, sword);

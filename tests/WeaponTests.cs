@@ -59,6 +59,9 @@ namespace CoreOverhaul.Tests
             var hit = Hit(Creature(), player);
             Assert.Equal(150f, hit.m_damage.m_slash, 3);
             Assert.Equal([(DamageText.TextType.Bonus, hit.m_point, "Critical!")], text.m_shown);
+            // A sliver of skill: a chance above 0 that no roll meets, so the crit is missed.
+            player.m_skills.GetSkill(Skills.SkillType.Swords).m_level = 1e-30f;
+            Assert.Equal((75f, 1), (Hit(Creature(), player).m_damage.m_slash, text.m_shown.Count));
         }
 
         [Fact]
@@ -133,7 +136,7 @@ namespace CoreOverhaul.Tests
             Assert.Equal(1f, animator.speed);
         }
 
-        // Frozen is registered once per database; a hit freezes the creature for FreezeSeconds, or ignites it.
+        // Frozen is registered once per database; a hit freezes the creature (no boss while FreezeBosses is off) for FreezeSeconds, or ignites it.
         [Fact]
         public void FrostfireFreezesOrIgnites()
         {
@@ -155,6 +158,10 @@ namespace CoreOverhaul.Tests
             Set(Frostfire.FreezeSeconds, 3f);
             Assert.Equal(frozen.NameHash(), Hit(creature, player).m_statusEffectHash);
             Assert.Equal(3f, creature.m_freezeFrameDuration);
+            var boss = Creature();
+            boss.m_boss = true;
+            Set(Frostfire.FreezeBosses, false);
+            Assert.Equal(0, Hit(boss, player).m_statusEffectHash);
 
             Set(Frostfire.FreezeChance, 0f);
             Set(Frostfire.IgniteChance, 1f);
