@@ -136,7 +136,8 @@ namespace CoreOverhaul.Tests
         }
 
         // A Neck (Meadows, Block 10 needed) with size, chance and wounds set to nothing: the stand-in's Stagger body counts.
-        // Renamed a Draugr of the Swamp's typical health (Block 30, size counted), it needs as much at 40% health as healthy.
+        // Renamed a Draugr of the Swamp's typical health (Block 30, size counted; the upper middle of Blob 50 and Draugr 100),
+        // it needs as much at 40% health as healthy.
         [Fact]
         public void BlockSkillDecidesStaggers()
         {
@@ -147,6 +148,7 @@ namespace CoreOverhaul.Tests
             Set(ParryConfig.StaggerWoundedChance, 0f);
             var (player, _) = Blocking("ShieldWood");
             var attacker = Make<Character>("Neck");
+            attacker.m_health = 100f; // whole through the first parries' pushes, so at 40% after the hit of 60 below
             var animation = attacker.m_zanim = attacker.gameObject.AddComponent<ZSyncAnimation>();
             var blocking = player.m_skills.GetSkill(Skills.SkillType.Blocking);
             int Staggers(float skill, bool ranged = false, float timer = 0.1f)
@@ -163,16 +165,36 @@ namespace CoreOverhaul.Tests
             attacker.Stagger(Vector3.forward); // outside a block
             Assert.Equal(["stagger", "stagger"], animation.m_triggers);
 
-            (attacker.name, attacker.m_health) = ("Draugr", 100f);
+            attacker.name = "Draugr";
             Set(ParryConfig.StaggerSizeLevels, 5f);
             Set(ParryConfig.CreatureBiomes, "Draugr=Swamp");
-            Make<SpawnSystemList>().m_spawners.Add(new() { m_prefab = attacker.gameObject, m_biome = Heightmap.Biome.Swamp });
+            var blob = Make<Character>("Blob");
+            blob.m_health = 50f;
+            Make<SpawnSystemList>().m_spawners.AddRange([new() { m_prefab = attacker.gameObject, m_biome = Heightmap.Biome.Swamp }, new() { m_prefab = blob.gameObject, m_biome = Heightmap.Biome.Swamp }]);
             var scene = Make<ZNetScene>();
-            scene.m_prefabs.Add(attacker.gameObject);
+            scene.m_prefabs.AddRange([attacker.gameObject, blob.gameObject]);
             scene.Awake();
             Assert.Equal((0, 1), (Staggers(29), Staggers(30)));
             attacker.Damage(Hit(60));
             Assert.Equal((0, 1), (Staggers(29), Staggers(30)));
+
+            // Two stars make 200 health, one doubling over the Swamp's typical 100: 5 levels more.
+            attacker.m_level = 2;
+            Assert.Equal((0, 1), (Staggers(34), Staggers(35)));
+            // The unparsable pair is skipped and the later Swamp pair wins: 45 + 5.
+            Set(ParryConfig.StaggerSkill, "Swamp=20,Swamp=45,Swamp=x");
+            Assert.Equal((0, 1), (Staggers(49), Staggers(50)));
+            // Rolled 1000 times: Block 40 is halfway into the 20 levels below 50, so half the near chance 1; at Block 0
+            // the 60% of health lost gives that share of the wounded chance 1.
+            int Rolls(float skill) => Enumerable.Range(0, 1000).Sum(_ => Staggers(skill));
+            Set(ParryConfig.StaggerNearChance, 1f);
+            Assert.InRange(Rolls(40), 400, 600);
+            Set(ParryConfig.StaggerNearChance, 0f);
+            Set(ParryConfig.StaggerWoundedChance, 1f);
+            Assert.InRange(Rolls(0), 500, 700);
+            Set(ParryConfig.StaggerWoundedChance, 0f);
+            Set(ParryConfig.StaggerSkill, "Meadows=10");
+            Assert.Equal((0, 1), (Staggers(4), Staggers(5))); // the Swamp left out needs 0, plus size
 
             player.m_rightItem = new ItemDrop.ItemData { m_shared = new() { m_itemType = ItemType.OneHandedWeapon } };
             player.m_rightItem.m_customData["TreasureMaps_ChampionTrait"] = "ParryStagger";
