@@ -80,8 +80,8 @@ namespace CoreOverhaul
         private static int harpooning;
 
         /// <summary>
-        /// True while Player.UpdateStats runs; every stamina use inside that window is treated as
-        /// the over encumbered drain.
+        /// True while Player.UpdateStats runs; a stamina use inside that window is sneaking's own
+        /// drain while crouching (Sneak.DrainCosts), and otherwise the over encumbered drain.
         /// </summary>
         internal static bool overweightDrain;
         /// <summary>
