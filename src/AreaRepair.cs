@@ -87,6 +87,7 @@ internal static class AreaRepair
     int repaired = 0;
     int wrongStation = 0;
     int warded = 0;
+    bool unpaid = false;
     string station = null;
     Piece last = null;
 
@@ -126,6 +127,7 @@ internal static class AreaRepair
       // One unaffordable repair ends the whole pass; nothing further is tried.
       if (perPiece && !CanAfford(player, tool, stamina))
       {
+        unpaid = true;
         break;
       }
 
@@ -182,7 +184,7 @@ internal static class AreaRepair
       PrivateArea.CheckAccess(center, radius, true, false);
       player.Message(MessageHud.MessageType.Center, WardBlocked);
     }
-    else
+    else if (!unpaid)
     {
       player.Message(MessageHud.MessageType.TopLeft, hovered != null
         ? hovered.m_name + NothingToRepair : NothingNearby);

@@ -151,7 +151,8 @@ namespace CoreOverhaul
                     continue;
                 }
 
-                originals[piece] = piece.m_craftingStation;
+                // A name listed twice keeps the station from its first pass, not the null it left.
+                originals.TryAdd(piece, piece.m_craftingStation);
 
                 piece.m_craftingStation = null;
             }

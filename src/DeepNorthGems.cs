@@ -79,7 +79,7 @@ internal static class DeepNorthGems
             }
 
             // Applying twice would gem every upgrade twice over.
-            if (recipe.m_resources.Any(costs.ContainsKey))
+            if (recipe.m_resources.Any(requirement => requirement != null && costs.ContainsKey(requirement)))
             {
                 continue;
             }

@@ -113,8 +113,8 @@ namespace CoreOverhaul
         }
 
         /// <summary>
-        /// Name of the item now in the Coal slot, so a later change can find and replace it. It
-        /// stays null until the first swap.
+        /// Name of the item now in the Coal slot. It stays null until the first swap, so Coal's
+        /// amount is read only then.
         /// </summary>
         private static string swappedIn;
         /// <summary>
@@ -122,6 +122,11 @@ namespace CoreOverhaul
         /// it.
         /// </summary>
         private static int originalAmount;
+        /// <summary>
+        /// The requirement the swap moved, so the recipe's own requirement for the same item is
+        /// never taken for it.
+        /// </summary>
+        private static Piece.Requirement swappedSlot;
 
         internal static void ApplyPoisonMead()
         {
@@ -156,9 +161,9 @@ namespace CoreOverhaul
                 }
 
                 string current = requirement.m_resItem.name;
-                // Matches Coal or whatever an earlier call swapped in, so repeated calls keep
-                // working on the same slot.
-                if (current != ReplacedIngredient && current != swappedIn)
+                // Matches Coal or the slot an earlier call swapped, so repeated calls keep working on
+                // the same slot.
+                if (current != ReplacedIngredient && requirement != swappedSlot)
                 {
                     continue;
                 }
@@ -171,6 +176,7 @@ namespace CoreOverhaul
                 }
 
                 requirement.m_resItem = ingredient;
+                swappedSlot = requirement;
                 // Coal gets its captured amount back. Any other item takes the configured count,
                 // for example 5 Pukeberries.
                 requirement.m_amount = ingredient.name == ReplacedIngredient && originalAmount > 0 ? originalAmount : PoisonMeadIngredientAmount.Value;

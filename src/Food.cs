@@ -143,20 +143,25 @@ namespace CoreOverhaul
             PulledBearStamina.SettingChanged += delegate { ApplyPulledBear(); };
         }
 
-        // Track which item the base currently takes so the recipe can be put back to Coal on
-        // opt-out, and so the originals are only read once no matter how many times it's applied.
+        // Track which item the base currently takes, so the originals are only read once no matter
+        // how many times it's applied.
         private static string swappedIn;
         /// <summary>
         /// Requirement amount Coal had when it was first seen, restored whenever Coal goes back in.
         /// </summary>
         private static int originalAmount;
+        /// <summary>
+        /// The requirement the swap moved, so a recipe's own requirement for the same item is never
+        /// taken for it.
+        /// </summary>
+        private static Piece.Requirement swappedSlot;
 
         /// <summary>
         /// Points the poison mead base's Coal requirement at the wanted item, or back at Coal. With
         /// the defaults, the first run finds Coal, stores its amount, sets 5 Pukeberries and leaves
         /// swappedIn as Pukeberries. Turning the setting off makes Coal the wanted item, and the
-        /// loop then matches the Pukeberries requirement through swappedIn and restores Coal with
-        /// the stored amount.
+        /// loop then matches the moved requirement through swappedSlot and restores Coal with the
+        /// stored amount.
         /// </summary>
         internal static void ApplyPoisonMead()
         {
@@ -205,9 +210,9 @@ namespace CoreOverhaul
                 }
 
                 string current = resource.m_resItem.name;
-                // Only the requirement currently holding Coal or the swapped-in item is touched;
-                // the recipe's other ingredients stay as they are.
-                if (current != ReplacedIngredient && current != swappedIn)
+                // Only the requirement currently holding Coal or the one swapped earlier is touched;
+                // the recipe's other ingredients stay as they are, even the same item.
+                if (current != ReplacedIngredient && resource != swappedSlot)
                 {
                     continue;
                 }
@@ -219,13 +224,13 @@ namespace CoreOverhaul
                     originalAmount = resource.m_amount;
                 }
                 resource.m_resItem = replacement;
+                swappedSlot = resource;
                 // Coal goes back with its stored amount; any other item takes the configured
                 // count, including when one replacement is swapped straight for another.
                 resource.m_amount = replacement.name == ReplacedIngredient && originalAmount > 0
                     ? originalAmount : PoisonMeadIngredientAmount.Value;
             }
-            // Stores the prefab name, the same kind of value that m_resItem.name is compared
-            // against on the next run.
+            // Stores the prefab name; set from the first run on, so Coal's amount is read only then.
             swappedIn = replacement.name;
         }
 

@@ -231,6 +231,7 @@ namespace CoreOverhaul
             int repaired = 0;
             int blockedByStation = 0;
             int blockedByWard = 0;
+            bool unpaid = false;
             string station = null;
             Piece lastRepaired = null;
 
@@ -279,6 +280,7 @@ namespace CoreOverhaul
                 // piece would cost the same amount.
                 if (perPiece && !CanAfford(player, tool, stamina))
                 {
+                    unpaid = true;
                     break;
                 }
 
@@ -337,7 +339,7 @@ namespace CoreOverhaul
             }
 
             // Only the first matching message is shown, in this order: repairs, a missing station,
-            // a ward, then nothing to repair.
+            // a ward, then nothing to repair unless a piece was left for want of payment.
             if (blockedByStation > 0)
             {
                 string name = station != null ? Localization.instance.Localize(station) : AnyStation;
@@ -352,6 +354,11 @@ namespace CoreOverhaul
                 // the repair.
                 PrivateArea.CheckAccess(center, radius, flash: true, wardsOnly: false);
                 player.Message(MessageHud.MessageType.Center, WardBlocked);
+                return;
+            }
+
+            if (unpaid)
+            {
                 return;
             }
 

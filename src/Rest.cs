@@ -99,7 +99,7 @@ internal static class Building
                 CoreOverhaulPlugin.Log.LogWarning("No buildable piece called " + name + " was found.");
                 continue;
             }
-            originals[piece] = piece.m_craftingStation;
+            originals.TryAdd(piece, piece.m_craftingStation);
             piece.m_craftingStation = null;
         }
     }
