@@ -10,7 +10,7 @@ using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace CoreOverhaul.Tests
 {
-    // Armor, shields, auto shield, set bonuses, sneak and specialization (issue 5), each through the game call it patches.
+    // Armor, shields, auto shield, set bonuses, sneak and specialization, each through the game call it patches.
     public class ArmorTests : Scene
     {
         // Job 1. A player's 40 armor blocks a share: 100 -> 66.67, 10 -> 2.5 (capped at 75%). A creature, a hit

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CoreOverhaul.Tests
 {
-    // Hammer area repair, linked stations and the cartography table (issue 11), through the game's own calls.
+    // Hammer area repair, linked stations and the cartography table, through the game's own calls.
     public class BaseTests : Scene
     {
         // Far from anything other tests build, so piece and station searches see only this test's objects.

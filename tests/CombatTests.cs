@@ -10,10 +10,10 @@ using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace CoreOverhaul.Tests
 {
-    // Issue 3 (plug-in start, server sync, upgrade preview) and issue 4 (parry, blocking, kick, combat state).
+    // Plug-in start, server sync and upgrade preview, then parry, blocking, kick and combat state.
     public class CombatTests : Scene
     {
-        // ---- Issue 3 ----
+        // ---- Start, server sync, upgrade preview ----
 
         // After an update the cfg still holds values under old sections (Started): the start reads them in as orphans and
         // Awake's carry-over step (MoveRenamedSettings) moves each to the section its feature binds, the old ones gone.
@@ -86,7 +86,7 @@ namespace CoreOverhaul.Tests
             Assert.Equal("\n$inventory_slash: 59.5", gui.m_recipeDecription.text);
         }
 
-        // ---- Issue 4 ----
+        // ---- Parry, blocking, kick, combat state ----
 
         // A round shield held down takes a 20-damage frontal hit in full. Raised 0.1 s before it: 10 × 20/40 × 1 × 1 = 5
         // stamina, and the game's block (another 10) does not run. A tower shield costs 0.6 of that.

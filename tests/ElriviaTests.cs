@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CoreOverhaul.Tests
 {
-    // Elrivia UI integrations (issue 13). The start installs Elrivia's stand-in with its plug-in disabled; each test
+    // Elrivia UI integrations. The start installs Elrivia's stand-in with its plug-in disabled; each test
     // turns it on (ElriviaState.Running) and everything it changes is put back.
     public class ElriviaTests : Scene
     {

@@ -7,7 +7,7 @@ using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace CoreOverhaul.Tests
 {
-    // Early magic: eitr meads, Haldor's stock, forge upgrades, Dead Raiser, Staff of Embers and the reset command (issue 8).
+    // Early magic: eitr meads, Haldor's stock, forge upgrades, Dead Raiser, Staff of Embers and the reset command.
     public class MagicTests : Scene
     {
         // The meads and summons are built once per process, so every test shares one world.

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CoreOverhaul.Tests
 {
-    // Stamina, equip load, weight-based inventory, Burdened and food (issue 9), through the game's own calls.
+    // Stamina, equip load, weight-based inventory, Burdened and food, through the game's own calls.
     public class StaminaTests : Scene
     {
         // Far from anything other tests build, so the combat scan sees only this test's creatures.

@@ -8,7 +8,7 @@ using AnimationState = ItemDrop.ItemData.AnimationState;
 
 namespace CoreOverhaul.Tests
 {
-    // Weapon damage, Maulclaws, two-handed weapons, Frostfire, Deep North gems and tool upgrades (issue 6).
+    // Weapon damage, Maulclaws, two-handed weapons, Frostfire, Deep North gems and tool upgrades.
     public class WeaponTests : Scene
     {
         public WeaponTests()

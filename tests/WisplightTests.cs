@@ -12,7 +12,7 @@ using GemUtils = Jewelcrafting.Utils;
 
 namespace CoreOverhaul.Tests
 {
-    // Wisplight upgrades, with Jewelcrafting's gem mode and sockets and ZenUI's crafting panel (issue 12).
+    // Wisplight upgrades, with Jewelcrafting's gem mode and sockets and ZenUI's crafting panel.
     public class WisplightTests : Scene
     {
         // One world for the process: the Wisplight ("Demister") with its orb, its materials, its plain recipe and both stations.

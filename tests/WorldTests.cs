@@ -12,7 +12,7 @@ using Biome = Heightmap.Biome;
 
 namespace CoreOverhaul.Tests
 {
-    // Fall damage, respawn, world progression, Ashlands, resting, paths, building and terrain tools (issue 10).
+    // Fall damage, respawn, world progression, Ashlands, resting, paths, building and terrain tools.
     public class WorldTests : Scene
     {
         // Far from anything other tests build, so player counts and biomes see only this test's objects.

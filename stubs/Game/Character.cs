@@ -66,7 +66,7 @@ public class Character : MonoBehaviour
     // The game sends the hit to the owner's RPC_Damage; here the one local machine handles it at once.
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
-    // Applies the sneak attack bonus (Sneak.cs) and, on a creature, the difficulty scale (18_progression.cs); blocks
+    // Applies the sneak attack bonus (Sneak.cs) and, on a creature, the difficulty scale (Progression.cs); blocks
     // while blocking, applies armor, then lowers health (Armor.cs, Shields.2.cs).
     public void RPC_Damage(long sender, HitData hit)
     {
