@@ -92,7 +92,7 @@ internal static class ParryPatch
 			if (!ParryConfig.ParryNegatesDamage.Value) return true; // Stock handling.
 			// A positive dot means the hit travels the same way the player faces, so it came from
 			// behind. A hit from straight ahead gives -1 and goes on.
-			if (Vector3.Dot(hit.m_dir, __instance.transform.forward) > 0f) return true; // No vanilla block check unless the hit comes from the front.
+			if (Vector3.Dot(hit.m_dir, __instance.transform.forward) > Behind) return true; // No vanilla block check unless the hit comes from the front.
 			if (CurrentBlocker.Invoke(__instance, null) is not ItemDrop.ItemData blocker) return true; // No blocker.
 
 			// Fists don't parry unless the config allows it.
@@ -103,7 +103,7 @@ internal static class ParryPatch
 			}
 			// Unless every blocker may parry, only shields and blockers with a timed block bonus
 			// above 1 go further.
-			if (!ParryConfig.AnyBlockerCanParry.Value && blocker.m_shared.m_timedBlockBonus <= 1f && !Shields.IsShield(blocker)) return true;
+			if (!ParryConfig.AnyBlockerCanParry.Value && blocker.m_shared.m_timedBlockBonus <= NoTimedBlockBonus && !Shields.IsShield(blocker)) return true;
 
 			float remaining = BlockTimer(__instance);
 			if (remaining == NoBlockTimer) return true;
@@ -274,7 +274,7 @@ internal static class ParryPatch
 
 		// Perfect block stamina and status effects.
 		float regain = blocker.m_shared.m_perfectBlockStaminaRegen;
-		if (regain > 0f) player.AddStamina(regain);
+		if (regain > NoStamina) player.AddStamina(regain);
 
 		// The blocker's own perfect block effect takes precedence over the player's.
 		StatusEffect status = blocker.m_shared.m_perfectBlockStatusEffect != null ? blocker.m_shared.m_perfectBlockStatusEffect : player.m_perfectBlockStatusEffect;
@@ -287,7 +287,7 @@ internal static class ParryPatch
 			// attacker without staggering it.
 			HitData pushback = new HitData { m_pushForce = blocker.GetDeflectionForce() * ParryPushShare, m_staggerMultiplier = NoStagger };
 			// The height is zeroed so the push stays horizontal.
-			Vector3 away = attacker.transform.position - player.transform.position; away.y = NoStagger;
+			Vector3 away = attacker.transform.position - player.transform.position; away.y = Level;
 			pushback.m_dir = away.normalized;
 			attacker.Damage(pushback);
 		}
@@ -309,7 +309,7 @@ internal static class ParryPatch
 
 		// At the maximum the blocker's attack fires once and the count returns to zero.
 		if (BlockCharges(player) < blocker.m_shared.m_maxBlockCharges) return;
-		blocker.m_shared.m_attack.StartWithoutAnimation(player, Body(player), visual, blocker, Behind);
+		blocker.m_shared.m_attack.StartWithoutAnimation(player, Body(player), visual, blocker, NoDraw);
 		BlockCharges(player) = NoLevels;
 	}
 }
