@@ -121,7 +121,7 @@ namespace CoreOverhaul
             float share = TowerStaminaShare.Value;
             float blockable = hit.GetTotalBlockableDamage();
             // With no stamina share configured or nothing blockable left, the hit stays as it is.
-            if (player == null || share <= 0f || blockable <= 0f)
+            if (player == null || share <= Nothing || blockable <= Nothing)
             {
                 return;
             }
@@ -130,7 +130,7 @@ namespace CoreOverhaul
             float cost = blockable * share * StaminaPerDamage.Value;
             float available = player.GetStamina();
             // With no stamina left, the whole hit goes to health.
-            if (available <= 0f)
+            if (available <= Nothing)
             {
                 return;
             }
@@ -156,13 +156,13 @@ namespace CoreOverhaul
                 return;
             }
             // The blocker may be a weapon or null. IsShield treats both as not a shield.
-            ItemDrop.ItemData shield = CurrentBlocker.Invoke(player, null) as ItemDrop.ItemData;
+            ItemDrop.ItemData blocker = CurrentBlocker.Invoke(player, null) as ItemDrop.ItemData;
             blocking = player;
             // Only shields skip the block reduction. Blocking with a weapon keeps the vanilla
             // reduction.
-            armorOnly = IsShield(shield) && ArmorInsteadOfBlock.Value;
-            blockCost = ShieldCost(shield);
-            if (IsTower(shield))
+            armorOnly = IsShield(blocker) && ArmorInsteadOfBlock.Value;
+            blockCost = ShieldCost(blocker);
+            if (IsTower(blocker))
             {
                 towerBlocking = player;
             }
@@ -172,11 +172,11 @@ namespace CoreOverhaul
         internal static void FinishBlock(Humanoid defender, HitData hit, bool blocked, bool vanillaBlock)
         {
             // Read before Clear wipes it.
-            Player block = towerBlocking;
+            Player towerBlocker = towerBlocking;
             Clear();
             // Marks a hit only when the vanilla block actually ran and succeeded, for the same
             // local player who raised the tower shield.
-            if (hit == null || !blocked || !vanillaBlock || block == null || block != defender)
+            if (hit == null || !blocked || !vanillaBlock || towerBlocker == null || towerBlocker != defender)
             {
                 return;
             }
