@@ -201,10 +201,10 @@ internal static class Armor
         GameObject hover = new(ElriviaHoverName, typeof(RectTransform), typeof(Image), typeof(UITooltip), typeof(ElriviaArmorHover));
         hover.transform.SetParent(armor.transform, false);
 
-        Image hit = hover.GetComponent<Image>();
+        Image hitArea = hover.GetComponent<Image>();
         // Transparent, so the rectangle catches the hover without hiding the number.
-        hit.color = Color.clear;
-        hit.raycastTarget = true;
+        hitArea.color = Color.clear;
+        hitArea.raycastTarget = true;
         hover.GetComponent<ElriviaArmorHover>().Stats = armor;
     }
 
@@ -361,9 +361,9 @@ internal sealed class ElriviaArmorHover : MonoBehaviour
             return;
         }
 
-        TMP_TextInfo text = this.Stats.textInfo;
+        TMP_TextInfo info = this.Stats.textInfo;
         // An empty label, or one not laid out yet, has no lines and gets no hover.
-        bool showing = text is { lineCount: > 0 };
+        bool showing = info is { lineCount: > 0 };
 
         // No rectangle behind an empty stat, or one the armor toggle is turned off for.
         this.hitArea.enabled = showing && Armor.PercentArmor.Value;
@@ -372,7 +372,7 @@ internal sealed class ElriviaArmorHover : MonoBehaviour
             return;
         }
 
-        TMP_LineInfo line = text.lineInfo[ArmorLine];
+        TMP_LineInfo line = info.lineInfo[ArmorLine];
         RectTransform stats = this.Stats.rectTransform;
         Rect rect = stats.rect;
 
