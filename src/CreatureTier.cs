@@ -36,7 +36,7 @@ namespace CoreOverhaul
       float typical = TypicalHealth(BiomeOf(attacker));
       // Stars multiply health. Max(1, …) keeps level 0 from zeroing it. Example: base 100 at level
       // 3 counts as 300.
-      float health = attacker.m_health * Mathf.Max(1, attacker.GetLevel());
+      float health = attacker.m_health * Mathf.Max(FirstStarLevel, attacker.GetLevel());
       if (typical <= NoHealth || health <= NoHealth) return NoLevels;
 
       float cap = ParryConfig.StaggerSizeLimit.Value;
@@ -64,20 +64,20 @@ namespace CoreOverhaul
     private static Dictionary<Heightmap.Biome, float> MeasureTypicalHealth()
     {
       var pool = new Dictionary<Heightmap.Biome, List<float>>();
-      var groups = new Dictionary<string, Heightmap.Biome>(SpawnBiomes(), StringComparer.OrdinalIgnoreCase);
+      var biomes = new Dictionary<string, Heightmap.Biome>(SpawnBiomes(), StringComparer.OrdinalIgnoreCase);
       // Overrides also bring in creatures that never spawn naturally, and move others into their
       // pinned biome.
-      foreach (KeyValuePair<string, Heightmap.Biome> pinned in Overrides()) groups[pinned.Key] = pinned.Value;
+      foreach (KeyValuePair<string, Heightmap.Biome> pinned in Overrides()) biomes[pinned.Key] = pinned.Value;
 
-      foreach (KeyValuePair<string, Heightmap.Biome> group in groups)
+      foreach (KeyValuePair<string, Heightmap.Biome> creature in biomes)
       {
-        GameObject spawner = ZNetScene.instance.GetPrefab(group.Key);
-        Character spawned = spawner != null ? spawner.GetComponent<Character>() : null;
+        GameObject prefab = ZNetScene.instance.GetPrefab(creature.Key);
+        Character spawned = prefab != null ? prefab.GetComponent<Character>() : null;
         // Bosses and prefabs with no health are left out so they do not skew a biome's typical
         // value.
         if (spawned == null || spawned.IsBoss() || spawned.m_health <= NoHealth) continue;
 
-        if (!pool.TryGetValue(group.Value, out List<float> healths)) pool[group.Value] = healths = new List<float>();
+        if (!pool.TryGetValue(creature.Value, out List<float> healths)) pool[creature.Value] = healths = new List<float>();
         healths.Add(spawned.m_health);
       }
 
@@ -118,8 +118,7 @@ namespace CoreOverhaul
 
       // Falls back to the biome at the creature's position, or Meadows when no world generator
       // exists.
-      Vector3 point = attacker.transform.position;
-      return WorldGenerator.instance == null ? Heightmap.Biome.Meadows : WorldGenerator.instance.GetBiome(point);
+      return WorldGenerator.instance == null ? Heightmap.Biome.Meadows : WorldGenerator.instance.GetBiome(attacker.transform.position);
     }
 
     private static Dictionary<string, Heightmap.Biome> Overrides()
