@@ -19,7 +19,7 @@ namespace CoreOverhaul
         private const char ItemSeparator = ',';
         private const char AmountMark = ':';
         private const int PairParts = 2;
-        private const int NoneAtFirstLevel = 0;
+        private const int NoAmount = 0;
 
         private static readonly List<Tool> tools = new List<Tool>();
         // Level amounts keyed by the requirement object, so every code path reading an upgrade
@@ -120,19 +120,19 @@ namespace CoreOverhaul
                 Add(tool, cost, perLevel ?? new Dictionary<int, int>());
             }
 
-            foreach (KeyValuePair<string, Dictionary<int, int>> added_piece in added)
+            foreach (KeyValuePair<string, Dictionary<int, int>> addedPiece in added)
             {
-                GameObject itemPrefab = db.GetItemPrefab(added_piece.Key);
+                GameObject itemPrefab = db.GetItemPrefab(addedPiece.Key);
                 ItemDrop item = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
                 if (item == null)
                 {
-                    CoreOverhaulPlugin.Log.LogWarning(tool.Prefab + " upgrade cost item " + added_piece.Key + " was not found.");
+                    CoreOverhaulPlugin.Log.LogWarning(tool.Prefab + " upgrade cost item " + addedPiece.Key + " was not found.");
                     continue;
                 }
 
                 // An amount of 0 keeps an item that is only an upgrade cost out of the level 1
                 // craft.
-                Add(tool, new Piece.Requirement { m_resItem = item, m_amount = 0, m_recover = true }, added_piece.Value);
+                Add(tool, new Piece.Requirement { m_resItem = item, m_amount = 0, m_recover = true }, addedPiece.Value);
             }
 
             recipe.m_resources = tool.Requirements.ToArray();
@@ -174,7 +174,7 @@ namespace CoreOverhaul
                     string[] item = piece.Split(AmountMark);
                     int amount;
                     // Zero or negative amounts are skipped, as are pieces without exactly one ':'.
-                    if (item.Length != PairParts || !int.TryParse(item[1].Trim(), out amount) || amount <= NoneAtFirstLevel)
+                    if (item.Length != PairParts || !int.TryParse(item[1].Trim(), out amount) || amount <= NoAmount)
                     {
                         continue;
                     }
@@ -227,7 +227,7 @@ namespace CoreOverhaul
             }
 
             int amount;
-            return perLevel.TryGetValue(level, out amount) ? amount : NoneAtFirstLevel;
+            return perLevel.TryGetValue(level, out amount) ? amount : NoAmount;
         }
 
         private sealed class Tool

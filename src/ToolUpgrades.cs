@@ -61,7 +61,7 @@ internal static class ToolUpgrades
 	private const int PairParts = 2;
 
 	// What a resource takes at a level it has no entry for.
-	private const int NoneAtFirstLevel = 0;
+	private const int NoAmount = 0;
 
 	// Registers one tool, its config entries and the rebuild that follows them.
 	internal static void Register(string prefab, ConfigEntry<bool>? enabled, ConfigEntry<string> costs)
@@ -130,8 +130,8 @@ internal static class ToolUpgrades
 		// A resource the tool did not already cost, which takes nothing at the first level.
 		foreach (KeyValuePair<string, Dictionary<int, int>> extra in extras)
 		{
-			GameObject then = db.GetItemPrefab(extra.Key);
-			ItemDrop? match = then != null ? then.GetComponent<ItemDrop>() : null;
+			GameObject itemPrefab = db.GetItemPrefab(extra.Key);
+			ItemDrop? match = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
 			if (match == null)
 			{
 				CoreOverhaulPlugin.Log.LogWarning($"{tool.Prefab} upgrade cost item {extra.Key} was not found.");
@@ -209,7 +209,7 @@ internal static class ToolUpgrades
 		// level 3 gives 20 and level 4 gives 0.
 		if (!levelAmounts.TryGetValue(requirement, out Dictionary<int, int>? perLevel)) return vanilla;
 		if (level <= FirstLevel) return requirement.m_amount;
-		return perLevel.TryGetValue(level, out int amount) ? amount : NoneAtFirstLevel;
+		return perLevel.TryGetValue(level, out int amount) ? amount : NoAmount;
 	}
 }
 
