@@ -85,8 +85,8 @@ internal static class DeepNorthGems
             }
 
             // A line gem prefab that can't be found leaves that recipe unchanged.
-            var line = Gem(db, LineGem(recipe.m_item));
-            if (line == null)
+            var lineGem = Gem(db, LineGem(recipe.m_item));
+            if (lineGem == null)
             {
                 continue;
             }
@@ -94,9 +94,9 @@ internal static class DeepNorthGems
             // The top quality is stored with each requirement so Amount can tell which upgrade is
             // the last.
             var maxQuality = recipe.m_item.m_itemData.m_shared.m_maxQuality;
-            var line2 = Requirement(line, false, maxQuality);
+            var lineGemReq = Requirement(lineGem, false, maxQuality);
             var draumyxReq = Requirement(draumyx, true, maxQuality);
-            recipe.m_resources = recipe.m_resources.Concat(new[] { line2, draumyxReq }).ToArray();
+            recipe.m_resources = recipe.m_resources.Concat(new[] { lineGemReq, draumyxReq }).ToArray();
         }
     }
 
@@ -186,8 +186,8 @@ internal static class DeepNorthGems
         var requirement = new Piece.Requirement
         {
             m_resItem = gem,
-            m_amount = 0,
-            m_amountPerLevel = 0,
+            m_amount = NoGems,
+            m_amountPerLevel = NoGems,
             m_recover = false
         };
         // Stored under the requirement object itself; this entry is what Amount looks up and what
