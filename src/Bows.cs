@@ -213,7 +213,7 @@ namespace CoreOverhaul
         /// </summary>
         private static void Postfix(Humanoid __instance, ref float __result)
         {
-            if (Bows.SlowerWhileDrawing.Value && __instance is Player && ((Character)__instance).IsDrawingBow())
+            if (Bows.SlowerWhileDrawing.Value && __instance is Player && __instance.IsDrawingBow())
             {
                 __result *= Bows.DrawMovement.Value;
             }
