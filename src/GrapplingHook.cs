@@ -86,7 +86,7 @@ namespace CoreOverhaul
                 new ConfigDescription(
                     "Reload time multiplier at skill level 100. Level 0 is always the normal reload. " +
                     "0.5 matches the crossbow, 0.2 matches the bow's draw.",
-                    new AcceptableValueRange<float>(MinFastestReload, 1f)));
+                    new AcceptableValueRange<float>(MinFastestReload, MaxFastestReload)));
             SkillGain = plugin.BindShared(Section, "SkillGainPerShot", DefaultSkillGain,
                 new ConfigDescription(
                     "Skill experience gained each time your grappling hook hooks onto something. Missed shots give nothing.",
