@@ -99,20 +99,20 @@ namespace CoreOverhaul
                     originals[shared] = vanilla;
                 }
 
-                var reload = Rebalance.Value ? ReloadMultiplier.Value : Unchanged;
-                var damage = Rebalance.Value ? DamageMultiplier.Value : Unchanged;
+                var reloadScale = Rebalance.Value ? ReloadMultiplier.Value : Unchanged;
+                var damageScale = Rebalance.Value ? DamageMultiplier.Value : Unchanged;
 
                 // For example, a 3.5 s base with multiplier 1.3 gives 4.55 s. Changing the
                 // multiplier to 1.5 gives 5.25 s from the same base, not 4.55 × 1.5.
-                shared.m_attack.m_reloadTime = vanilla.Reload * reload;
+                shared.m_attack.m_reloadTime = vanilla.Reload * reloadScale;
                 // Cloned again on each run, so Modify scales a fresh copy and the snapshot stays
                 // unchanged.
                 shared.m_damages = vanilla.Damage.Clone();
-                shared.m_damages.Modify(damage);
+                shared.m_damages.Modify(damageScale);
                 // Without this the per-level bonus would stay at the vanilla size while the crossbow
                 // itself got heavier.
                 shared.m_damagesPerLevel = vanilla.DamagePerLevel.Clone();
-                shared.m_damagesPerLevel.Modify(damage);
+                shared.m_damagesPerLevel.Modify(damageScale);
             }
         }
 
@@ -208,7 +208,7 @@ namespace CoreOverhaul
                 return;
             // Progress only carries over to the very same item instance. If another weapon starts
             // reloading, the saved value is kept for later.
-            if (AccessTools.Field(action.GetType(), "m_item").GetValue(action) != (object)savedItem)
+            if (AccessTools.Field(action.GetType(), "m_item").GetValue(action) != savedItem)
                 return;
 
             // A restored reload never starts out already finished.
