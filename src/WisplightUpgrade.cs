@@ -379,10 +379,10 @@ namespace CoreOverhaul
             float range = baseRange;
             if (Wisplight.GemMode)
             {
-                float gematurgy = WisplightJewelcrafting.WisplightPower(player);
+                float power = WisplightJewelcrafting.WisplightPower(player);
                 // A positive gem power replaces the base radius rather than adding to it.
-                if (gematurgy > NoRange)
-                    range = gematurgy;
+                if (power > NoRange)
+                    range = power;
             }
             return range * LevelScale(EquippedLevel(player));
         }
