@@ -153,32 +153,32 @@ namespace CoreOverhaul
                 if (radius <= NoRange)
                     continue;
 
-                Vector3 ground = station.transform.position;
+                Vector3 center = station.transform.position;
                 // With 2 m spacing, a range of 20 needs ceil(125.7/2) = 63 segments, while a range
                 // of 1 gives ceil(3.1) = 4, which is raised to 8.
                 int nrOfSegments = Mathf.Max(FewestSegmentsPerCircle, Mathf.CeilToInt(FullTurn * radius / segmentSpacing));
                 float anglePerSegment = FullTurn / nrOfSegments;
                 // Dividing by this circle's radius turns the arc speed into an angle, so segments
                 // on every circle move the same distance per second.
-                float arcAngle = arcOffset + Time.time * arcSpeed / radius;
+                float startAngle = arcOffset + Time.time * arcSpeed / radius;
 
                 for (int index = 0; index < nrOfSegments; index++)
                 {
-                    float angle = arcAngle + index * anglePerSegment;
+                    float angle = startAngle + index * anglePerSegment;
                     // x uses Sin and z uses Cos, so angle 0 points along +z.
-                    Vector3 raw = ground + new Vector3(Mathf.Sin(angle) * radius, 0f, Mathf.Cos(angle) * radius);
+                    Vector3 point = center + new Vector3(Mathf.Sin(angle) * radius, 0f, Mathf.Cos(angle) * radius);
 
                     // Drawn only where no other station's circle covers it, so
                     // only the group's outer edge shows.
-                    if (CoveredByOther(raw, station, group))
+                    if (CoveredByOther(point, station, group))
                         continue;
 
                     // Without a ZoneSystem the segment stays at the station's height.
                     if (ZoneSystem.instance != null)
-                        raw.y = ZoneSystem.instance.GetSolidHeight(raw);
+                        point.y = ZoneSystem.instance.GetSolidHeight(point);
 
                     Transform segment = Segment(drawn++).transform;
-                    segment.position = raw;
+                    segment.position = point;
                     // (cos, −sin) is the derivative of (sin, cos), so each segment faces along the
                     // circle's tangent.
                     segment.rotation = Quaternion.LookRotation(
