@@ -82,7 +82,7 @@ internal static class CartographyTable
     /// <summary>
     /// Seconds spent out of reach in a row, reset whenever the player is back in reach.
     /// </summary>
-    private static float outOfRange;
+    private static float secondsOutOfRange;
 
     // Only vehicles in the area loaded around a player are available, so the shown list comes and
     // goes - the pins it's drawn with have to be added and removed to match.
@@ -148,7 +148,7 @@ internal static class CartographyTable
         Switch? read = readSwitch(mapTable);
         readPoint = read != null ? read.transform : mapTable.transform;
         tableColliders = SolidColliders(mapTable);
-        outOfRange = NotOutOfRange;
+        secondsOutOfRange = NotOutOfRange;
 
         // If the large map didn't open after all, the table's map is closed again.
         Minimap.instance.SetMapMode(Minimap.MapMode.Large);
@@ -202,7 +202,7 @@ internal static class CartographyTable
         table = null;
         readPoint = null;
         tableColliders = null;
-        outOfRange = NotOutOfRange;
+        secondsOutOfRange = NotOutOfRange;
 
         Minimap minimap = Minimap.instance;
         if (minimap == null)
@@ -251,14 +251,14 @@ internal static class CartographyTable
         // 6 m from the player's eyes.
         if (DistanceToTable(player.GetEyePoint()) <= interactDistance(player) + RangeMargin)
         {
-            outOfRange = NotOutOfRange;
+            secondsOutOfRange = NotOutOfRange;
             return false;
         }
 
         // Unscaled time keeps the grace period counting even when the game's time scale is
         // changed. At 60 frames a second, 0.5 s is about 30 frames.
-        outOfRange += Time.unscaledDeltaTime;
-        return outOfRange >= OutOfRangeGrace;
+        secondsOutOfRange += Time.unscaledDeltaTime;
+        return secondsOutOfRange >= OutOfRangeGrace;
     }
 
     // The nearest surface of the table, or where its read point is if it has no colliders of its own.
