@@ -677,7 +677,7 @@ namespace CoreOverhaul
                     continue;
                 }
 
-                bool owns = ((Humanoid)player).GetInventory().GetAllItems().Any(
+                bool owns = player.GetInventory().GetAllItems().Any(
                     item => item.m_shared.m_name == shared.m_name);
                 if (owns)
                 {
@@ -723,7 +723,7 @@ namespace CoreOverhaul
             // The recipe's m_item is never null here, because FindStaffRecipes only keeps recipes
             // whose item matched.
             ItemDrop.ItemData.SharedData shared = recipe.m_item.m_itemData.m_shared;
-            foreach (ItemDrop.ItemData item in ((Humanoid)player).GetInventory().GetAllItems())
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
             {
                 if (item.m_shared.m_name != shared.m_name || item.m_quality >= shared.m_maxQuality)
                 {
