@@ -471,20 +471,20 @@ internal static class DeadRaiser
         // Only the faction comes from the friendly skeleton; the rest of the draugr's stats stay
         // its own until Toughen scales its health.
         var character = summon.GetComponent<Character>();
-        var needed = friendly.GetComponent<Character>();
-        if (character != null && needed != null)
+        var friendlyCharacter = friendly.GetComponent<Character>();
+        if (character != null && friendlyCharacter != null)
         {
-            character.m_faction = needed.m_faction;
+            character.m_faction = friendlyCharacter.m_faction;
         }
 
-        var combat = summon.GetComponent<MonsterAI>();
+        var ai = summon.GetComponent<MonsterAI>();
         var friendlyAi = friendly.GetComponent<MonsterAI>();
-        if (combat != null && friendlyAi != null)
+        if (ai != null && friendlyAi != null)
         {
             // These AI flags take the friendly skeleton's values, so the draugr treat players and
             // their buildings as the friendly skeleton does.
-            combat.m_enableHuntPlayer = friendlyAi.m_enableHuntPlayer;
-            combat.m_attackPlayerObjects = friendlyAi.m_attackPlayerObjects;
+            ai.m_enableHuntPlayer = friendlyAi.m_enableHuntPlayer;
+            ai.m_attackPlayerObjects = friendlyAi.m_attackPlayerObjects;
         }
 
         // Each component is added if the draugr lacks it and given the friendly skeleton's
