@@ -315,7 +315,7 @@ internal static class EarlyMagic
 		// For example, level 3 of 4 gives (3-1)/(4-1) ≈ 0.67 and level 1 gives 0. A staff with a
 		// single level counts as full.
 		return highestLevel > FirstLevel
-			? Mathf.Clamp01((float)(level - FirstLevel) / (float)(highestLevel - FirstLevel))
+			? Mathf.Clamp01((float)(level - FirstLevel) / (highestLevel - FirstLevel))
 			: FullProgress;
 	}
 
@@ -644,7 +644,7 @@ internal static class EarlyMagic
 			entry = new Trader.TradeItem
 			{
 				m_prefab = item,
-				m_stack = 1,
+				m_stack = SingleItem,
 				m_buyPlayerEffects = new EffectList(),
 				m_name = "",
 				m_tooltip = ""
