@@ -90,7 +90,7 @@ internal static class DeadRaiser {
     BaseHealthCost = plugin.BindShared(magic, "DeadRaiserHealthCost",
         DefaultBaseHealthCost,
         new ConfigDescription(
-            $"Percent of your current health a level 1 Dead Raiser costs to " +
+            "Percent of your current health a level 1 Dead Raiser costs to " +
             "cast. It rises evenly with each level until it matches " +
             "vanilla's 40% at the highest level.",
             new AcceptableValueRange<float>(MinCost, MaxHealthCost)));
@@ -99,7 +99,7 @@ internal static class DeadRaiser {
         $"The skeletons a level 1 or {SecondLevel} Dead Raiser summons have " +
         "a normal skeleton's health, weapons and resistances, instead of " +
         "the much tougher skeleton the vanilla staff summons. Applies to " +
-        $"skeletons summoned from then on.");
+        "skeletons summoned from then on.");
     DraugrHealth = plugin.BindShared(magic, "DeadRaiserDraugrHealth",
         DefaultDraugrHealth,
         new ConfigDescription(
