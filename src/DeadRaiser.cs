@@ -163,7 +163,7 @@ internal static class DeadRaiser
         ApplySummons();
     }
 
-    // Sets the selected staff's costs to this level's.
+    // Sets the staff's costs back to their baseline.
     internal static void ResetCosts()
     {
         // The baseline is the level-1 cost with the cheaper costs on, or the recorded vanilla cost
