@@ -259,7 +259,7 @@ namespace CoreOverhaul
 
             startingAttack = true;
             swingOwed = drawOwed;
-            drawOwed = 0f;
+            drawOwed = NothingOwed;
             return true;
         }
 
@@ -279,9 +279,9 @@ namespace CoreOverhaul
         {
             drawing = true;
             // A bow that's idle again starts the next press with nothing held over.
-            if (player.GetAttackDrawPercentage() <= 0f)
+            if (player.GetAttackDrawPercentage() <= NotDrawn)
             {
-                drawOwed = 0f;
+                drawOwed = NothingOwed;
             }
         }
         internal static void StopDrawing() { drawing = false; }
@@ -298,11 +298,11 @@ namespace CoreOverhaul
                 return;
             }
 
-            if (swingOwed > 0f)
+            if (swingOwed > NothingOwed)
             {
                 shotOwed = swingOwed;
             }
-            swingOwed = 0f;
+            swingOwed = NothingOwed;
         }
 
         /// Charges the waived stamina of the local player's attack when it lands on a creature.
@@ -323,14 +323,14 @@ namespace CoreOverhaul
             float owed = hit.m_ranged ? shotOwed : swingOwed;
             if (hit.m_ranged)
             {
-                shotOwed = 0f;
+                shotOwed = NothingOwed;
             }
             else
             {
-                swingOwed = 0f;
+                swingOwed = NothingOwed;
             }
 
-            if (owed <= 0f)
+            if (owed <= NothingOwed)
             {
                 return;
             }
