@@ -275,16 +275,16 @@ namespace CoreOverhaul
             // Eitr wins only when it is strictly above both health and stamina, while stamina only
             // has to beat health. For example, 10 health, 30 stamina and 0 eitr gives
             // StaminaFoodDrain, and equal health and stamina drains normally.
-            ItemDrop.ItemData.SharedData info = item != null ? item.m_shared : null;
-            if (!SlowerDrain.Value || info == null)
+            ItemDrop.ItemData.SharedData shared = item != null ? item.m_shared : null;
+            if (!SlowerDrain.Value || shared == null)
             {
                 return NormalDrain;
             }
-            if (info.m_foodEitr > info.m_food && info.m_foodEitr > info.m_foodStamina)
+            if (shared.m_foodEitr > shared.m_food && shared.m_foodEitr > shared.m_foodStamina)
             {
                 return EitrFoodDrain.Value;
             }
-            if (info.m_foodStamina > info.m_food)
+            if (shared.m_foodStamina > shared.m_food)
             {
                 return StaminaFoodDrain.Value;
             }
@@ -351,7 +351,7 @@ namespace CoreOverhaul
                 float passed = before - food.m_time;
                 // A timer that didn't go down, such as one reset by eating the same food again, is
                 // left alone.
-                if (passed <= 0f)
+                if (passed <= NoDrain)
                 {
                     continue;
                 }
