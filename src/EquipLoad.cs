@@ -169,7 +169,7 @@ namespace CoreOverhaul
 
         internal static float SpeedPenalty(Player player)
         {
-            float penalty = 0f;
+            float penalty = NoPenalty;
             foreach (ItemDrop.ItemData item in player.GetInventory().GetEquippedItems())
             {
                 if (countedTypes.Contains(item.m_shared.m_itemType))
