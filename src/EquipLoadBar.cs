@@ -155,9 +155,9 @@ internal sealed class EquipLoadBar
         GameObject slot = InventoryGui.instance.m_playerGrid != null
             ? InventoryGui.instance.m_playerGrid.m_elementPrefab
             : null;
-        // The slot's own element carries the tooltip prefab the grid's tooltips are made of.
-        UITooltip element = slot != null ? slot.GetComponentInChildren<UITooltip>(true) : null;
-        if (element != null && element.m_tooltipPrefab != null) return element.m_tooltipPrefab;
+        // The slot's own tooltip carries the tooltip prefab the grid's tooltips are made of.
+        UITooltip slotTooltip = slot != null ? slot.GetComponentInChildren<UITooltip>(true) : null;
+        if (slotTooltip != null && slotTooltip.m_tooltipPrefab != null) return slotTooltip.m_tooltipPrefab;
         // Failing that, any tooltip in the inventory that has one.
         foreach (UITooltip any in InventoryGui.instance.GetComponentsInChildren<UITooltip>(true))
         {
