@@ -255,10 +255,10 @@ namespace CoreOverhaul
         {
             if (WithElrivia) return ElriviaInt(ElriviaBaseField);
 
-            if (player.TryGetUniqueKeyValue(PurchasedRowsKey, out string row)
-                && int.TryParse(row, out int height))
+            if (player.TryGetUniqueKeyValue(PurchasedRowsKey, out string kept)
+                && int.TryParse(kept, out int rows))
             {
-                return height;
+                return rows;
             }
 
             return VanillaRows;
