@@ -221,7 +221,7 @@ namespace CoreOverhaul
         private const string InstanceField = "Instance";
 
         private static bool looked;
-        private static System.Reflection.FieldInfo instance;
+        private static System.Reflection.FieldInfo instanceFieldInfo;
 
         internal static bool Running
         {
@@ -232,12 +232,12 @@ namespace CoreOverhaul
                     // Set before the lookup, so a failed lookup is not retried on later reads.
                     looked = true;
                     Type type = ModTypes.Find(Assembly, PluginType);
-                    instance = type != null ? AccessTools.Field(type, InstanceField) : null;
+                    instanceFieldInfo = type != null ? AccessTools.Field(type, InstanceField) : null;
                 }
                 // Only the field is cached. The instance and its enabled flag are read on every
                 // call, so a later disable shows. Unity's null check also treats a destroyed
                 // plugin as not running.
-                Behaviour plugin = instance?.GetValue(null) as Behaviour;
+                Behaviour plugin = instanceFieldInfo?.GetValue(null) as Behaviour;
                 return plugin != null && plugin.enabled;
             }
         }

@@ -25,15 +25,15 @@ namespace CoreOverhaul
                 {
                     looked = true;
                     var type = ModTypes.Find(Assembly, PluginType);
-                    instance = type != null ? AccessTools.Field(type, InstanceField) : null;
+                    instanceFieldInfo = type != null ? AccessTools.Field(type, InstanceField) : null;
                 }
-                var plugin = instance?.GetValue(null) as Behaviour;
+                var plugin = instanceFieldInfo?.GetValue(null) as Behaviour;
                 // The first test checks the reference; the second uses Unity's overloaded
                 // equality, which is false for a destroyed object.
                 return plugin is not null && plugin != null && plugin.enabled;
             }
         }
         private static bool looked;
-        private static FieldInfo instance;
+        private static FieldInfo instanceFieldInfo;
     }
 }
