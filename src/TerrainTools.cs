@@ -67,7 +67,7 @@ namespace CoreOverhaul
 
             // With the default 0.25, level 4 gives 1 + 0.25 × 3 = 1.75 and level 1 gives 1. A
             // quality of 0 or below is treated as level 1.
-            return NormalSize + GrowthPerLevel.Value * (Mathf.Max(FirstLevel, tool.m_quality) - 1);
+            return NormalSize + GrowthPerLevel.Value * (Mathf.Max(FirstLevel, tool.m_quality) - FirstLevel);
         }
 
         private static float placingScale = NormalSize;
