@@ -21,13 +21,13 @@ namespace CoreOverhaul
     [BepInDependency(TreasureMapsGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("org.bepinex.plugins.jewelcrafting", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("MidngightsFX.DvergerAutomation", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInIncompatibility("com.drabevex.parryrework")]
-    [BepInIncompatibility("com.drabevex.grapplehookskill")]
-    [BepInIncompatibility("com.drabevex.keeploaded")]
-    [BepInIncompatibility("com.drabevex.hammerrepairradius")]
-    [BepInIncompatibility("com.drabevex.wisplightupgrades")]
-    [BepInIncompatibility("com.drabevex.linkedstations")]
-    [BepInIncompatibility("com.drabevex.nomapcartographytable")]
+    [BepInIncompatibility(ParryReworkGuid)]
+    [BepInIncompatibility(GrappleHookSkillGuid)]
+    [BepInIncompatibility(KeepLoadedGuid)]
+    [BepInIncompatibility(HammerRepairRadiusGuid)]
+    [BepInIncompatibility(WisplightUpgradesGuid)]
+    [BepInIncompatibility(LinkedStationsGuid)]
+    [BepInIncompatibility(NoMapCartographyTableGuid)]
     public class CoreOverhaulPlugin : BaseUnityPlugin
     {
         /// <summary>
