@@ -84,7 +84,7 @@ internal static class EquipLoadDisplay
         foreach (string name in ElriviaBelowBar)
         {
             RectTransform row = root.Find(name) as RectTransform;
-            if (row != null) row.anchoredPosition -= new Vector2(0, ElriviaExtraHeight);
+            if (row != null) row.anchoredPosition -= new Vector2(NoShift, ElriviaExtraHeight);
         }
         Armor.BuildElrivia(root);
 

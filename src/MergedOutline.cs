@@ -131,7 +131,7 @@ namespace CoreOverhaul
             float circleRadius = Mathf.Max(template.m_radius, SmallestTemplateRadius);
 
             // The same arc length per segment as the template circle.
-            float segmentSpacing = template.m_nrOfSegments > 0
+            float segmentSpacing = template.m_nrOfSegments > NoSegments
                 ? FullTurn * circleRadius / template.m_nrOfSegments
                 : FallbackSegmentSpacing;
 
@@ -142,7 +142,7 @@ namespace CoreOverhaul
             float arcOffset = template.m_start * Mathf.Deg2Rad;
 
             // Counts the segments used in this call and serves as the next index into the pool.
-            int drawn = 0;
+            int drawn = NoSegments;
 
             foreach (CraftingStation station in group)
             {
